@@ -1,0 +1,39 @@
+// Stand-in for the game (EntityStates.EntityState): one state of an EntityStateMachine. The
+// machine calls OnEnter/FixedUpdate/Update/OnExit; the state reaches its body through outer.
+using RoR2;
+using UnityEngine;
+
+namespace EntityStates
+{
+    public class EntityState
+    {
+        public EntityStateMachine outer;
+
+        public float fixedAge { get; set; }
+        public float age { get; set; }
+
+        public GameObject gameObject => outer != null ? outer.gameObject : null;
+        public Transform transform => gameObject != null ? gameObject.transform : null;
+        public CharacterBody characterBody => gameObject != null ? gameObject.GetComponent<CharacterBody>() : null;
+        public HealthComponent healthComponent => characterBody != null ? characterBody.healthComponent : null;
+        public bool isAuthority => characterBody == null || characterBody.hasEffectiveAuthority;
+
+        public virtual void OnEnter()
+        {
+        }
+
+        public virtual void OnExit()
+        {
+        }
+
+        public virtual void FixedUpdate()
+        {
+            fixedAge += Time.fixedDeltaTime;
+        }
+
+        public virtual void Update()
+        {
+            age += Time.deltaTime;
+        }
+    }
+}

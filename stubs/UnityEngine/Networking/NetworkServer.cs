@@ -1,0 +1,9 @@
+// Stand-in for the game engine's networking (UnityEngine.Networking.NetworkServer): the player
+// hosts, so the server side is active.
+namespace UnityEngine.Networking
+{
+    public static class NetworkServer
+    {
+        public static bool active { get; set; } = true;
+    }
+}

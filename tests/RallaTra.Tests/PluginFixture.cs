@@ -1,0 +1,83 @@
+// The one start per test run: Harmony patches are process-wide, so a second Init would patch twice.
+// Once RallaTraPlugin.cs is in the build the plug-in starts as the host starts it; until then the
+// built modules' Init(Config, Logger) run in RallaTraPlugin's order with one ConfigFile in a temp folder.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using UnityEngine;
+using UnityEngine.Networking;
+using Xunit;
+
+namespace RallaTra.Tests
+{
+    public sealed class PluginFixture : IDisposable
+    {
+        /// <summary>RallaTraPlugin's registration order.</summary>
+        private static readonly string[] ModuleOrder =
+        {
+            "BanditSmokeBombSpeed.BanditModule", "CalveVel.ArtificerModule", "SparkleCaptainTweaks.CaptainModule",
+            "SparkleCommandoTweaks.CommandoModule", "ObraRen.EngineerModule", "BrareVex.HuntressModule",
+            "SparkleLoaderTweaks.LoaderModule", "SelbeRio.MercModule", "SolbeVan.RailgunnerModule", "MidaRo.RexModule",
+            "LorviTo.VoidFiendModule", "SelsaNex.AcridModule", "QualaRia.ToolbotModule", "ValvaRen.SeekerModule",
+            "NorneTec.FalseSonModule", "BelvoLia.OperatorModule", "ZenlaLin.ChefModule", "EvveTor.DrifterModule",
+            "WelreVex.AcolyteModule", "RenroVia.EnforcerModule", "RallaTra.Shared.ZoneAttackSpeed",
+            "RallaTra.Shared.SelfDamageRespectsArmor", "RallaTra.SkillText.SkillTextModule",
+        };
+
+        public PluginFixture()
+        {
+            NetworkServer.active = true;
+            ConfigFolder = Path.Combine(Path.GetTempPath(), "rallatra-tests-" + Guid.NewGuid().ToString("N"));
+            Paths.ConfigPath = ConfigFolder;
+            Assembly plugin = typeof(RallaTra.Shared.ZoneAttackSpeed).Assembly;
+            Type pluginType = RallaTra.Host.Program.FindPlugin(plugin);
+            if (pluginType != null)
+            {
+                Plugin = RallaTra.Host.Program.Start(pluginType);
+                return;
+            }
+
+            Config = new ConfigFile(Path.Combine(ConfigFolder, "com.obbenor.rallatra.cfg"), false);
+            Logger = new ManualLogSource("RallaTra");
+            Logger.LogEvent += (_, e) => Log.Add(e);
+            foreach (string name in ModuleOrder)
+            {
+                Type type = plugin.GetType(name);
+                if (type == null) continue;
+                MethodInfo init = type.GetMethod("Init", new[] { typeof(ConfigFile), typeof(ManualLogSource) });
+                object module = init.IsStatic ? null : Activator.CreateInstance(type);
+                init.Invoke(module, new object[] { Config, Logger });
+                Modules[name] = module;
+            }
+        }
+
+        public string ConfigFolder { get; }
+        public ConfigFile Config { get; }
+        public ManualLogSource Logger { get; }
+        public MonoBehaviour Plugin { get; }
+
+        /// <summary>Module instances by type name (null for a static module).</summary>
+        public Dictionary<string, object> Modules { get; } = new Dictionary<string, object>();
+
+        public List<LogEventArgs> Log { get; } = new List<LogEventArgs>();
+
+        public IEnumerable<string> LogLines(LogLevel level) => Log.Where(e => e.Level == level).Select(e => e.Data.ToString());
+
+        public void Dispose()
+        {
+            try { Directory.Delete(ConfigFolder, true); }
+            catch (Exception) { }
+        }
+    }
+
+    [CollectionDefinition(Name)]
+    public sealed class PluginCollection : ICollectionFixture<PluginFixture>
+    {
+        public const string Name = "Plugin";
+    }
+}
