@@ -276,7 +276,7 @@ namespace MidaRo
         public static void ModifyProjectilePrefix(object __instance, ref FireProjectileInfo fireProjectileInfo)
         {
             float percent = TargetHealthPercent();
-            if (!IsEnabled || percent <= 0f)
+            if (!IsEnabled || percent <= 0f || __instance.GetType() != _aimType)
             {
                 return;
             }

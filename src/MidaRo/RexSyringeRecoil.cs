@@ -12,7 +12,7 @@ namespace MidaRo
     // 「命令：注射」每发射一枚注射器，就给角色一个与当前视角朝向相反的推力。
     //
     // 判断「射出了一枚」：FixedUpdate 前后读 projectilesFired，数值涨了就算一发。
-    // 方向 = inputBank.aimDirection 取反；取不到瞄准方向时改用 outer.transform.forward 的反向作为基准。
+    // 方向 = inputBank.aimDirection 取反；取不到瞄准方向时改用 outer.transform.forward 作为基准（同样取反）。
     // 只在拥有权威的一端施力（characterMotor.ApplyForce）。
     //
     // 量值取磁轨炮手 M1（EntityStates.Railgunner.Weapon.FirePistol）的 selfKnockbackForce，
@@ -168,7 +168,7 @@ namespace MidaRo
             Vector3 aim = body.inputBank != null ? body.inputBank.aimDirection : Vector3.zero;
             if (aim == Vector3.zero)
             {
-                aim = -state.outer.transform.forward;
+                aim = state.outer.transform.forward;
             }
 
             body.characterMotor.ApplyForce(-aim.normalized * force, false, false);

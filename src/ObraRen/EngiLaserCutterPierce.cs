@@ -204,10 +204,10 @@ internal static class EngiLaserCutterPierce
             _defaultResolved = true;
             try
             {
-                FieldInfo field = AccessTools.Field(typeof(BulletAttack), "defaultHitCallback");
-                if (field != null)
+                FieldInfo @field = AccessTools.Field(typeof(BulletAttack), "defaultHitCallback");
+                if (@field != null)
                 {
-                    _defaultCallback = field.GetValue(null) as BulletAttack.HitCallback;
+                    _defaultCallback = @field.GetValue(null) as BulletAttack.HitCallback;
                 }
             }
             catch (Exception e)

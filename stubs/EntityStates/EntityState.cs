@@ -17,6 +17,8 @@ namespace EntityStates
         public CharacterBody characterBody => gameObject != null ? gameObject.GetComponent<CharacterBody>() : null;
         public HealthComponent healthComponent => characterBody != null ? characterBody.healthComponent : null;
         public bool isAuthority => characterBody == null || characterBody.hasEffectiveAuthority;
+        public CharacterMotor characterMotor => characterBody != null ? characterBody.characterMotor : null;
+        public InputBankTest inputBank => characterBody != null ? characterBody.inputBank : null;
 
         public virtual void OnEnter()
         {

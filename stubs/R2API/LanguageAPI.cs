@@ -8,5 +8,11 @@ namespace R2API
         {
             RoR2.Language.Strings[key] = value;
         }
+
+        public static void Add(string key, string value, string language)
+        {
+            if (!RoR2.Language.LanguageStrings.TryGetValue(language, out var strings)) RoR2.Language.LanguageStrings[language] = strings = new System.Collections.Generic.Dictionary<string, string>();
+            strings[key] = value;
+        }
     }
 }

@@ -29,6 +29,8 @@ namespace UnityEngine
 
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
 
+        public Component[] GetComponentsInChildren(System.Type type, bool includeInactive) => System.Array.FindAll(gameObject.GetComponentsInChildren<Component>(includeInactive), type.IsInstanceOfType);
+
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
 
         internal override void DestroyNow()

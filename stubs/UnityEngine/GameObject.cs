@@ -49,7 +49,7 @@ namespace UnityEngine
             if (component is MonoBehaviour behaviour)
             {
                 behaviour.InvokeMessage("Awake");
-                if (behaviour.enabled) behaviour.InvokeMessage("OnEnable");
+                if (behaviour.enabled && activeInHierarchy) behaviour.InvokeMessage("OnEnable");
             }
             return component;
         }
@@ -71,6 +71,13 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+
+        public Component GetComponentInChildren(Type type, bool includeInactive)
+        {
+            List<Component> found = new List<Component>();
+            Collect(this, found, includeInactive);
+            return found.FirstOrDefault(c => type.IsInstanceOfType(c));
+        }
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
@@ -116,7 +123,9 @@ namespace UnityEngine
             }
             foreach (Component c in copy.ComponentList.ToArray())
             {
-                if (c is MonoBehaviour behaviour) behaviour.InvokeMessage("Awake");
+                if (c is not MonoBehaviour behaviour) continue;
+                behaviour.InvokeMessage("Awake");
+                if (behaviour.enabled) behaviour.InvokeMessage("OnEnable");
             }
             return copy;
         }

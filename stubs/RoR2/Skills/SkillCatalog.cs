@@ -9,6 +9,12 @@ namespace RoR2.Skills
 
         public static IEnumerable<SkillDef> allSkillDefs => _skillDefs;
 
+        /// <summary>The catalog's start, once every def is in.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static void Init()
+        {
+        }
+
         /// <summary>What content loading does: puts a def into the catalog.</summary>
         public static void Register(SkillDef def)
         {

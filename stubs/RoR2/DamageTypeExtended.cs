@@ -1,0 +1,15 @@
+// Stand-in for the game (RoR2.DamageTypeExtended): more flags on a hit. SojournVehicleDamage is
+// 1 << 27 as the code names it; 1 << 20 stays free (the code uses it as its own marker).
+using System;
+
+namespace RoR2
+{
+    [Flags]
+    public enum DamageTypeExtended : ulong
+    {
+        Generic = 0,
+        Electrical = 1ul << 1,
+        HauntOnHit = 1ul << 2,
+        SojournVehicleDamage = 1ul << 27,
+    }
+}

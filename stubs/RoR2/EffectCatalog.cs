@@ -1,0 +1,24 @@
+// Stand-in for the game (RoR2.EffectCatalog): every effect prefab, by index.
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace RoR2
+{
+    public static class EffectCatalog
+    {
+        private static readonly List<GameObject> _prefabs = new List<GameObject>();
+
+        /// <summary>The prefab's index, registering it on first use.</summary>
+        public static EffectIndex FindEffectIndexFromPrefab(GameObject effectPrefab)
+        {
+            if (effectPrefab == null) return EffectIndex.Invalid;
+            int i = _prefabs.IndexOf(effectPrefab);
+            if (i < 0)
+            {
+                _prefabs.Add(effectPrefab);
+                i = _prefabs.Count - 1;
+            }
+            return (EffectIndex)i;
+        }
+    }
+}

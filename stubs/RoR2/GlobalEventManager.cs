@@ -1,0 +1,55 @@
+// Stand-in for the game (RoR2.GlobalEventManager).
+using UnityEngine;
+
+namespace RoR2
+{
+    public class GlobalEventManager : MonoBehaviour
+    {
+        public static GlobalEventManager instance;
+
+        /// <summary>The fall-damage check. Nothing in the stand-in makes a body immune; patches do.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static bool IsImmuneToFallDamage(CharacterBody body)
+        {
+            return false;
+        }
+
+        private void Awake()
+        {
+            instance = this;
+        }
+
+        /// <summary>A hit landed: runs through the On.RoR2.GlobalEventManager.OnHitEnemy hooks to ProcessHitEnemy.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void OnHitEnemy(DamageInfo damageInfo, GameObject victim)
+        {
+            global::On.RoR2.GlobalEventManager.CallOnHitEnemy((self, d, v) => self.ProcessHitEnemy(d, v), this, damageInfo, victim);
+        }
+
+        /// <summary>The on-hit effects: a crit carrying SuperBleedOnCrit bleeds the victim (SuperBleed, 15 s × procCoefficient).</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void ProcessHitEnemy(DamageInfo damageInfo, GameObject victim)
+        {
+            if (damageInfo.crit && (damageInfo.damageType.damageType & DamageType.SuperBleedOnCrit) != 0)
+            {
+                DotController.InflictDot(victim, damageInfo.attacker, damageInfo.inflictedHurtbox, DotController.DotIndex.SuperBleed, 15f * damageInfo.procCoefficient, 1f);
+            }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void OnHitAll(DamageInfo damageInfo, GameObject hitObject)
+        {
+        }
+
+        /// <summary>An interaction began: the interactor's on-interaction item effects (none in the stand-in).</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void OnInteractionBegin(Interactor interactor, IInteractable interactable, GameObject interactableObject)
+        {
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void OnCharacterDeath(DamageReport damageReport)
+        {
+        }
+    }
+}

@@ -1,0 +1,16 @@
+// Stand-in for the game (RoR2.LayerIndex): the game's physics layers by name.
+using UnityEngine;
+
+namespace RoR2
+{
+    public struct LayerIndex
+    {
+        public int intVal;
+
+        public LayerMask mask => 1 << intVal;
+
+        public static readonly LayerIndex world = new LayerIndex { intVal = 0 };
+
+        public static readonly LayerIndex entityPrecise = new LayerIndex { intVal = 1 };
+    }
+}

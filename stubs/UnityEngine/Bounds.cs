@@ -1,0 +1,18 @@
+// Stand-in for the game engine (UnityEngine.Bounds): an axis-aligned box in world space.
+namespace UnityEngine
+{
+    public struct Bounds
+    {
+        public Bounds(Vector3 center, Vector3 size)
+        {
+            this.center = center;
+            this.size = size;
+        }
+
+        public Vector3 center { get; set; }
+
+        public Vector3 size { get; set; }
+
+        public Vector3 extents => size * 0.5f;
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for the game engine (UnityEngine.CameraClearFlags): what a camera clears before drawing.
+namespace UnityEngine
+{
+    public enum CameraClearFlags
+    {
+        Skybox = 1,
+        SolidColor = 2,
+    }
+}

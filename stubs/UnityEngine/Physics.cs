@@ -1,0 +1,17 @@
+// Stand-in for the game engine (UnityEngine.Physics): physics queries. The stand-in world has no
+// colliders, so a line between two points is never blocked.
+namespace UnityEngine
+{
+    public static class Physics
+    {
+        public static void SyncTransforms()
+        {
+        }
+
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            hitInfo = default;
+            return false;
+        }
+    }
+}
