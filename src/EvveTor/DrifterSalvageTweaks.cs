@@ -208,7 +208,7 @@ namespace EvveTor
             }
 
             Log(LogLevel.Info, "补丁已挂载：SkillCatalog.Init（打捞充能 " + Stock() + " 层）"
-                + "+ Salvage.OnEnter（最高耗 " + JunkCost() + " 垃圾、单次 1 件） + Recycle.OnEnter（四档垃圾归零、不产临时物品）。");
+                + "+ Salvage.OnEnter（最高耗 " + JunkCost() + " 垃圾、单次 " + ItemCount() + " 件） + Recycle.OnEnter（四档垃圾归零、不产临时物品）。");
         }
 
         // =========================================================================

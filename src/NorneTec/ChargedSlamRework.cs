@@ -171,7 +171,8 @@ namespace NorneTec
         /// <summary>蓄力重击的伤害倍率：补丁 ChargedClubSwing.OnEnter，把 blastDamageCoefficient 改成 基础 × (1 + 伪饲成长 × 12.5%)。</summary>
         private static void PatchDamage(Harmony harmony)
         {
-            if (DamageCoefficient() <= 0f || ChargedSwingType == null || DamageField == null)
+            if (DamageCoefficient() <= 0f) return;                        // 配置 0 / 负数 = 不改
+            if (ChargedSwingType == null || DamageField == null)
             { Log(BepInEx.Logging.LogLevel.Warning, "蓄力重击改造（伤害倍率）补丁跳过：取不到 ChargedClubSwing.blastDamageCoefficient。"); return; }
             MethodInfo onEnter = AccessTools.Method(ChargedSwingType, "OnEnter");
             if (onEnter == null) { Log(BepInEx.Logging.LogLevel.Warning, "蓄力重击改造（伤害倍率）补丁跳过：取不到 ChargedClubSwing.OnEnter。"); return; }

@@ -139,7 +139,7 @@ namespace NorneTec
                 {
                     harmony.Patch(controllerUpdate,
                         postfix: new HarmonyMethod(AccessTools.Method(typeof(MaulChargeStock), nameof(UpdatePostfix))));
-                    Log(LogLevel.Info, "补丁已挂载：FalseSonController.Update <- MaulChargeStock.UpdatePostfix（槌冷却随成长缩短）");
+                    Log(LogLevel.Info, "补丁已挂载：FalseSonController.Update <- MaulChargeStock.UpdatePostfix（槌冷却固定，不随成长缩短）");
                 }
             }
 

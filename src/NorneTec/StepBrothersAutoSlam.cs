@@ -65,6 +65,8 @@ namespace NorneTec
             _log = logger;
             _enabled = cfg.Bind(Section, "StepBrothersAutoSlamEnabled", true,
                 "「蓄力重击」完全蓄满时，若用 SHIFT「兄弟之路」并撞到敌人，是否立刻自动把这记蓄力重击打出来。");
+            _memorySeconds = cfg.Bind(Section, "StepBrothersAutoSlamMemorySeconds", DefaultMemorySeconds,
+                "蓄满之后多久（秒）之内撞到敌人还算数。0 = 不限时。");
             _lockSeconds = cfg.Bind(Section, "StepBrothersAutoSlamLockSeconds", DefaultLockSeconds,
                 "引爆之后多久（秒）之内不会再引爆第二次。\n兄弟之路是一串连续冲刺，段与段之间角色会短暂回到蓄力状态并很快再次蓄满，\n这段封锁就是为了防止「每一次冲刺都再引爆一次」。建议 ≥ 一次兄弟之路的总时长。");
             _consumeCharge = cfg.Bind(Section, "StepBrothersAutoSlamConsumeCharge", true,

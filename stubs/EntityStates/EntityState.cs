@@ -33,6 +33,10 @@ namespace EntityStates
             fixedAge += Time.fixedDeltaTime;
         }
 
+        /// <summary>The time a state's step covers: one physics step.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public float GetDeltaTime() => Time.fixedDeltaTime;
+
         public virtual void Update()
         {
             age += Time.deltaTime;

@@ -14,6 +14,7 @@ namespace RoR2
         public enum BodyFlags
         {
             None = 0,
+            ConvertCritChanceToCritDamage = 1 << 1,
         }
 
         public class TimedBuff
@@ -61,6 +62,8 @@ namespace RoR2
         public float attackSpeed { get; set; } = 1f;
         public float crit { get; set; } = 1f;
         public float armor { get; set; }
+        public float critMultiplier { get; set; } = 2f;
+        public float jumpPower { get; set; }
         public bool outOfCombat { get; set; } = true;
         public bool outOfDanger { get; set; } = true;
 
@@ -81,6 +84,12 @@ namespace RoR2
         public HurtBox mainHurtBox => GetComponentInChildren<HurtBox>();
         public HurtBoxGroup hurtBoxGroup => GetComponentInChildren<HurtBoxGroup>();
         public Rigidbody rigidbody => GetComponent<Rigidbody>();
+        public ModelLocator modelLocator => GetComponent<ModelLocator>();
+
+        /// <summary>Nothing recalculates by itself here: callers call RecalculateStats.</summary>
+        public void MarkAllStatsDirty()
+        {
+        }
 
         public Vector3 corePosition => transform.position;
         public Vector3 footPosition => transform.position;
@@ -190,6 +199,13 @@ namespace RoR2
             attackSpeed = (baseAttackSpeed + levelAttackSpeed * levels + args.baseAttackSpeedAdd) * (1f + args.attackSpeedMultAdd) / (1f + args.attackSpeedReductionMultAdd);
             crit = baseCrit + levelCrit * levels + args.critAdd;
             armor = baseArmor + levelArmor * levels + args.armorAdd;
+            critMultiplier = 2f;
+            if ((bodyFlags & BodyFlags.ConvertCritChanceToCritDamage) != 0)
+            {
+                // Crit chance turns into crit damage (the Railgunner's passive).
+                critMultiplier += crit * 0.01f;
+                crit = 0f;
+            }
         }
 
         private void OnEnable() => instancesList.Add(this);

@@ -9,7 +9,14 @@ namespace RoR2
         public static class Buffs
         {
             public static BuffDef EnergizedCore = Def(nameof(EnergizedCore));
+            public static BuffDef Frost = Stacking(Def(nameof(Frost)));
             public static BuffDef TinkerJitter = Def(nameof(TinkerJitter));
+
+            private static BuffDef Stacking(BuffDef def)
+            {
+                def.canStack = true;
+                return def;
+            }
 
             private static BuffDef Def(string name)
             {

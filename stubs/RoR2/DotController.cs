@@ -12,6 +12,28 @@ namespace RoR2
             Bleed,
             SuperBleed,
             LunarRuin,
+            Blight,
+            Burn,
+            Fracture,
+        }
+
+        public class DotDef
+        {
+            public float interval = 0.2f;
+            public bool resetTimerOnAdd;
+        }
+
+        private static DotDef[] dotDefs;
+
+        /// <summary>Per-type tick countdowns of this controller.</summary>
+        private float[] dotTimers = new float[System.Enum.GetValues(typeof(DotIndex)).Length];
+
+        /// <summary>Builds one DotDef per DotIndex.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static void InitDotCatalog()
+        {
+            dotDefs = new DotDef[System.Enum.GetValues(typeof(DotIndex)).Length - 1];
+            for (int i = 0; i < dotDefs.Length; i++) dotDefs[i] = new DotDef();
         }
 
         public class DotStack
@@ -33,7 +55,18 @@ namespace RoR2
         {
             if (victimObject == null) return;
             DotController controller = FindDotController(victimObject) ?? victimObject.AddComponent<DotController>();
-            controller.dotStackList.Add(new DotStack { dotIndex = dotIndex, attackerObject = attackerObject, timer = duration, totalDuration = duration, damageMultiplier = damageMultiplier });
+            controller.AddDot(attackerObject, duration, dotIndex, damageMultiplier);
+        }
+
+        /// <summary>Adds one stack; a DotDef with resetTimerOnAdd restarts that type's tick countdown.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void AddDot(GameObject attackerObject, float duration, DotIndex dotIndex, float damageMultiplier)
+        {
+            if (dotIndex == DotIndex.None) return;
+            dotStackList.Add(new DotStack { dotIndex = dotIndex, attackerObject = attackerObject, timer = duration, totalDuration = duration, damageMultiplier = damageMultiplier });
+            if (dotDefs == null) InitDotCatalog();
+            DotDef def = dotDefs[(int)dotIndex];
+            if (def.resetTimerOnAdd) dotTimers[(int)dotIndex] = def.interval;
         }
 
         public static void InflictDot(GameObject victimObject, GameObject attackerObject, HurtBox hitHurtBox, DotIndex dotIndex, float duration, float damageMultiplier, uint? maxStacksFromAttacker)

@@ -7,6 +7,16 @@ namespace RoR2
     {
         public static GlobalEventManager instance;
 
+        /// <summary>The buff that spares its body fall damage (a BuffDef of that name, in the BuffCatalog).</summary>
+        public static BuffDef IgnoreFallDamage = BuffCatalog.Register(NamedBuff(nameof(IgnoreFallDamage)));
+
+        private static BuffDef NamedBuff(string name)
+        {
+            BuffDef def = ScriptableObject.CreateInstance<BuffDef>();
+            def.name = name;
+            return def;
+        }
+
         /// <summary>The fall-damage check. Nothing in the stand-in makes a body immune; patches do.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static bool IsImmuneToFallDamage(CharacterBody body)

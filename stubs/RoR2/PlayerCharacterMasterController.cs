@@ -17,6 +17,6 @@ namespace RoR2
 
         private void OnEnable() => _instances.Add(this);
 
-        private void OnDisable() => _instances.Remove(this);
+        private void OnDestroy() => _instances.Remove(this);
     }
 }

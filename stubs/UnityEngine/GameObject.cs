@@ -79,6 +79,11 @@ namespace UnityEngine
             return found.FirstOrDefault(c => type.IsInstanceOfType(c));
         }
 
+        public Component[] GetComponentsInChildren(Type type, bool includeInactive)
+        {
+            return GetComponentsInChildren<Component>(includeInactive).Where(c => type.IsInstanceOfType(c)).ToArray();
+        }
+
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             List<T> found = new List<T>();

@@ -36,5 +36,11 @@ namespace RoR2.CharacterAI
         public bool forceUpdateEveryFrame;
 
         public Target currentEnemy;
+        public CharacterBody body;
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        protected void FixedUpdate()
+        {
+        }
     }
 }

@@ -33,7 +33,11 @@ namespace EntityStates.Treebot.Weapon
             base.FixedUpdate();
             if (projectilesFired < projectileCount && fixedAge >= fireDuration / projectileCount * projectilesFired)
             {
-                GameObject prefab = projectilesFired != projectileCount - 1 ? projectilePrefab : finalProjectilePrefab;
+                GameObject prefab = projectilePrefab;
+                if (projectilesFired == projectileCount - 1 && finalProjectilePrefab)
+                {
+                    prefab = finalProjectilePrefab;
+                }
                 Ray aimRay = new Ray(inputBank != null ? inputBank.aimOrigin : transform.position, inputBank != null ? inputBank.aimDirection : transform.forward);
                 ProjectileManager.instance.FireProjectile(new FireProjectileInfo
                 {

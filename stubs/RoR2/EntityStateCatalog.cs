@@ -1,9 +1,10 @@
-// Stand-in for the game (EntityStates.EntityStateCatalog): makes states by type, each given its type's
+// Stand-in for the game (RoR2.EntityStateCatalog): makes states by type, each given its type's
 // settings (the game's per-state configuration, kept in stateConfigurations).
 using System;
 using System.Collections.Generic;
+using EntityStates;
 
-namespace EntityStates
+namespace RoR2
 {
     public static class EntityStateCatalog
     {
