@@ -596,7 +596,7 @@ namespace EvveTor
                     }
                 }
 
-                passive.enabled = true;
+                if (!DrifterPassiveChoice.IsChoiceMode()) passive.enabled = true;
                 // Points the slot at the tokens whose description ApplyLanguage overrides.
                 passive.skillNameToken = PassiveNameToken;
                 passive.skillDescriptionToken = PassiveDescriptionToken;

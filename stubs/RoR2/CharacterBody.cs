@@ -91,6 +91,11 @@ namespace RoR2
         {
         }
 
+        /// <summary>Keeps the body facing its aim for that many seconds.</summary>
+        private float aimTimer;
+
+        public void SetAimTimer(float duration) => aimTimer = duration;
+
         public Vector3 corePosition => transform.position;
         public Vector3 footPosition => transform.position;
 

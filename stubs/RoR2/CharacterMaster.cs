@@ -26,6 +26,9 @@ namespace RoR2
 
         public Inventory inventory => GetComponent<Inventory>();
 
+        /// <summary>The network id of the master's object (its instance id, as NetworkIdentity gives it).</summary>
+        public UnityEngine.Networking.NetworkInstanceId netId => new UnityEngine.Networking.NetworkInstanceId((uint)gameObject.GetInstanceID());
+
         public CharacterBody GetBody() => bodyInstanceObject != null ? bodyInstanceObject.GetComponent<CharacterBody>() : null;
 
         public GameObject GetBodyObject() => bodyInstanceObject;

@@ -7,5 +7,6 @@ namespace RoR2
     {
         Default = 0,
         Item,
+        Void,
     }
 }

@@ -8,5 +8,6 @@ namespace RoR2
         public DamageInfo damageInfo;
         public HealthComponent victim;
         public CharacterBody victimBody;
+        public CharacterBody attackerBody;
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the game (RoR2.DamageType): flags on a hit. Values the code names as numbers are
-// kept (Freeze2s = 1 << 8, ApplyMercExpose = 0x800000); the rest are free bits.
+// kept (IgniteOnHit = 128, Freeze2s = 1 << 8, PercentIgniteOnHit = 8192, ApplyMercExpose = 0x800000);
+// the rest are free bits.
 using System;
 
 namespace RoR2
@@ -12,13 +13,14 @@ namespace RoR2
         BypassArmor = 1u << 2,
         ResetCooldownsOnKill = 1u << 3,
         Stun1s = 1u << 5,
-        DoT = 1u << 7,
+        IgniteOnHit = 1u << 7,
         Freeze2s = 1u << 8,
-        IgniteOnHit = 1u << 9,
+        DoT = 1u << 9,
         SuperBleedOnCrit = 1u << 10,
         GiveSkullOnKill = 1u << 11,
         WeakPointHit = 1u << 12,
         ApplyMercExpose = 1u << 23,
         LunarRuin = 1u << 14,
+        PercentIgniteOnHit = 1u << 13,
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the game (RoR2.DamageTypeExtended): more flags on a hit. SojournVehicleDamage is
-// 1 << 27 as the code names it; 1 << 20 stays free (the code uses it as its own marker).
+// 1 << 27 and Electrical 8192 as the code names them; 1 << 20 stays free (the code uses it as its own marker).
 using System;
 
 namespace RoR2
@@ -8,7 +8,7 @@ namespace RoR2
     public enum DamageTypeExtended : ulong
     {
         Generic = 0,
-        Electrical = 1ul << 1,
+        Electrical = 1ul << 13,
         HauntOnHit = 1ul << 2,
         SojournVehicleDamage = 1ul << 27,
     }

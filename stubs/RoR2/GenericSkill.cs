@@ -146,6 +146,10 @@ namespace RoR2
 
         public int GetBaseStock() => baseStock;
 
+        /// <summary>Sets maxStock to that value.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void OverrideMaxStock(int newMaxStock) => maxStock = newMaxStock;
+
         /// <summary>Adds stocks (up to maxStock) and restarts the recharge.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void AddStocksSimulated(int count)

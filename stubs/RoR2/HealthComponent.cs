@@ -15,6 +15,7 @@ namespace RoR2
         public float barrier;
         public CharacterBody body;
         public DamageInfo damageInfo;
+        private IOnIncomingDamageServerReceiver[] onIncomingDamageReceivers = new IOnIncomingDamageServerReceiver[0];
 
         public bool alive => health > 0f;
 

@@ -33,6 +33,24 @@ namespace RoR2
         /// <summary>Permanent and temporary stacks together.</summary>
         public int GetItemCountEffective(ItemIndex itemIndex) => GetItemCount(itemIndex) + GetItemCountTemp(itemIndex);
 
+        public int GetItemCountEffective(ItemDef itemDef) => itemDef != null ? GetItemCountEffective(itemDef.itemIndex) : 0;
+
+        /// <summary>Stacks of every item of that tier.</summary>
+        public int GetTotalItemCountOfTier(ItemTier itemTier)
+        {
+            int total = 0;
+            foreach (KeyValuePair<ItemIndex, int> stack in _stacks)
+            {
+                ItemDef def = ItemCatalog.GetItemDef(stack.Key);
+                if (def != null && def.tier == itemTier) total += stack.Value;
+            }
+            return total;
+        }
+
+        public int GetItemCountEffective(ItemDef itemDef) => itemDef != null ? GetItemCountEffective(itemDef.itemIndex) : 0;
+
+        public void GiveItemPermanent(ItemDef itemDef, int count = 1) => GiveItem(itemDef, count);
+
         public int GetTotalTempItemCount()
         {
             int total = 0;

@@ -6,6 +6,21 @@ namespace RoR2
 {
     public static class RoR2Content
     {
+        public static class Items
+        {
+            public static ItemDef FlatHealth = Def(nameof(FlatHealth));
+            public static ItemDef Crowbar = Def(nameof(Crowbar));
+            public static ItemDef NearbyDamageBonus = Def(nameof(NearbyDamageBonus));
+            public static ItemDef BossDamageBonus = Def(nameof(BossDamageBonus));
+
+            private static ItemDef Def(string name)
+            {
+                ItemDef def = ScriptableObject.CreateInstance<ItemDef>();
+                def.name = name;
+                return ItemCatalog.Register(def);
+            }
+        }
+
         public static class Buffs
         {
             public static BuffDef HiddenInvincibility = Def(nameof(HiddenInvincibility));
@@ -22,13 +37,21 @@ namespace RoR2
             public static BuffDef Weak = Def(nameof(Weak));
             public static BuffDef Entangle = Def(nameof(Entangle));
             public static BuffDef Fruiting = Def(nameof(Fruiting));
-            public static BuffDef PermanentCurse = Def(nameof(PermanentCurse));
+            public static BuffDef PermanentCurse = Stacking(Def(nameof(PermanentCurse)));
+            public static BuffDef Immune = Def(nameof(Immune));
+            public static BuffDef DeathMark = Def(nameof(DeathMark));
 
             private static BuffDef Def(string name)
             {
                 BuffDef def = ScriptableObject.CreateInstance<BuffDef>();
                 def.name = name;
                 return BuffCatalog.Register(def);
+            }
+
+            private static BuffDef Stacking(BuffDef def)
+            {
+                def.canStack = true;
+                return def;
             }
         }
     }

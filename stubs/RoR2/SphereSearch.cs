@@ -28,6 +28,12 @@ namespace RoR2
             return this;
         }
 
+        public SphereSearch ClearCandidates()
+        {
+            _candidates.Clear();
+            return this;
+        }
+
         public SphereSearch GetHurtBoxes(List<HurtBox> dest)
         {
             dest.AddRange(_candidates);

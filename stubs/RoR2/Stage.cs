@@ -6,5 +6,7 @@ namespace RoR2
     public class Stage : MonoBehaviour
     {
         public static Stage instance { get; set; }
+
+        public static event System.Action<Stage> onStageStartGlobal;
     }
 }

@@ -8,6 +8,17 @@ namespace RoR2
         /// <summary>A rotation looking along the direction; identity for a zero direction.</summary>
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward) => forward.sqrMagnitude > 0f ? Quaternion.LookRotation(forward) : Quaternion.identity;
 
+        /// <summary>The aim turned by a random spread between minSpread and maxSpread (scaled per axis) plus bonusYaw and bonusPitch degrees.</summary>
+        public static Vector3 ApplySpread(Vector3 aimDirection, float minSpread, float maxSpread, float spreadYawScale, float spreadPitchScale, float bonusYaw = 0f, float bonusPitch = 0f)
+        {
+            float spread = Random.Range(minSpread, maxSpread);
+            float roll = Random.Range(0f, 2f * Mathf.PI);
+            float yaw = spread * spreadYawScale * Mathf.Cos(roll) + bonusYaw;
+            float pitch = spread * spreadPitchScale * Mathf.Sin(roll) + bonusPitch;
+            Vector3 right = Vector3.Cross(Vector3.up, aimDirection);
+            return Quaternion.AngleAxis(yaw, Vector3.up) * (Quaternion.AngleAxis(-pitch, right) * aimDirection);
+        }
+
         /// <summary>The temporary item rolled for an item: the item itself.</summary>
         public static ItemIndex RollTemporaryItemFromItemIndex(ItemIndex itemIndex) => itemIndex;
 

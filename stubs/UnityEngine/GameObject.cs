@@ -126,6 +126,12 @@ namespace UnityEngine
                 clone.Attach(copy);
                 copy.ComponentList.Add(clone);
             }
+            foreach (Transform child in transform.Children.ToArray())
+            {
+                GameObject childCopy = child.gameObject.CloneObject();
+                childCopy.name = child.gameObject.name;
+                childCopy.transform.SetParent(copy.transform);
+            }
             foreach (Component c in copy.ComponentList.ToArray())
             {
                 if (c is not MonoBehaviour behaviour) continue;

@@ -64,6 +64,8 @@ namespace UnityEngine
             return FindAll(typeof(T)).Cast<T>().ToArray();
         }
 
+        public static Object[] FindObjectsOfType(Type type) => FindAll(type).ToArray();
+
         public static T FindObjectOfType<T>() where T : Object
         {
             return FindAll(typeof(T)).Cast<T>().FirstOrDefault();

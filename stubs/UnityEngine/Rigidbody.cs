@@ -11,5 +11,12 @@ namespace UnityEngine
         public bool useGravity { get; set; } = true;
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
+
+        /// <summary>Moves the body (and its object) to the position.</summary>
+        public void MovePosition(Vector3 position)
+        {
+            this.position = position;
+            transform.position = position;
+        }
     }
 }

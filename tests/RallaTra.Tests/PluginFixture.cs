@@ -54,6 +54,7 @@ namespace RallaTra.Tests
                 init.Invoke(module, new object[] { Config, Logger });
                 Modules[name] = module;
             }
+            StartLog = Log.ToList();
         }
 
         public string ConfigFolder { get; }
@@ -67,6 +68,11 @@ namespace RallaTra.Tests
         public List<LogEventArgs> Log { get; } = new List<LogEventArgs>();
 
         public IEnumerable<string> LogLines(LogLevel level) => Log.Where(e => e.Level == level).Select(e => e.Data.ToString());
+
+        /// <summary>The log of the start alone, before any test ran (tests that call game methods add lines of their own).</summary>
+        public List<LogEventArgs> StartLog { get; private set; } = new List<LogEventArgs>();
+
+        public IEnumerable<string> StartLines(LogLevel level) => StartLog.Where(e => e.Level == level).Select(e => e.Data.ToString());
 
         public void Dispose()
         {

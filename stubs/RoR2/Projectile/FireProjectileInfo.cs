@@ -15,5 +15,7 @@ namespace RoR2.Projectile
         public float force;
         public DamageColorIndex damageColorIndex;
         public DamageTypeCombo? damageTypeOverride;
+        public float speedOverride;
+        public float fuseOverride;
     }
 }

@@ -8,5 +8,6 @@ namespace RoR2.Projectile
         public DamageTypeCombo damageType;
         public float damage;
         public bool crit;
+        public DamageColorIndex damageColorIndex;
     }
 }

@@ -15,5 +15,12 @@ namespace RoR2.Projectile
         public void DetonateServer()
         {
         }
+
+        /// <summary>Explodes without destroying the projectile.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void DetonateNoDestroy()
+        {
+            DetonateServer();
+        }
     }
 }
