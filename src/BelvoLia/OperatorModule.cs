@@ -57,7 +57,7 @@ namespace BelvoLia
             Logger.LogInfo(PluginName + " v" + PluginVersion + " 已加载。" +
                            FirewallCooldown.Summary() + FirewallRework.Summary() + FirewallSelfKnockback.Summary() +
                            FirewallFrontalBlock.Summary() + FirewallIgnite.Summary() +
-                           AmpCoreIgnite.Summary() + OperatorSkillDump.Summary() +
+                           AmpCoreIgnite.Summary() + OperatorPaintStun.Summary() + OperatorSkillDump.Summary() +
                            AscentRecall.Summary() + AscentProtocolTweak.Summary() +
                            OperatorAutoDroneUpgrade.Summary() + AdminOverrideTier.Summary());
         }

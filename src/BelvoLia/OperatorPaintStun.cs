@@ -151,9 +151,7 @@ namespace BelvoLia
                     return;
                 }
                 // OR keeps every flag already set on the blast and only adds Stun1s.
-                DamageType dt = (DamageType)__instance.damageType;
-                dt |= DamageType.Stun1s;
-                __instance.damageType = dt;
+                __instance.damageType.damageType |= DamageType.Stun1s;
                 if (!_logged)
                 {
                     _logged = true;

@@ -49,7 +49,7 @@ namespace LorviTo
         /// <summary>
         /// 结算虚无伤害期间暂时从目标身上移走的 Buff：BrotherThroneShield、Immune、HiddenInvincibility。
         /// </summary>
-        static readonly BuffDef[] BlockingBuffs =
+        static BuffDef[] BlockingBuffs => new[]
         {
             BuffCatalog.GetBuffDef(BuffCatalog.FindBuffIndex("BrotherThroneShield")),
             RoR2Content.Buffs.Immune,

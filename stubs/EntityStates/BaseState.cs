@@ -1,4 +1,6 @@
 // Stand-in for the game (EntityStates.BaseState): a state that reads its body's stats on enter.
+using UnityEngine;
+
 namespace EntityStates
 {
     public class BaseState : EntityState
@@ -18,6 +20,13 @@ namespace EntityStates
                 critStat = characterBody.crit;
                 moveSpeedStat = characterBody.moveSpeed;
             }
+        }
+
+        /// <summary>The body's aim (its input bank's aim origin and direction), else the object's forward.</summary>
+        public Ray GetAimRay()
+        {
+            if (inputBank != null) return new Ray(inputBank.aimOrigin, inputBank.aimDirection);
+            return new Ray(transform != null ? transform.position : Vector3.zero, transform != null ? transform.forward : Vector3.forward);
         }
     }
 }

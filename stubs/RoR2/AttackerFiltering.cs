@@ -4,7 +4,6 @@ namespace RoR2
     public enum AttackerFiltering
     {
         Default,
-        AlwaysHitSelf,
         NeverHitSelf,
     }
 }

@@ -8,13 +8,11 @@ namespace RoR2
         public enum FalloffModel
         {
             None,
-            Linear,
         }
 
         public struct HitPoint
         {
             public HurtBox hurtBox;
-            public Vector3 hitPosition;
         }
 
         public struct Result
@@ -50,7 +48,7 @@ namespace RoR2
                 if (attackerFiltering == AttackerFiltering.NeverHitSelf && attacker != null && health.gameObject == attacker) continue;
                 CharacterBody body = health.GetComponent<CharacterBody>();
                 if (teamIndex != TeamIndex.None && body != null && body.teamComponent != null && body.teamComponent.teamIndex == teamIndex) continue;
-                hits.Add(new HitPoint { hurtBox = hurtBox, hitPosition = hurtBox.transform.position });
+                hits.Add(new HitPoint { hurtBox = hurtBox });
                 health.TakeDamage(new DamageInfo { attacker = attacker, inflictor = inflictor, damage = baseDamage, crit = crit, position = hurtBox.transform.position, procCoefficient = procCoefficient, damageType = damageType });
             }
             return new Result { hitCount = hits.Count, hitPoints = hits.ToArray() };

@@ -29,6 +29,7 @@ namespace RoR2
         public FalloffModel falloffModel;
         public float maxDistance = Mathf.Infinity;
         public HitCallback hitCallback;
+        public ModifyOutgoingDamageCallback modifyOutgoingDamageCallback;
 
         public enum FalloffModel
         {
@@ -36,6 +37,9 @@ namespace RoR2
         }
 
         public delegate bool HitCallback(BulletAttack bulletAttack, ref BulletHit hitInfo);
+
+        /// <summary>Called with each hit's DamageInfo before it is dealt.</summary>
+        public delegate void ModifyOutgoingDamageCallback(BulletAttack bulletAttack, ref BulletHit hitInfo, DamageInfo damageInfo);
 
         public struct BulletHit
         {
@@ -82,12 +86,12 @@ namespace RoR2
         /// <summary>The same callback as DefaultHitCallback, as a field.</summary>
         public static HitCallback defaultHitCallback = (BulletAttack bulletAttack, ref BulletHit hitInfo) => DefaultHitCallback(bulletAttack, ref hitInfo);
 
-        /// <summary>Deals the bullet's damage to the hurt box's health.</summary>
+        /// <summary>Deals the bullet's damage to the hurt box's health (after modifyOutgoingDamageCallback).</summary>
         public static HitCallback DefaultHitCallback { get; } = (BulletAttack bulletAttack, ref BulletHit hitInfo) =>
         {
             HealthComponent health = hitInfo.hitHurtBox != null ? hitInfo.hitHurtBox.healthComponent : null;
             if (health == null) return false;
-            health.TakeDamage(new DamageInfo
+            DamageInfo damageInfo = new DamageInfo
             {
                 damage = bulletAttack.damage,
                 crit = bulletAttack.isCrit,
@@ -97,7 +101,9 @@ namespace RoR2
                 procCoefficient = bulletAttack.procCoefficient,
                 damageType = bulletAttack.damageType,
                 inflictedHurtbox = hitInfo.hitHurtBox,
-            });
+            };
+            bulletAttack.modifyOutgoingDamageCallback?.Invoke(bulletAttack, ref hitInfo, damageInfo);
+            health.TakeDamage(damageInfo);
             return false;
         };
     }

@@ -12,6 +12,8 @@ namespace RoR2
         {
             None,
             Distance,
+            Angle,
+            DistanceAndAngle,
         }
 
         public Vector3 searchOrigin;

@@ -9,6 +9,7 @@ namespace RoR2
         public static class Items
         {
             public static ItemDef FragileDamageBonus = Def(nameof(FragileDamageBonus));
+            public static ItemDef MoreMissile = Def(nameof(MoreMissile));
 
             private static ItemDef Def(string name)
             {

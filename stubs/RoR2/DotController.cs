@@ -69,6 +69,11 @@ namespace RoR2
             if (def.resetTimerOnAdd) dotTimers[(int)dotIndex] = def.interval;
         }
 
+        public static void InflictDot(ref InflictDotInfo inflictDotInfo)
+        {
+            InflictDot(inflictDotInfo.victimObject, inflictDotInfo.attackerObject, null, inflictDotInfo.dotIndex, inflictDotInfo.duration, inflictDotInfo.damageMultiplier);
+        }
+
         public static void InflictDot(GameObject victimObject, GameObject attackerObject, HurtBox hitHurtBox, DotIndex dotIndex, float duration, float damageMultiplier, uint? maxStacksFromAttacker)
         {
             InflictDot(victimObject, attackerObject, hitHurtBox, dotIndex, duration, damageMultiplier);

@@ -23,6 +23,9 @@ namespace RoR2
 
         public float combinedHealth => health + shield + barrier;
 
+        /// <summary>Full health (the stand-in has no full shield).</summary>
+        public float fullCombinedHealth => fullHealth;
+
         public float Networkhealth
         {
             get => health;

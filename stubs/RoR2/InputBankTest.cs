@@ -11,7 +11,6 @@ namespace RoR2
             public bool wasDown;
 
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
         }
 
         public ButtonState skill1;

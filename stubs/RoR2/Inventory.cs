@@ -33,8 +33,6 @@ namespace RoR2
         /// <summary>Permanent and temporary stacks together.</summary>
         public int GetItemCountEffective(ItemIndex itemIndex) => GetItemCount(itemIndex) + GetItemCountTemp(itemIndex);
 
-        public int GetItemCountEffective(ItemDef itemDef) => itemDef != null ? GetItemCountEffective(itemDef.itemIndex) : 0;
-
         /// <summary>Stacks of every item of that tier.</summary>
         public int GetTotalItemCountOfTier(ItemTier itemTier)
         {

@@ -6,6 +6,9 @@ namespace RoR2
 {
     public static class MissileUtils
     {
+        /// <summary>The damage multiplier of the extra-missiles item at that many stacks: one per stack.</summary>
+        public static float GetMoreMissileDamageMultiplier(int stackCount) => stackCount;
+
         /// <summary>Spawns the projectile at position, owned by the attacker, with the damage and crit given and the victim as its target.</summary>
         public static void FireMissile(Vector3 position, CharacterBody attackerBody, ProcChainMask procChainMask, GameObject victim, float missileDamage, bool isCrit, GameObject projectilePrefab, DamageColorIndex damageColorIndex, Vector3 initialDirection, float force, bool addMissileProc)
         {

@@ -4,6 +4,12 @@ namespace UnityEngine
 {
     public static class Physics
     {
+        /// <summary>The live colliders whose object stands within radius of position.</summary>
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            return System.Array.FindAll(Object.FindObjectsOfType<Collider>(), c => (c.transform.position - position).magnitude <= radius);
+        }
+
         public static void SyncTransforms()
         {
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
+using BepInEx.Logging;
 using EntityStates;
 using EntityStates.Treebot;
 using EntityStates.Treebot.TreebotFlower;
@@ -124,6 +125,16 @@ namespace RallaTra.Tests
             UnityEngine.Object.FindObjectsOfType<ProjectileController>().Where(p => p.owner == owner).ToList();
 
         // ---- one test per job ----
+
+        [Fact]
+        public void LoadsWithEveryPatchMounted()
+        {
+            Assert.Contains(_fixture.Log, e => e.Level == LogLevel.Info && e.Data.ToString().StartsWith("MidaRo v1.25.0 已加载。"));
+            string[] matched = { "脉冲间隔已改写", "已捆绑判定已改写", "弱化附加已插入", "命中流程已接入", "触发系数 IL 已改写", "baseDuration 已乘 0.5", "三枚注射器已全部改为特殊注射器", "日食诅咒已改写", "音爆水平反冲已生效" };
+            Assert.All(matched, m => Assert.Contains(_fixture.LogLines(LogLevel.Info), l => l.Contains(m)));
+            string[] own = { "触须", "命令：注射", "日食诅咒", "树莓齐射", "命令：收割", "收割果实", "种子大炮", "增殖生长", "衍生体", "技能表", "音爆", "治疗果实", "奔跑受击框" };
+            Assert.DoesNotContain(_fixture.StartLog, e => (e.Level == LogLevel.Warning || e.Level == LogLevel.Error) && own.Any(e.Data.ToString().Contains));
+        }
 
         [Fact]
         public void TendrilFlowerRootsAgainEveryPulseWithWeakAndProcs()

@@ -9,6 +9,7 @@ using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
+using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
@@ -38,7 +39,20 @@ namespace RallaTra.Tests
             Type pluginType = RallaTra.Host.Program.FindPlugin(plugin);
             if (pluginType != null)
             {
+                BepInEx.Logging.Logger.Listeners.Add(new Listener(Log));
                 Plugin = RallaTra.Host.Program.Start(pluginType);
+                Config = ((BaseUnityPlugin)Plugin).Config;
+                Logger = (ManualLogSource)AccessTools.Property(typeof(BaseUnityPlugin), "Logger").GetValue(Plugin);
+                StartLog = Log.ToList();
+                // Each registered module's Init lambda captures its module instance.
+                foreach (object entry in (System.Collections.IEnumerable)AccessTools.Field(pluginType, "_modules").GetValue(Plugin))
+                {
+                    object closure = ((Delegate)AccessTools.Field(entry.GetType(), "Init").GetValue(entry)).Target;
+                    foreach (FieldInfo field in closure.GetType().GetFields())
+                    {
+                        if (field.FieldType != pluginType) Modules[field.FieldType.FullName] = field.GetValue(closure);
+                    }
+                }
                 return;
             }
 
@@ -58,7 +72,7 @@ namespace RallaTra.Tests
         }
 
         public string ConfigFolder { get; }
-        public ConfigFile Config { get; }
+        public ConfigFile Config { get; private set; }
         public ManualLogSource Logger { get; }
         public MonoBehaviour Plugin { get; }
 
@@ -79,6 +93,18 @@ namespace RallaTra.Tests
             try { Directory.Delete(ConfigFolder, true); }
             catch (Exception) { }
         }
+    }
+
+    internal sealed class Listener : ILogListener
+    {
+        private readonly List<LogEventArgs> _log;
+
+        public Listener(List<LogEventArgs> log)
+        {
+            _log = log;
+        }
+
+        public void LogEvent(object sender, LogEventArgs eventArgs) => _log.Add(eventArgs);
     }
 
     [CollectionDefinition(Name)]

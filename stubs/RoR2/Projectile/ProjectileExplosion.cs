@@ -10,6 +10,15 @@ namespace RoR2.Projectile
         public float blastRadius;
         public float blastDamageCoefficient = 1f;
         public bool alive = true;
+        public float blastProcCoefficient = 1f;
+
+        /// <summary>Hands a child projectile spawned by this explosion its owner.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void InitializeChild(GameObject newChild)
+        {
+            ProjectileController childController = newChild.GetComponent<ProjectileController>();
+            if (childController != null && projectileController != null) childController.owner = projectileController.owner;
+        }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void DetonateServer()

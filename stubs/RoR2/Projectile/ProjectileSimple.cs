@@ -8,6 +8,7 @@ namespace RoR2.Projectile
     public class ProjectileSimple : MonoBehaviour
     {
         public float desiredForwardSpeed;
+        public bool updateAfterFiring;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Start()

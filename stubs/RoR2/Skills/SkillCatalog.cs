@@ -9,10 +9,14 @@ namespace RoR2.Skills
 
         public static IEnumerable<SkillDef> allSkillDefs => _skillDefs;
 
+        /// <summary>Whether the catalog is built (set by Init).</summary>
+        public static ResourceAvailability skillsDefined;
+
         /// <summary>The catalog's start, once every def is in.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static void Init()
         {
+            skillsDefined.available = true;
         }
 
         /// <summary>What content loading does: puts a def into the catalog.</summary>

@@ -38,7 +38,10 @@ namespace RoR2.Skills
 
         public virtual bool CanExecute(GenericSkill skillSlot) => IsReady(skillSlot);
 
-        public virtual bool IsReady(GenericSkill skillSlot) => skillSlot.stock >= requiredStock;
+        public virtual bool IsReady(GenericSkill skillSlot) => HasRequiredStockAndDelay(skillSlot);
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public bool HasRequiredStockAndDelay(GenericSkill skillSlot) => skillSlot.stock >= requiredStock;
 
         /// <summary>Starts the skill's state on its machine and takes its stock.</summary>
         public virtual void OnExecute(GenericSkill skillSlot)
