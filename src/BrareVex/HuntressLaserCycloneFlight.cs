@@ -110,7 +110,7 @@ namespace BrareVex
             {
                 HarmonyMethod pre = prefix == null ? null : new HarmonyMethod(AccessTools.Method(typeof(HuntressLaserCycloneFlight), prefix, null, null));
                 HarmonyMethod post = postfix == null ? null : new HarmonyMethod(AccessTools.Method(typeof(HuntressLaserCycloneFlight), postfix, null, null));
-                harmony.Patch(original, pre, post, null, null, null);
+                harmony.Patch(original, pre, post, null, null);
                 Log(LogLevel.Message, "补丁已挂载：Cyclone." + label);
             }
             catch (Exception e)
@@ -131,7 +131,7 @@ namespace BrareVex
             try
             {
                 HarmonyMethod post = new HarmonyMethod(AccessTools.Method(typeof(HuntressLaserCycloneFlight), handler, null, null));
-                harmony.Patch(original, null, post, null, null, null);
+                harmony.Patch(original, null, post, null, null);
                 Log(LogLevel.Message, "补丁已挂载：Cyclone." + label + ".OnEnter <- Postfix（" + handler + "）");
             }
             catch (Exception e)
@@ -153,7 +153,7 @@ namespace BrareVex
             {
                 HarmonyMethod pre = new HarmonyMethod(AccessTools.Method(typeof(HuntressLaserCycloneFlight), "OnHitPrefix", null, null));
                 HarmonyMethod post = new HarmonyMethod(AccessTools.Method(typeof(HuntressLaserCycloneFlight), "OnHitPostfix", null, null));
-                harmony.Patch(original, pre, post, null, null, null);
+                harmony.Patch(original, pre, post, null, null);
                 Log(LogLevel.Message, "补丁已挂载：Cyclone." + label + ".OnHitAuthority <- Prefix(屏蔽原版)/Postfix(侍僧式去重降速)");
             }
             catch (Exception e)

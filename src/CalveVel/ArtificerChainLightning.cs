@@ -380,6 +380,21 @@ namespace CalveVel
             }
         }
 
+        // 给别的模块用（特工「蓄意破坏」）：按等离子弹那一支的参数甩一道连锁闪电。
+        // damage = 爆炸伤害；伤害比例 / 暴击 / 半径 / 目标数 / 电击标记都跟 DetonateServerPostfix 的等离子弹一样。
+        public static void FirePlasmaStyleChain(Vector3 position, TeamIndex team, GameObject attacker, bool crit,
+                                                float damage, float blastRadius, string label)
+        {
+            if (!IsEnabled) return;
+            FireChain(
+                position, team, attacker,
+                InheritCrit() ? crit : false,
+                Mathf.Max(1f, damage * DamageRatio()), blastRadius,
+                label,
+                damage,
+                Range(), ChainTargets(), PlasmaElectrical());
+        }
+
         // targets = 总共要打到几个敌人（不含被射弹直接命中的那个）
         // range = 每跳的搜索半径；electrical = true 才把 Electrical（电击）伤害标记挂上去（尤克里里的闪电就带）
         private static void FireChain(Vector3 position, TeamIndex teamIndex, GameObject attacker, bool crit,

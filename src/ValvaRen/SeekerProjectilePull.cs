@@ -4,6 +4,7 @@ using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
 using RoR2;
+using RoR2.Projectile;
 using UnityEngine;
 using LogLevel = BepInEx.Logging.LogLevel;
 
@@ -128,16 +129,7 @@ namespace ValvaRen
                 return;
             }
 
-            // A member that fails to resolve stays null. SetField and SetValue skip null members,
-            // so the rest of the setup still applies.
-            _rfRadiusField = AccessTools.Field(RadialForceType, "radius");
-            _rfDampingField = AccessTools.Field(RadialForceType, "damping");
-            _rfForceField = AccessTools.Field(RadialForceType, "forceMagnitude");
-            _rfEdgeField = AccessTools.Field(RadialForceType, "forceCoefficientAtEdge");
-            _rfAlwaysField = AccessTools.Field(RadialForceType, "alwaysApply");
-            _rfOffsetField = AccessTools.Field(RadialForceType, "radialForceOffset");
-            _rfTeamProp = AccessTools.Property(RadialForceType, "teamFilter");
-            _rfTransformProp = AccessTools.Property(RadialForceType, "transform");
+            ResolveRadialForceMembers();
 
             _pullRadiusField = AccessTools.Field(PullNearbyType, "pullRadius");
             _pullDurationField = AccessTools.Field(PullNearbyType, "pullDuration");
@@ -281,6 +273,7 @@ namespace ValvaRen
             // Returns null when there is no target or the RadialForce type is missing. Otherwise
             // it reuses existing components and adds only what is absent.
             if (target == null || RadialForceType == null) return null;
+            if (_rfTransformProp == null) ResolveRadialForceMembers();
             TeamFilter teamFilter = target.GetComponent<TeamFilter>();
             if (teamFilter == null)
             {
@@ -293,6 +286,20 @@ namespace ValvaRen
             }
             ConfigureLikeUnseenHand(radial, target.transform, teamFilter);
             return radial;
+        }
+
+        private static void ResolveRadialForceMembers()
+        {
+            // A member that fails to resolve stays null. SetField and SetValue skip null members,
+            // so the rest of the setup still applies.
+            _rfRadiusField = AccessTools.Field(RadialForceType, "radius");
+            _rfDampingField = AccessTools.Field(RadialForceType, "damping");
+            _rfForceField = AccessTools.Field(RadialForceType, "forceMagnitude");
+            _rfEdgeField = AccessTools.Field(RadialForceType, "forceCoefficientAtEdge");
+            _rfAlwaysField = AccessTools.Field(RadialForceType, "alwaysApply");
+            _rfOffsetField = AccessTools.Field(RadialForceType, "radialForceOffset");
+            _rfTeamProp = AccessTools.Property(RadialForceType, "teamFilter");
+            _rfTransformProp = AccessTools.Property(RadialForceType, "transform");
         }
 
         /// <summary>

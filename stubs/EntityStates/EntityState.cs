@@ -19,6 +19,7 @@ namespace EntityStates
         public bool isAuthority => characterBody == null || characterBody.hasEffectiveAuthority;
         public CharacterMotor characterMotor => characterBody != null ? characterBody.characterMotor : null;
         public InputBankTest inputBank => characterBody != null ? characterBody.inputBank : null;
+        public RoR2.Projectile.ProjectileController projectileController => gameObject != null ? gameObject.GetComponent<RoR2.Projectile.ProjectileController>() : null;
 
         public virtual void OnEnter()
         {
@@ -36,6 +37,9 @@ namespace EntityStates
         /// <summary>The time a state's step covers: one physics step.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public float GetDeltaTime() => Time.fixedDeltaTime;
+
+        /// <summary>The lowest priority that may interrupt this state.</summary>
+        public virtual InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
 
         public virtual void Update()
         {

@@ -17,6 +17,9 @@ namespace EntityStates
         public float duration;
         public float delayBeforeFiringProjectile;
         public AimRayInfo aimRayInfoOverride;
+        public Ray? aimRayOverride;
+        public bool firedProjectile;
+        public float stopwatch;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void OnEnter()
@@ -30,6 +33,7 @@ namespace EntityStates
         public virtual void FireProjectile()
         {
             Ray aimRay = aimRayInfoOverride != null ? aimRayInfoOverride.ray : GetAimRay();
+            if (aimRayOverride.HasValue) aimRay = aimRayOverride.Value;
             FireProjectileInfo fireProjectileInfo = new FireProjectileInfo
             {
                 projectilePrefab = projectilePrefab,
@@ -40,6 +44,27 @@ namespace EntityStates
             };
             ModifyProjectileInfo(ref fireProjectileInfo);
             ProjectileManager.instance.FireProjectile(fireProjectileInfo);
+        }
+
+        /// <summary>Counts time: fires once (FireProjectile, DoFireEffects) when delayBeforeFiringProjectile has passed; after duration the machine goes back to its main state.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            stopwatch += GetDeltaTime();
+            if (stopwatch >= delayBeforeFiringProjectile && !firedProjectile)
+            {
+                firedProjectile = true;
+                FireProjectile();
+                DoFireEffects();
+            }
+            if (stopwatch >= duration && isAuthority && outer != null) outer.SetNextStateToMain();
+        }
+
+        /// <summary>The shot's sound and muzzle flash (nothing to show here).</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual void DoFireEffects()
+        {
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

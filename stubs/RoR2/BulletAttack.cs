@@ -45,6 +45,7 @@ namespace RoR2
         {
             public HurtBox hitHurtBox;
             public HurtBox hurtBox;
+            public GameObject entityObject;
         }
 
         public BulletAttack()

@@ -70,6 +70,7 @@ namespace RoR2
         public bool hasEffectiveAuthority { get; set; } = true;
         public bool hasAuthority => hasEffectiveAuthority;
         public bool isPlayerControlled { get; set; }
+        public bool isSprinting { get; set; }
         public bool isBoss { get; set; }
 
         public CharacterMaster master { get; set; }
@@ -81,10 +82,21 @@ namespace RoR2
         public CharacterMotor characterMotor => GetComponent<CharacterMotor>();
         public CharacterDirection characterDirection => GetComponent<CharacterDirection>();
         public int extraSpecialFromSkill;
+        public float radius;
         public HurtBox mainHurtBox => GetComponentInChildren<HurtBox>();
         public HurtBoxGroup hurtBoxGroup => GetComponentInChildren<HurtBoxGroup>();
         public Rigidbody rigidbody => GetComponent<Rigidbody>();
         public ModelLocator modelLocator => GetComponent<ModelLocator>();
+        public VehicleSeat currentVehicle { get; set; }
+        public float barrierDecayRate { get; set; }
+        public bool isFlying { get; set; }
+
+        /// <summary>Equipment can't be used while riding a vehicle.</summary>
+        public bool isEquipmentActivationAllowed
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get => currentVehicle == null;
+        }
 
         /// <summary>Nothing recalculates by itself here: callers call RecalculateStats.</summary>
         public void MarkAllStatsDirty()
@@ -122,6 +134,12 @@ namespace RoR2
         }
 
         public void RemoveBuff(BuffDef buffDef) => RemoveBuff(buffDef != null ? buffDef.buffIndex : BuffIndex.None);
+
+        public void SetBuffCount(BuffIndex buffType, int newCount)
+        {
+            if (buffType == BuffIndex.None) return;
+            _buffs[buffType] = newCount < 0 ? 0 : newCount;
+        }
 
         public int GetBuffCount(BuffIndex buffType) => _buffs.TryGetValue(buffType, out int count) ? count : 0;
 

@@ -15,6 +15,7 @@ namespace RoR2
         public float mass = 1f;
         public float gravityScale = 1f;
         public CharacterBody body;
+        public bool disableAirControlUntilCollision;
         public Vector3 previousPosition;
 
         private void Awake()
@@ -26,6 +27,14 @@ namespace RoR2
         public void UpdateVelocity(ref Vector3 currentVelocity, float deltaTime)
         {
             currentVelocity = velocity;
+        }
+
+        /// <summary>Pushes the body (velocity changes by force / mass); the push may lock air control until a collision.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ApplyForceImpulse(ref PhysForceInfo forceInfo)
+        {
+            velocity += forceInfo.force / mass;
+            if (forceInfo.disableAirControlUntilCollision) disableAirControlUntilCollision = true;
         }
 
         /// <summary>Pushes the body: velocity changes by force / mass.</summary>

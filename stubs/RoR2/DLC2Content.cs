@@ -11,6 +11,7 @@ namespace RoR2
             public static BuffDef EnergizedCore = Def(nameof(EnergizedCore));
             public static BuffDef Frost = Stacking(Def(nameof(Frost)));
             public static BuffDef TinkerJitter = Def(nameof(TinkerJitter));
+            public static BuffDef SojournVehicle = Def(nameof(SojournVehicle));
 
             private static BuffDef Stacking(BuffDef def)
             {

@@ -8,5 +8,6 @@ namespace RoR2
         Default = 0,
         Item,
         Void,
+        WeakPoint,
     }
 }

@@ -43,6 +43,7 @@ namespace RoR2
             public float timer;
             public float totalDuration;
             public float damageMultiplier;
+            public float? totalDamage;
         }
 
         public List<DotStack> dotStackList = new List<DotStack>();
@@ -72,6 +73,9 @@ namespace RoR2
         public static void InflictDot(ref InflictDotInfo inflictDotInfo)
         {
             InflictDot(inflictDotInfo.victimObject, inflictDotInfo.attackerObject, null, inflictDotInfo.dotIndex, inflictDotInfo.duration, inflictDotInfo.damageMultiplier);
+            // The stack just added keeps the info's total damage.
+            DotController controller = FindDotController(inflictDotInfo.victimObject);
+            if (controller != null && controller.dotStackList.Count > 0) controller.dotStackList[controller.dotStackList.Count - 1].totalDamage = inflictDotInfo.totalDamage;
         }
 
         public static void InflictDot(GameObject victimObject, GameObject attackerObject, HurtBox hitHurtBox, DotIndex dotIndex, float duration, float damageMultiplier, uint? maxStacksFromAttacker)

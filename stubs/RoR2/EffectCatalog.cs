@@ -20,5 +20,15 @@ namespace RoR2
             }
             return (EffectIndex)i;
         }
+
+        private static readonly Dictionary<EffectIndex, EffectDef> _defs = new Dictionary<EffectIndex, EffectDef>();
+
+        /// <summary>The entry of an index in the catalog (made on first ask), else null.</summary>
+        public static EffectDef GetEffectDef(EffectIndex effectIndex)
+        {
+            if ((int)effectIndex < 0 || (int)effectIndex >= _prefabs.Count) return null;
+            if (!_defs.TryGetValue(effectIndex, out EffectDef def)) _defs[effectIndex] = def = new EffectDef();
+            return def;
+        }
     }
 }

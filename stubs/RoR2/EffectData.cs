@@ -8,5 +8,8 @@ namespace RoR2
         public Vector3 origin;
         public Vector3 start;
         public float scale = 1f;
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public EffectData Clone() => (EffectData)MemberwiseClone();
     }
 }

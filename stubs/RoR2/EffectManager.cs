@@ -15,7 +15,13 @@ namespace RoR2
         public static void SpawnEffect(GameObject effectPrefab, EffectData effectData, bool transmit)
         {
             if (effectPrefab == null || effectData == null) return;
-            Object.Instantiate(effectPrefab, effectData.origin, Quaternion.identity);
+            GameObject effect = Object.Instantiate(effectPrefab, effectData.origin, Quaternion.identity);
+            EffectComponent component = effect.GetComponent<EffectComponent>();
+            if (component != null)
+            {
+                component.effectData = effectData.Clone();
+                component.Reset();
+            }
         }
     }
 }

@@ -24,6 +24,13 @@ namespace RoR2
             return false;
         }
 
+        /// <summary>How much faster than safe a body hit the ground (all of the impact speed in the stand-in).</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static float CalculateImpactOverspeed(float impactSpeed, CharacterBody characterBody)
+        {
+            return impactSpeed;
+        }
+
         private void Awake()
         {
             instance = this;
@@ -44,6 +51,12 @@ namespace RoR2
             {
                 DotController.InflictDot(victim, damageInfo.attacker, damageInfo.inflictedHurtbox, DotController.DotIndex.SuperBleed, 15f * damageInfo.procCoefficient, 1f);
             }
+            // A hit carrying IgniteOnHit burns the victim (a Burn DoT of 50% of the hit).
+            if ((damageInfo.damageType.damageType & DamageType.IgniteOnHit) != 0)
+            {
+                InflictDotInfo burn = new InflictDotInfo { victimObject = victim, attackerObject = damageInfo.attacker, dotIndex = DotController.DotIndex.Burn, damageMultiplier = 0.5f };
+                DotController.InflictDot(ref burn);
+            }
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -60,6 +73,17 @@ namespace RoR2
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void OnCharacterDeath(DamageReport damageReport)
         {
+        }
+
+        /// <summary>The on-kill item effects of a death (the stand-in has no items that react).</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void TriggerCharacterDeathProc(DamageReport damageReport)
+        {
+        }
+
+        public static class CommonAssets
+        {
+            public static GameObject wightLauncher;
         }
     }
 }

@@ -13,6 +13,7 @@ namespace RoR2
         public float health = 100f;
         public float shield;
         public float barrier;
+        public float regainableHealth;
         public CharacterBody body;
         public DamageInfo damageInfo;
         private IOnIncomingDamageServerReceiver[] onIncomingDamageReceivers = new IOnIncomingDamageServerReceiver[0];
@@ -22,6 +23,16 @@ namespace RoR2
         public float fullHealth => Body() != null ? Body().maxHealth : 100f;
 
         public float combinedHealth => health + shield + barrier;
+
+        public float missingHealth => Mathf.Max(0f, fullHealth - health);
+
+        public float healthFraction => fullHealth > 0f ? health / fullHealth : 0f;
+
+        public float NetworkregainableHealth
+        {
+            get => regainableHealth;
+            set => regainableHealth = value;
+        }
 
         /// <summary>Full health (the stand-in has no full shield).</summary>
         public float fullCombinedHealth => fullHealth;
@@ -100,9 +111,18 @@ namespace RoR2
             health = 0f;
         }
 
+        /// <summary>A push on the body: its motor takes the force.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void TakeDamageForce(PhysForceInfo forceInfo)
+        {
+            if (Body() != null && Body().characterMotor != null) Body().characterMotor.ApplyForceImpulse(ref forceInfo);
+        }
+
         public void AddBarrier(float value)
         {
             if (alive) barrier = Mathf.Max(0f, barrier + value);
         }
+
+        public void AddBarrierAuthority(float value) => AddBarrier(value);
     }
 }

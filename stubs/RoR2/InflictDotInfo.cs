@@ -10,5 +10,6 @@ namespace RoR2
         public DotController.DotIndex dotIndex;
         public float duration;
         public float damageMultiplier;
+        public float? totalDamage;
     }
 }

@@ -15,7 +15,9 @@ namespace RoR2
 
         public ButtonState skill1;
         public ButtonState skill3;
+        public ButtonState skill4;
         public Vector3 aimOrigin { get; set; }
         public Vector3 aimDirection { get; set; }
+        public Vector3 moveVector { get; set; }
     }
 }

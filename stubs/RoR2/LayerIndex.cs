@@ -12,5 +12,9 @@ namespace RoR2
         public static readonly LayerIndex world = new LayerIndex { intVal = 0 };
 
         public static readonly LayerIndex entityPrecise = new LayerIndex { intVal = 1 };
+
+        public static readonly LayerIndex playerBody = new LayerIndex { intVal = 2 };
+
+        public static readonly LayerIndex enemyBody = new LayerIndex { intVal = 3 };
     }
 }

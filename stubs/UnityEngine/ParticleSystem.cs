@@ -8,6 +8,8 @@ namespace UnityEngine
 
         public void Pause() => isPlaying = false;
 
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) => isPlaying = false;
+
         public struct MinMaxCurve
         {
             public ParticleSystemCurveMode mode;
@@ -31,6 +33,12 @@ namespace UnityEngine
                 set => system._loop = value;
             }
 
+            public ParticleSystemScalingMode scalingMode
+            {
+                get => system._scalingMode;
+                set => system._scalingMode = value;
+            }
+
             public MinMaxCurve startLifetime
             {
                 get => system._startLifetime;
@@ -39,6 +47,7 @@ namespace UnityEngine
         }
 
         private bool _loop;
+        private ParticleSystemScalingMode _scalingMode = ParticleSystemScalingMode.Local;
         private MinMaxCurve _startLifetime;
 
         public MainModule main => new MainModule { system = this };

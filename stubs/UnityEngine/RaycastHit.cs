@@ -5,5 +5,7 @@ namespace UnityEngine
     {
         public Vector3 point;
         public float distance;
+        public Vector3 normal;
+        public Collider collider;
     }
 }

@@ -8,6 +8,7 @@ namespace UnityEngine
         public Vector3 angularVelocity { get; set; }
 
         public bool isKinematic { get; set; }
+        public float mass { get; set; } = 1f;
         public bool useGravity { get; set; } = true;
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;

@@ -23,7 +23,11 @@ namespace UnityEngine
             set => rotation = Quaternion.LookRotation(value);
         }
 
-        public Vector3 up => rotation * Vector3.up;
+        public Vector3 up
+        {
+            get => rotation * Vector3.up;
+            set => rotation = Quaternion.AngleAxis(Vector3.Angle(Vector3.up, value), Vector3.Cross(Vector3.up, value));
+        }
 
         public Vector3 right => rotation * Vector3.right;
 

@@ -11,6 +11,9 @@ namespace RoR2.Projectile
         /// <summary>The registered prefabs, by index (kept in step with Register).</summary>
         public static GameObject[] projectilePrefabs = new GameObject[0];
 
+        /// <summary>The same list under the other name code reads it by.</summary>
+        private static GameObject[] allProjectilePrefabs = new GameObject[0];
+
         public static int FindProjectileIndex(string projectileName) => _prefabs.FindIndex(p => p.name == projectileName);
 
         public static GameObject GetProjectilePrefab(int projectileIndex) => projectileIndex >= 0 && projectileIndex < _prefabs.Count ? _prefabs[projectileIndex] : null;
@@ -24,6 +27,7 @@ namespace RoR2.Projectile
                 index = _prefabs.Count;
                 _prefabs.Add(prefab);
                 projectilePrefabs = _prefabs.ToArray();
+                allProjectilePrefabs = projectilePrefabs;
             }
             ProjectileController controller = prefab.GetComponent<ProjectileController>();
             if (controller != null) controller.catalogIndex = index;

@@ -10,6 +10,8 @@ namespace RoR2.Projectile
         public GameObject owner;
         public int catalogIndex = -1;
         public float procCoefficient = 1f;
+        public int combo;
+        public bool CanBeParried { get; set; }
         public TeamFilter teamFilter => GetComponent<TeamFilter>();
         public static readonly List<ProjectileController> instanceList = new List<ProjectileController>();
 
@@ -23,6 +25,12 @@ namespace RoR2.Projectile
         public void OnDestroy()
         {
             instanceList.Remove(this);
+        }
+
+        /// <summary>The projectile's body touched a collider.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void OnCollisionEnter(Collision collision)
+        {
         }
 
         /// <summary>The projectile hit something (what and where is in impactInfo).</summary>

@@ -1,4 +1,5 @@
-// Stand-in for the game (RoR2.Projectile.ProjectileExplosion): a projectile's explosion.
+// Stand-in for the game (RoR2.Projectile.ProjectileExplosion): a projectile's explosion; DetonateServer
+// blasts blastDamageCoefficient × the projectile's damage within blastRadius.
 using UnityEngine;
 
 namespace RoR2.Projectile
@@ -11,6 +12,8 @@ namespace RoR2.Projectile
         public float blastDamageCoefficient = 1f;
         public bool alive = true;
         public float blastProcCoefficient = 1f;
+        public bool applyDot;
+        public DotController.DotIndex dotIndex;
 
         /// <summary>Hands a child projectile spawned by this explosion its owner.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -23,6 +26,21 @@ namespace RoR2.Projectile
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void DetonateServer()
         {
+            if (projectileDamage == null) return;
+            GameObject owner = projectileController != null ? projectileController.owner : null;
+            TeamComponent ownerTeam = owner != null ? owner.GetComponent<TeamComponent>() : null;
+            new BlastAttack
+            {
+                attacker = owner,
+                inflictor = gameObject,
+                teamIndex = ownerTeam != null ? ownerTeam.teamIndex : TeamIndex.None,
+                position = transform.position,
+                radius = blastRadius,
+                baseDamage = projectileDamage.damage * blastDamageCoefficient,
+                procCoefficient = blastProcCoefficient,
+                crit = projectileDamage.crit,
+                damageType = projectileDamage.damageType,
+            }.Fire();
         }
 
         /// <summary>Explodes without destroying the projectile.</summary>
