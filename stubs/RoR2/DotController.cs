@@ -70,6 +70,7 @@ namespace RoR2
             if (def.resetTimerOnAdd) dotTimers[(int)dotIndex] = def.interval;
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static void InflictDot(ref InflictDotInfo inflictDotInfo)
         {
             InflictDot(inflictDotInfo.victimObject, inflictDotInfo.attackerObject, null, inflictDotInfo.dotIndex, inflictDotInfo.duration, inflictDotInfo.damageMultiplier);

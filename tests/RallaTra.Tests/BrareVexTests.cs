@@ -280,6 +280,22 @@ namespace RallaTra.Tests
         }
 
         [Fact]
+        public void BlinkOffKeepsTheDistance()
+        {
+            ConfigEntry<bool> enabled = Config.Bind("Blink.闪现", "Enabled", true);
+            enabled.Value = false;
+            try
+            {
+                BlinkState blink = Enter(Body("HuntressBody(Clone)", new Vector3(61700f, 0f, 0f)), new BlinkState { speedCoefficient = 10f });
+                Assert.Equal(10f, blink.speedCoefficient);
+            }
+            finally
+            {
+                enabled.Value = true;
+            }
+        }
+
+        [Fact]
         public void BlinkCooldownIsFourSeconds()
         {
             Tick();

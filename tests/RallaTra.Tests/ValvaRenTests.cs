@@ -184,6 +184,29 @@ namespace RallaTra.Tests
             Assert.True(def.CanExecute(primary));
         }
 
+        [Fact]
+        public void SpiritPunchOffKeepsTheGameTiming()
+        {
+            CharacterBody seeker = Seeker(new Vector3(51450f, 0f, 0f));
+            SkillDef def = ScriptableObject.CreateInstance<SkillDef>();
+            GenericSkill primary = seeker.gameObject.AddComponent<GenericSkill>();
+            primary.AssignSkill(def);
+            seeker.gameObject.AddComponent<SkillLocator>().primary = primary;
+            ConfigEntry<bool> enabled = Config.Bind("主武器.灵魂之拳", "启用", true);
+            enabled.Value = false;
+            try
+            {
+                SpiritPunch punch = new SpiritPunch { baseDuration = 1f, outer = seeker.gameObject.AddComponent<EntityStateMachine>() };
+                punch.OnEnter();
+                Assert.Equal(1f, punch.duration, 4);
+                Assert.True(def.CanExecute(primary));
+            }
+            finally
+            {
+                enabled.Value = true;
+            }
+        }
+
         // ---- SeekerSojournSelfDamage ----
 
         [Fact]

@@ -209,8 +209,8 @@ namespace RallaTra.Tests
         [Fact]
         public void BoostedRollPullsEnemiesInWithoutGravityOrFallDamage()
         {
-            CharacterBody chef = Chef(new Vector3(3000f, 0f, 0f));
-            CharacterBody enemy = Enemy("LemurianBody", new Vector3(3010f, 0f, 0f));
+            CharacterBody chef = Chef(new Vector3(-7300f, 0f, 0f));
+            CharacterBody enemy = Enemy("LemurianBody", new Vector3(-7290f, 0f, 0f));
             RolyPoly roll = Roll(chef, true);
             roll.StartRolyPoly();
             chef.GetComponent<ChefRolyPolyPull.ChefRolyPullRunner>().RunFrameMessage("FixedUpdate");
@@ -404,15 +404,15 @@ namespace RallaTra.Tests
         [Fact]
         public void PullLeavesPlainRollsExcludedBodiesAndLargeEnemiesAlone()
         {
-            CharacterBody chef = Chef(new Vector3(4000f, 0f, 0f));
+            CharacterBody chef = Chef(new Vector3(-7400f, 0f, 0f));
             Roll(chef, false).StartRolyPoly();
             Assert.Null(chef.GetComponent<ChefRolyPolyPull.ChefRolyPullRunner>());
             WithConfig("实用技能.翻滚", "RolyPolyPullEnabled", false, () => Roll(chef, true).StartRolyPoly());
             Assert.Null(chef.GetComponent<ChefRolyPolyPull.ChefRolyPullRunner>());
 
-            CharacterBody golem = Enemy("GolemBody(Clone)", new Vector3(4005f, 0f, 0f), HullClassification.Golem);
-            CharacterBody large = Enemy("BeetleQueen2Body", new Vector3(3995f, 0f, 0f), HullClassification.BeetleQueen);
-            CharacterBody far = Enemy("LemurianBody", new Vector3(4020f, 0f, 0f));
+            CharacterBody golem = Enemy("GolemBody(Clone)", new Vector3(-7395f, 0f, 0f), HullClassification.Golem);
+            CharacterBody large = Enemy("BeetleQueen2Body", new Vector3(-7405f, 0f, 0f), HullClassification.BeetleQueen);
+            CharacterBody far = Enemy("LemurianBody", new Vector3(-7380f, 0f, 0f));
             RolyPoly roll = Roll(chef, true);
             roll.StartRolyPoly();
             chef.GetComponent<ChefRolyPolyPull.ChefRolyPullRunner>().RunFrameMessage("FixedUpdate");
@@ -425,13 +425,13 @@ namespace RallaTra.Tests
         [Fact]
         public void PullLetsGoOfEnemiesThatLeaveTheRadius()
         {
-            CharacterBody chef = Chef(new Vector3(5000f, 0f, 0f));
-            CharacterBody enemy = Enemy("LemurianBody", new Vector3(5010f, 0f, 0f));
+            CharacterBody chef = Chef(new Vector3(-7500f, 0f, 0f));
+            CharacterBody enemy = Enemy("LemurianBody", new Vector3(-7490f, 0f, 0f));
             RolyPoly roll = Roll(chef, true);
             roll.StartRolyPoly();
             ChefRolyPolyPull.ChefRolyPullRunner runner = chef.GetComponent<ChefRolyPolyPull.ChefRolyPullRunner>();
             runner.RunFrameMessage("FixedUpdate");
-            enemy.transform.position = new Vector3(5030f, 0f, 0f);
+            enemy.transform.position = new Vector3(-7470f, 0f, 0f);
             runner.RunFrameMessage("FixedUpdate");
             Assert.Equal(1f, enemy.characterMotor.gravityScale);
             Assert.False(GlobalEventManager.IsImmuneToFallDamage(enemy));

@@ -33,12 +33,12 @@ namespace EntityStates.Treebot.Weapon
             base.FixedUpdate();
             if (projectilesFired < projectileCount && fixedAge >= fireDuration / projectileCount * projectilesFired)
             {
+                Ray aimRay = new Ray(inputBank != null ? inputBank.aimOrigin : transform.position, inputBank != null ? inputBank.aimDirection : transform.forward);
                 GameObject prefab = projectilePrefab;
                 if (projectilesFired == projectileCount - 1 && finalProjectilePrefab)
                 {
                     prefab = finalProjectilePrefab;
                 }
-                Ray aimRay = new Ray(inputBank != null ? inputBank.aimOrigin : transform.position, inputBank != null ? inputBank.aimDirection : transform.forward);
                 ProjectileManager.instance.FireProjectile(new FireProjectileInfo
                 {
                     projectilePrefab = prefab,
