@@ -1,6 +1,6 @@
 // The one start per test run: Harmony patches are process-wide, so a second Init would patch twice.
-// Once RallaTraPlugin.cs is in the build the plug-in starts as the host starts it; until then the
-// built modules' Init(Config, Logger) run in RallaTraPlugin's order with one ConfigFile in a temp folder.
+// The plug-in starts as the host starts it, with its config in a temp folder; a log listener keeps
+// every line, and the module instances are read from the plug-in's registrations.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,61 +18,30 @@ namespace RallaTra.Tests
 {
     public sealed class PluginFixture : IDisposable
     {
-        /// <summary>RallaTraPlugin's registration order.</summary>
-        private static readonly string[] ModuleOrder =
-        {
-            "BanditSmokeBombSpeed.BanditModule", "CalveVel.ArtificerModule", "SparkleCaptainTweaks.CaptainModule",
-            "SparkleCommandoTweaks.CommandoModule", "ObraRen.EngineerModule", "BrareVex.HuntressModule",
-            "SparkleLoaderTweaks.LoaderModule", "SelbeRio.MercModule", "SolbeVan.RailgunnerModule", "MidaRo.RexModule",
-            "LorviTo.VoidFiendModule", "SelsaNex.AcridModule", "QualaRia.ToolbotModule", "ValvaRen.SeekerModule",
-            "NorneTec.FalseSonModule", "BelvoLia.OperatorModule", "ZenlaLin.ChefModule", "EvveTor.DrifterModule",
-            "WelreVex.AcolyteModule", "RenroVia.EnforcerModule", "RallaTra.Shared.ZoneAttackSpeed",
-            "RallaTra.Shared.SelfDamageRespectsArmor", "RallaTra.SkillText.SkillTextModule",
-        };
-
         public PluginFixture()
         {
             NetworkServer.active = true;
             ConfigFolder = Path.Combine(Path.GetTempPath(), "rallatra-tests-" + Guid.NewGuid().ToString("N"));
             Paths.ConfigPath = ConfigFolder;
-            Assembly plugin = typeof(RallaTra.Shared.ZoneAttackSpeed).Assembly;
-            Type pluginType = RallaTra.Host.Program.FindPlugin(plugin);
-            if (pluginType != null)
-            {
-                BepInEx.Logging.Logger.Listeners.Add(new Listener(Log));
-                Plugin = RallaTra.Host.Program.Start(pluginType);
-                Config = ((BaseUnityPlugin)Plugin).Config;
-                Logger = (ManualLogSource)AccessTools.Property(typeof(BaseUnityPlugin), "Logger").GetValue(Plugin);
-                StartLog = Log.ToList();
-                // Each registered module's Init lambda captures its module instance.
-                foreach (object entry in (System.Collections.IEnumerable)AccessTools.Field(pluginType, "_modules").GetValue(Plugin))
-                {
-                    object closure = ((Delegate)AccessTools.Field(entry.GetType(), "Init").GetValue(entry)).Target;
-                    foreach (FieldInfo field in closure.GetType().GetFields())
-                    {
-                        if (field.FieldType != pluginType) Modules[field.FieldType.FullName] = field.GetValue(closure);
-                    }
-                }
-                return;
-            }
-
-            Config = new ConfigFile(Path.Combine(ConfigFolder, "com.obbenor.rallatra.cfg"), false);
-            Logger = new ManualLogSource("RallaTra");
-            Logger.LogEvent += (_, e) => Log.Add(e);
-            foreach (string name in ModuleOrder)
-            {
-                Type type = plugin.GetType(name);
-                if (type == null) continue;
-                MethodInfo init = type.GetMethod("Init", new[] { typeof(ConfigFile), typeof(ManualLogSource) });
-                object module = init.IsStatic ? null : Activator.CreateInstance(type);
-                init.Invoke(module, new object[] { Config, Logger });
-                Modules[name] = module;
-            }
+            Type pluginType = RallaTra.Host.Program.FindPlugin(typeof(RallaTra.Shared.ZoneAttackSpeed).Assembly);
+            BepInEx.Logging.Logger.Listeners.Add(new Listener(Log));
+            Plugin = RallaTra.Host.Program.Start(pluginType);
+            Config = ((BaseUnityPlugin)Plugin).Config;
+            Logger = (ManualLogSource)AccessTools.Property(typeof(BaseUnityPlugin), "Logger").GetValue(Plugin);
             StartLog = Log.ToList();
+            // Each registered module's Init lambda captures its module instance.
+            foreach (object entry in (System.Collections.IEnumerable)AccessTools.Field(pluginType, "_modules").GetValue(Plugin))
+            {
+                object closure = ((Delegate)AccessTools.Field(entry.GetType(), "Init").GetValue(entry)).Target;
+                foreach (FieldInfo field in closure.GetType().GetFields())
+                {
+                    if (field.FieldType != pluginType) Modules[field.FieldType.FullName] = field.GetValue(closure);
+                }
+            }
         }
 
         public string ConfigFolder { get; }
-        public ConfigFile Config { get; private set; }
+        public ConfigFile Config { get; }
         public ManualLogSource Logger { get; }
         public MonoBehaviour Plugin { get; }
 
