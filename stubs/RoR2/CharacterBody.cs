@@ -40,7 +40,7 @@ namespace RoR2
         public float levelDamage;
         public float baseAttackSpeed = 1f;
         public float levelAttackSpeed;
-        public float baseCrit = 1f;
+        public float baseCrit;
         public float levelCrit;
         public float baseArmor;
         public float levelArmor;
@@ -60,7 +60,7 @@ namespace RoR2
         public float acceleration { get; set; } = 80f;
         public float damage { get; set; } = 12f;
         public float attackSpeed { get; set; } = 1f;
-        public float crit { get; set; } = 1f;
+        public float crit { get; set; }
         public float armor { get; set; }
         public float critMultiplier { get; set; } = 2f;
         public float jumpPower { get; set; }

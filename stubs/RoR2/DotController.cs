@@ -1,4 +1,5 @@
-// Stand-in for the game (RoR2.DotController): damage-over-time effects on a body.
+// Stand-in for the game (RoR2.DotController): damage-over-time effects on a body. Bleed is index 1,
+// as the code names it.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -9,7 +10,7 @@ namespace RoR2
         public enum DotIndex
         {
             None = -1,
-            Bleed,
+            Bleed = 1,
             SuperBleed,
             LunarRuin,
             Blight,
@@ -25,14 +26,16 @@ namespace RoR2
 
         private static DotDef[] dotDefs;
 
+        private static readonly int DotCount = System.Linq.Enumerable.Max((int[])System.Enum.GetValues(typeof(DotIndex))) + 1;
+
         /// <summary>Per-type tick countdowns of this controller.</summary>
-        private float[] dotTimers = new float[System.Enum.GetValues(typeof(DotIndex)).Length];
+        private float[] dotTimers = new float[DotCount];
 
         /// <summary>Builds one DotDef per DotIndex.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static void InitDotCatalog()
         {
-            dotDefs = new DotDef[System.Enum.GetValues(typeof(DotIndex)).Length - 1];
+            dotDefs = new DotDef[DotCount];
             for (int i = 0; i < dotDefs.Length; i++) dotDefs[i] = new DotDef();
         }
 

@@ -14,6 +14,7 @@ using RoR2.Skills;
 using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
+using static RallaTra.Tests.TestKit;
 
 namespace RallaTra.Tests
 {
@@ -33,16 +34,6 @@ namespace RallaTra.Tests
         // ---------- helpers ----------
 
         private void Tick() => ((BanditModule)_fixture.Modules["BanditSmokeBombSpeed.BanditModule"]).Tick();
-
-        private static ConfigEntry<T> Entry<T>(Type type, string field) => (ConfigEntry<T>)AccessTools.Field(type, field).GetValue(null);
-
-        private static void With<T>(ConfigEntry<T> entry, T value, Action action)
-        {
-            T old = entry.Value;
-            entry.Value = value;
-            try { action(); }
-            finally { entry.Value = old; }
-        }
 
         private static CharacterBody Body(string name, Vector3 position, TeamIndex team = TeamIndex.Monster)
         {
@@ -483,7 +474,7 @@ namespace RallaTra.Tests
         [Fact]
         public void BleedRulesNeedBanditAttackerAndFollowConfig()
         {
-            CharacterBody commando = Body("CommandoBody", new Vector3(-37000f, 0f, 0f), TeamIndex.Player);
+            CharacterBody commando = Body("HuntressBody", new Vector3(-37000f, 0f, 0f), TeamIndex.Player);
             CharacterBody bandit = Body("Bandit2Body", new Vector3(-37000f, 0f, 10f), TeamIndex.Player);
             GlobalEventManager events = Events();
             DamageInfo Blade(CharacterBody attacker) => new DamageInfo

@@ -15,6 +15,7 @@ using RoR2.Skills;
 using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
+using static RallaTra.Tests.TestKit;
 
 namespace RallaTra.Tests
 {
@@ -50,16 +51,6 @@ namespace RallaTra.Tests
 
         private void Tick() => ((OperatorModule)_fixture.Modules["BelvoLia.OperatorModule"]).Tick();
 
-        private static ConfigEntry<T> Entry<T>(Type type, string field) => (ConfigEntry<T>)AccessTools.Field(type, field).GetValue(null);
-
-        private static void With<T>(ConfigEntry<T> entry, T value, Action action)
-        {
-            T old = entry.Value;
-            entry.Value = value;
-            try { action(); }
-            finally { entry.Value = old; }
-        }
-
         private static List<string> CaptureLog(Type tweak)
         {
             List<string> lines = new List<string>();
@@ -81,13 +72,6 @@ namespace RallaTra.Tests
         }
 
         private static CharacterBody Operator(Vector3 position) => Body("DroneTechBody", position, TeamIndex.Player);
-
-        private static T Enter<T>(CharacterBody body, T state) where T : EntityState
-        {
-            EntityStateMachine machine = body.GetComponent<EntityStateMachine>() ?? body.gameObject.AddComponent<EntityStateMachine>();
-            machine.SetNextState(state);
-            return state;
-        }
 
         private static void Leave(CharacterBody body) => body.GetComponent<EntityStateMachine>().SetNextState(new Idle());
 

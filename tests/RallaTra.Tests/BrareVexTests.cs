@@ -93,9 +93,9 @@ namespace RallaTra.Tests
             merc.RecalculateStats();
 
             Assert.Equal(1.05f, huntress.attackSpeed, 4);
-            Assert.Equal(6f, huntress.crit, 4);
+            Assert.Equal(5f, huntress.crit, 4);
             Assert.Equal(1f, merc.attackSpeed, 4);
-            Assert.Equal(1f, merc.crit, 4);
+            Assert.Equal(0f, merc.crit, 4);
         }
 
         [Fact]
@@ -121,7 +121,7 @@ namespace RallaTra.Tests
             Tick();
 
             Assert.Equal(1.10f, huntress.attackSpeed, 4);
-            Assert.Equal(11f, huntress.crit, 4);
+            Assert.Equal(10f, huntress.crit, 4);
         }
 
         [Fact]

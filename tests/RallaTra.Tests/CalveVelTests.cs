@@ -12,6 +12,7 @@ using RoR2.Projectile;
 using RoR2.Skills;
 using UnityEngine;
 using Xunit;
+using static RallaTra.Tests.TestKit;
 
 namespace RallaTra.Tests
 {
@@ -86,12 +87,6 @@ namespace RallaTra.Tests
             CharacterBody body = Body("MageBody(Clone)", position, TeamIndex.Player);
             body.baseNameToken = "MAGE_BODY_NAME";
             return body;
-        }
-
-        private static T Enter<T>(CharacterBody body, T state) where T : EntityState
-        {
-            body.GetComponent<EntityStateMachine>().SetNextState(state);
-            return state;
         }
 
         private static ProjectileExplosion Detonate(GameObject prefab, Vector3 position, GameObject owner, DamageTypeCombo damageType)

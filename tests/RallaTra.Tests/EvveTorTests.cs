@@ -12,6 +12,7 @@ using RoR2.Projectile;
 using RoR2.Skills;
 using UnityEngine;
 using Xunit;
+using static RallaTra.Tests.TestKit;
 
 namespace RallaTra.Tests
 {
@@ -31,14 +32,7 @@ namespace RallaTra.Tests
         private ConfigFile Config => _fixture.Config ?? ((BaseUnityPlugin)_fixture.Plugin).Config;
 
         /// <summary>Sets a Drifter config value for the body of a test and puts the old one back.</summary>
-        private void WithConfig<T>(string key, T value, Action body)
-        {
-            ConfigEntry<T> entry = Config.Bind("Drifter", key, value, "");
-            T old = entry.Value;
-            entry.Value = value;
-            try { body(); }
-            finally { entry.Value = old; }
-        }
+        private void WithConfig<T>(string key, T value, Action body) => With(Config.Bind("Drifter", key, value, ""), value, body);
 
         private static ItemDef Item(string name, ItemTier tier)
         {
@@ -125,18 +119,11 @@ namespace RallaTra.Tests
 
         private static CharacterBody Enemy(string name, Vector3 position, HullClassification hull = HullClassification.Human)
         {
-            GameObject go = new GameObject(name);
-            go.transform.position = position;
-            HealthComponent health = go.AddComponent<HealthComponent>();
-            health.health = 1000f;
-            CharacterBody body = go.AddComponent<CharacterBody>();
+            CharacterBody body = Body(name, position, TeamIndex.Monster);
+            body.healthComponent.health = 1000f;
             body.hullClassification = hull;
             body.master = new GameObject(name + "Master").AddComponent<CharacterMaster>();
-            go.AddComponent<TeamComponent>().teamIndex = TeamIndex.Monster;
-            go.AddComponent<CharacterMotor>();
-            HurtBox hurtBox = go.AddComponent<HurtBox>();
-            hurtBox.healthComponent = health;
-            hurtBox.teamIndex = TeamIndex.Monster;
+            body.gameObject.AddComponent<CharacterMotor>();
             return body;
         }
 

@@ -11,6 +11,7 @@ using RoR2.Projectile;
 using RoR2.Skills;
 using UnityEngine;
 using Xunit;
+using static RallaTra.Tests.TestKit;
 
 namespace RallaTra.Tests
 {
@@ -23,16 +24,6 @@ namespace RallaTra.Tests
         public LorviToTests(PluginFixture fixture)
         {
             _fixture = fixture;
-        }
-
-        private static ConfigEntry<T> Entry<T>(string type, string field) => (ConfigEntry<T>)AccessTools.Field(AccessTools.TypeByName("LorviTo." + type), field).GetValue(null);
-
-        private static void With<T>(ConfigEntry<T> entry, T value, Action action)
-        {
-            T old = entry.Value;
-            entry.Value = value;
-            try { action(); }
-            finally { entry.Value = old; }
         }
 
         private static ItemDef _voidItem;
@@ -359,7 +350,7 @@ namespace RallaTra.Tests
             Assert.Equal("Weapon", other.stateMachine.customName);
 
             GenericSkill flood = Skill(body, typeof(ChargeMegaBlaster));
-            With(Entry<bool>("FloodIndependentWeapon", "_enabled"), false, flood.PickTargetStateMachine);
+            With(Entry<bool>(typeof(LorviTo.FloodIndependentWeapon), "_enabled"), false, flood.PickTargetStateMachine);
             Assert.Equal("Weapon", flood.stateMachine.customName);
         }
 
@@ -367,10 +358,10 @@ namespace RallaTra.Tests
         public void ChargeAndFireRateScalesOfOneKeepVanillaAndInvalidScaleFallsBack()
         {
             CharacterBody body = Fiend();
-            With(Entry<float>("FloodChargeTime", "_scale"), 1f, () => Assert.Equal(1.2f, Enter(body, new ChargeMegaBlaster { baseDuration = 1.2f }).duration, 4));
-            With(Entry<float>("FloodChargeTime", "_scale"), 0f, () => Assert.Equal(0.6f, Enter(body, new ChargeMegaBlaster { baseDuration = 1.2f }).duration, 4));
-            With(Entry<float>("PrimaryFireRate", "_multiplier"), 1f, () => Assert.Equal(0.39f, Enter(body, new FireHandBeam { baseDuration = 0.39f }).duration, 4));
-            With(Entry<bool>("PrimaryFireRate", "_enabled"), false, () => Assert.Equal(0.39f, Enter(body, new FireHandBeam { baseDuration = 0.39f }).duration, 4));
+            With(Entry<float>(typeof(LorviTo.FloodChargeTime), "_scale"), 1f, () => Assert.Equal(1.2f, Enter(body, new ChargeMegaBlaster { baseDuration = 1.2f }).duration, 4));
+            With(Entry<float>(typeof(LorviTo.FloodChargeTime), "_scale"), 0f, () => Assert.Equal(0.6f, Enter(body, new ChargeMegaBlaster { baseDuration = 1.2f }).duration, 4));
+            With(Entry<float>(typeof(LorviTo.PrimaryFireRate), "_multiplier"), 1f, () => Assert.Equal(0.39f, Enter(body, new FireHandBeam { baseDuration = 0.39f }).duration, 4));
+            With(Entry<bool>(typeof(LorviTo.PrimaryFireRate), "_enabled"), false, () => Assert.Equal(0.39f, Enter(body, new FireHandBeam { baseDuration = 0.39f }).duration, 4));
         }
 
         [Fact]
@@ -382,7 +373,7 @@ namespace RallaTra.Tests
             Assert.Equal(1f, normal.attackSpeed);
 
             CharacterBody corrupt = Fiend(corrupt: true);
-            With(Entry<float>("CorruptModeStats", "_armor"), 100f, corrupt.RecalculateStats);
+            With(Entry<float>(typeof(LorviTo.CorruptModeStats), "_armor"), 100f, corrupt.RecalculateStats);
             Assert.Equal(0f, corrupt.armor);
         }
 
@@ -391,7 +382,7 @@ namespace RallaTra.Tests
         {
             CharacterBody body = Fiend(position: new Vector3(600f, 0f, 0f));
             CharacterBody target = Target(new Vector3(600f, 0f, 10f));
-            With(Entry<bool>("CorruptPrimaryTweaks", "_enabled"), false, () =>
+            With(Entry<bool>(typeof(LorviTo.CorruptPrimaryTweaks), "_enabled"), false, () =>
             {
                 FireCorruptHandBeam beam = Enter(body, new FireCorruptHandBeam { tickRate = 4f, damageCoefficientPerSecond = 4f, procCoefficientPerSecond = 1f });
                 Assert.Equal(4f, beam.tickRate);
@@ -408,7 +399,7 @@ namespace RallaTra.Tests
             ParticleSystem ps = go.AddComponent<ParticleSystem>();
             DamageNumberManager manager = go.AddComponent<DamageNumberManager>();
             var data = new System.Collections.Generic.List<Vector4>();
-            With(Entry<bool>("CorruptPrimaryTweaks", "_gradientColor"), false, () => manager.SpawnDamageNumber(7f, Vector3.zero, false, TeamIndex.Monster, DamageColorIndex.Void));
+            With(Entry<bool>(typeof(LorviTo.CorruptPrimaryTweaks), "_gradientColor"), false, () => manager.SpawnDamageNumber(7f, Vector3.zero, false, TeamIndex.Monster, DamageColorIndex.Void));
             ps.GetCustomParticleData(data, ParticleSystemCustomData.Custom1);
             Assert.Equal(new Vector4(1f, 0f, 7f, 0f), Assert.Single(data));
         }
@@ -416,7 +407,7 @@ namespace RallaTra.Tests
         [Fact]
         public void CorruptSecondaryNeedsItsNamePattern()
         {
-            With(Entry<string>("CorruptSecondaryTweaks", "_projectileName"), "", () =>
+            With(Entry<string>(typeof(LorviTo.CorruptSecondaryTweaks), "_projectileName"), "", () =>
                 Assert.Equal(1100f, Fire("VoidSurvivorMegaBlasterCorruptedEmptyPattern", 1100f).damage));
         }
 
@@ -429,7 +420,7 @@ namespace RallaTra.Tests
             target.healthComponent.TakeDamage(new DamageInfo { damage = 10f, attacker = attacker.gameObject });
             Assert.Equal(990f, target.healthComponent.health, 3);
 
-            With(Entry<bool>("VoidDamage", "_enabled"), false, () =>
+            With(Entry<bool>(typeof(LorviTo.VoidDamage), "_enabled"), false, () =>
             {
                 DamageInfo info = new DamageInfo { damage = 10f, attacker = attacker.gameObject };
                 info.damageType.damageTypeExtended |= (DamageTypeExtended)(1u << 20);
@@ -443,7 +434,7 @@ namespace RallaTra.Tests
         {
             VoidSurvivorController controller = Fiend().GetComponent<VoidSurvivorController>();
             controller.minimumCorruptionPerVoidItem = 2f;
-            With(Entry<bool>("CorruptionMinimum", "_enabled"), false, () => Tick(Module, 1f));
+            With(Entry<bool>(typeof(LorviTo.CorruptionMinimum), "_enabled"), false, () => Tick(Module, 1f));
             Assert.Equal(2f, controller.minimumCorruptionPerVoidItem);
 
             CharacterBody normal = Fiend();
@@ -453,7 +444,7 @@ namespace RallaTra.Tests
 
             CharacterBody corrupt = Fiend(corrupt: true);
             corrupt.baseRegen = 1f;
-            With(Entry<bool>("CorruptFormRegen", "_enabled"), false, corrupt.RecalculateStats);
+            With(Entry<bool>(typeof(LorviTo.CorruptFormRegen), "_enabled"), false, corrupt.RecalculateStats);
             Assert.Equal(1f, corrupt.regen);
         }
 
@@ -469,7 +460,7 @@ namespace RallaTra.Tests
             Assert.Equal(60f, body.healthComponent.health, 3);
             Assert.Equal(75f, controller.corruption);
 
-            With(Entry<bool>("CorruptSuppressTweaks", "_enabled"), false, () => Enter(body, new CrushBase { selfHealFraction = -0.25f, corruptionChange = 25f }));
+            With(Entry<bool>(typeof(LorviTo.CorruptSuppressTweaks), "_enabled"), false, () => Enter(body, new CrushBase { selfHealFraction = -0.25f, corruptionChange = 25f }));
             Assert.Equal(35f, body.healthComponent.health, 3);
             Assert.Equal(100f, controller.corruption);
         }
@@ -495,7 +486,7 @@ namespace RallaTra.Tests
         {
             CharacterBody body = Fiend(voidItems: 3, corrupt: true);
             GenericSkill special = body.skillLocator.special = Skill(body, typeof(CrushBase), baseMaxStock: 2);
-            With(Entry<bool>("CorruptSuppressStock", "_enabled"), false, () => Enter(body, new CorruptMode()));
+            With(Entry<bool>(typeof(LorviTo.CorruptSuppressStock), "_enabled"), false, () => Enter(body, new CorruptMode()));
             Assert.Equal(2, special.maxStock);
         }
 

@@ -16,6 +16,7 @@ using RoR2.Projectile;
 using RoR2.Skills;
 using UnityEngine;
 using Xunit;
+using static RallaTra.Tests.TestKit;
 
 namespace RallaTra.Tests
 {
@@ -105,15 +106,6 @@ namespace RallaTra.Tests
             rex.master = master;
             return rex;
         }
-
-        private static T Enter<T>(CharacterBody body, T state) where T : EntityState
-        {
-            body.GetComponent<EntityStateMachine>().SetNextState(state);
-            return state;
-        }
-
-        private static ConfigEntry<T> Entry<T>(Type owner, string field) =>
-            (ConfigEntry<T>)owner.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
         private void Tick()
         {

@@ -171,14 +171,7 @@ namespace RallaTra.Tests
         }
 
         /// <summary>Runs the body with the setting at value, then puts the setting back.</summary>
-        private void With<T>(string key, T value, Action body)
-        {
-            ConfigEntry<T> entry = Entry<T>(key);
-            T old = entry.Value;
-            entry.Value = value;
-            try { body(); }
-            finally { entry.Value = old; }
-        }
+        private void With<T>(string key, T value, Action body) => TestKit.With(Entry<T>(key), value, body);
 
         /// <summary>One frame of the module's Tick, as RallaTraPlugin.Update runs it.</summary>
         private void ModuleTick()

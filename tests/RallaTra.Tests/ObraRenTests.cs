@@ -50,20 +50,7 @@ namespace RallaTra.Tests
         }
 
         /// <summary>Runs the body with the config entry set to value, then puts it back.</summary>
-        private void With<T>(string section, string key, T value, Action body)
-        {
-            ConfigEntry<T> entry = Config.Bind(section, key, value);
-            T before = entry.Value;
-            entry.Value = value;
-            try
-            {
-                body();
-            }
-            finally
-            {
-                entry.Value = before;
-            }
-        }
+        private void With<T>(string section, string key, T value, Action body) => TestKit.With(Config.Bind(section, key, value), value, body);
 
         /// <summary>The game's content the engineer code looks up by name, loaded once.</summary>
         private static class Content

@@ -8,6 +8,7 @@ using RoR2.Projectile;
 using RoR2.Skills;
 using UnityEngine;
 using Xunit;
+using static RallaTra.Tests.TestKit;
 
 namespace RallaTra.Tests
 {
@@ -35,12 +36,6 @@ namespace RallaTra.Tests
             return body;
         }
 
-        private static T Enter<T>(CharacterBody body, T state) where T : EntityState
-        {
-            body.GetComponent<EntityStateMachine>().SetState(state);
-            return state;
-        }
-
         private static GameObject MakeRocket(string name)
         {
             GameObject prefab = new GameObject(name);
@@ -53,14 +48,7 @@ namespace RallaTra.Tests
         private static List<ProjectileDamage> Fired(string prefabName) =>
             Object.FindObjectsOfType<ProjectileDamage>().Where(d => d.gameObject.name == prefabName + "(Clone)").ToList();
 
-        private void WithConfig<T>(string section, string key, T value, System.Action body)
-        {
-            BepInEx.Configuration.ConfigEntry<T> entry = _fixture.Config.Bind(section, key, value, "");
-            T old = entry.Value;
-            entry.Value = value;
-            try { body(); }
-            finally { entry.Value = old; }
-        }
+        private void WithConfig<T>(string section, string key, T value, System.Action body) => With(_fixture.Config.Bind(section, key, value, ""), value, body);
 
         [Fact]
         public void ModuleLoadsWithEveryPatchMountedAndNoWarning()

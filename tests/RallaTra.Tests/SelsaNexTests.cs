@@ -9,6 +9,7 @@ using RoR2;
 using RoR2.Skills;
 using UnityEngine;
 using Xunit;
+using static RallaTra.Tests.TestKit;
 
 namespace RallaTra.Tests
 {
@@ -23,16 +24,6 @@ namespace RallaTra.Tests
             _fixture = fixture;
         }
 
-        private static ConfigEntry<T> Entry<T>(string type, string field) => (ConfigEntry<T>)AccessTools.Field(AccessTools.TypeByName(type), field).GetValue(null);
-
-        private static void With<T>(ConfigEntry<T> entry, T value, Action action)
-        {
-            T old = entry.Value;
-            entry.Value = value;
-            try { action(); }
-            finally { entry.Value = old; }
-        }
-
         private static CharacterBody Body(string name, Vector3 position, TeamIndex team)
         {
             GameObject go = new GameObject(name);
@@ -44,14 +35,6 @@ namespace RallaTra.Tests
             go.AddComponent<CharacterMotor>();
             go.AddComponent<SkillLocator>();
             return body;
-        }
-
-        private static T Enter<T>(CharacterBody body) where T : EntityState, new()
-        {
-            EntityStateMachine machine = body.GetComponent<EntityStateMachine>() ?? body.gameObject.AddComponent<EntityStateMachine>();
-            T state = new T();
-            machine.SetNextState(state);
-            return state;
         }
 
         private static SkillDef Def(string token, Type state, float interval = 10f)
@@ -74,7 +57,7 @@ namespace RallaTra.Tests
         public void BlightApplicationRefreshesEveryBlightStack()
         {
             Assert.Equal(new[] { 5f, 5f, 5f }, BlightTimers(Body("BeetleBody", Vector3.zero, TeamIndex.Monster), 5f, 2f, 3f));
-            With(Entry<bool>("SelsaNex.BlightRefresh", "_resetTimerOnAdd"), false,
+            With(Entry<bool>(AccessTools.TypeByName("SelsaNex.BlightRefresh"), "_resetTimerOnAdd"), false,
                 () => Assert.Equal(new[] { 5f, 2f }, BlightTimers(Body("BeetleBody", Vector3.zero, TeamIndex.Monster), 5f, 2f)));
         }
 
@@ -118,7 +101,7 @@ namespace RallaTra.Tests
             croco.attackSpeed = 1.5f;
             GenericSkill skill = croco.gameObject.AddComponent<GenericSkill>();
             skill.AssignSkill(def);
-            Bite bite = Enter<Bite>(croco);
+            Bite bite = Enter(croco, new Bite());
             Assert.True(skill.CanExecute());
             bite.OnExit();
             Assert.False(skill.CanExecute());
@@ -141,7 +124,7 @@ namespace RallaTra.Tests
         {
             CharacterBody croco = Body("CrocoBody", Vector3.zero, TeamIndex.Player);
             croco.GetComponent<CharacterMotor>().velocity = new Vector3(10f, 0f, 0f);
-            ChainableLeap leap = Enter<ChainableLeap>(croco);
+            ChainableLeap leap = Enter(croco, new ChainableLeap());
             Assert.Equal(3.2f, leap.blastDamageCoefficient, 3);
             leap.FixedUpdate();
             leap.DetonateAuthority();
@@ -150,7 +133,7 @@ namespace RallaTra.Tests
 
             // Another leap (not the chainable one) keeps the base coefficient and takes no self-damage.
             CharacterBody other = Body("CrocoBody", Vector3.zero, TeamIndex.Player);
-            BaseLeap plain = Enter<BaseLeap>(other);
+            BaseLeap plain = Enter(other, new BaseLeap());
             plain.DetonateAuthority();
             Assert.Equal(3.2f, plain.blastDamageCoefficient, 3);
             Assert.Equal(100f, other.healthComponent.health);
@@ -160,8 +143,8 @@ namespace RallaTra.Tests
         public void FrenziedLeapSelfDamageCanBeTurnedOff()
         {
             CharacterBody croco = Body("CrocoBody", Vector3.zero, TeamIndex.Player);
-            ChainableLeap leap = Enter<ChainableLeap>(croco);
-            With(Entry<bool>("SelsaNex.FrenziedLeapDamage", "_missSelfDamage"), false, () => leap.DetonateAuthority());
+            ChainableLeap leap = Enter(croco, new ChainableLeap());
+            With(Entry<bool>(AccessTools.TypeByName("SelsaNex.FrenziedLeapDamage"), "_missSelfDamage"), false, () => leap.DetonateAuthority());
             Assert.Equal(100f, croco.healthComponent.health);
         }
 
@@ -179,7 +162,7 @@ namespace RallaTra.Tests
             BaseLeap.blastRadius = 5f;
             try
             {
-                Enter<ChainableLeap>(croco).DoImpactAuthority();
+                Enter(croco, new ChainableLeap()).DoImpactAuthority();
             }
             finally
             {

@@ -12,6 +12,7 @@ using RoR2.Projectile;
 using RoR2.Skills;
 using UnityEngine;
 using Xunit;
+using static RallaTra.Tests.TestKit;
 
 namespace RallaTra.Tests
 {
@@ -59,19 +60,6 @@ namespace RallaTra.Tests
             go.transform.position = position;
             go.AddComponent<EntityStateMachine>().SetNextState(state);
             return state;
-        }
-
-        private static CharacterBody Body(string name, Vector3 position, TeamIndex team)
-        {
-            GameObject go = new GameObject(name);
-            go.transform.position = position;
-            go.AddComponent<TeamComponent>().teamIndex = team;
-            CharacterBody body = go.AddComponent<CharacterBody>();
-            go.AddComponent<HealthComponent>();
-            HurtBox hurtBox = go.AddComponent<HurtBox>();
-            hurtBox.healthComponent = body.healthComponent;
-            hurtBox.teamIndex = team;
-            return body;
         }
 
         // ---- M1 Vulcan charge ----

@@ -14,6 +14,7 @@ using RoR2.Projectile;
 using RoR2.Skills;
 using UnityEngine;
 using Xunit;
+using static RallaTra.Tests.TestKit;
 
 namespace RallaTra.Tests
 {
@@ -106,12 +107,6 @@ namespace RallaTra.Tests
 
         private static CharacterBody Commando(Vector3 position = default) => Body("CommandoBody(Clone)", position, TeamIndex.Player);
 
-        private static T Enter<T>(CharacterBody body, T state) where T : EntityState
-        {
-            body.GetComponent<EntityStateMachine>().SetNextState(state);
-            return state;
-        }
-
         private static void Run(EntityState state, int steps)
         {
             for (int i = 0; i < steps; i++) state.FixedUpdate();
@@ -137,10 +132,9 @@ namespace RallaTra.Tests
         /// <summary>Runs with the config entry at value, then puts it back.</summary>
         private static TResult WithConfig<T, TResult>(ConfigEntry<T> entry, T value, System.Func<TResult> run)
         {
-            T old = entry.Value;
-            entry.Value = value;
-            try { return run(); }
-            finally { entry.Value = old; }
+            TResult result = default;
+            With(entry, value, () => result = run());
+            return result;
         }
 
         // ---- Passive: hollow point ----

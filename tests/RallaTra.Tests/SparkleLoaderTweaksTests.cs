@@ -10,6 +10,7 @@ using RoR2.Skills;
 using SparkleLoaderTweaks;
 using UnityEngine;
 using Xunit;
+using static RallaTra.Tests.TestKit;
 
 namespace RallaTra.Tests
 {
@@ -54,13 +55,6 @@ namespace RallaTra.Tests
         }
 
         private static CharacterBody LoaderBody() => new GameObject("LoaderBody").AddComponent<CharacterBody>();
-
-        private static T Enter<T>(CharacterBody body, T state) where T : EntityState
-        {
-            EntityStateMachine machine = body.GetComponent<EntityStateMachine>() ?? body.gameObject.AddComponent<EntityStateMachine>();
-            machine.SetNextState(state);
-            return state;
-        }
 
         private static int Armor(CharacterBody body) => body.GetBuffCount(RoR2Content.Buffs.ArmorBoost);
 

@@ -12,6 +12,7 @@ using RoR2.Projectile;
 using RoR2.Skills;
 using UnityEngine;
 using Xunit;
+using static RallaTra.Tests.TestKit;
 
 namespace RallaTra.Tests
 {
@@ -52,13 +53,6 @@ namespace RallaTra.Tests
             body.master = master.AddComponent<CharacterMaster>();
             if (grace) body.inventory.GiveItem(DLC4Content.Items.StealBackHealth);
             return body;
-        }
-
-        private static T Enter<T>(CharacterBody body, T state) where T : EntityState
-        {
-            EntityStateMachine machine = body.GetComponent<EntityStateMachine>() ?? body.gameObject.AddComponent<EntityStateMachine>();
-            machine.SetNextState(state);
-            return state;
         }
 
         [Fact]

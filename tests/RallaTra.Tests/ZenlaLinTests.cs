@@ -10,6 +10,7 @@ using RoR2.Projectile;
 using UnityEngine;
 using Xunit;
 using ZenlaLin;
+using static RallaTra.Tests.TestKit;
 
 namespace RallaTra.Tests
 {
@@ -34,14 +35,7 @@ namespace RallaTra.Tests
         private ConfigFile Config => _fixture.Config ?? ((BaseUnityPlugin)_fixture.Plugin).Config;
 
         /// <summary>Sets a Chef config value for the body of a test and puts the old one back.</summary>
-        private void WithConfig<T>(string section, string key, T value, Action body)
-        {
-            ConfigEntry<T> entry = Config.Bind(section, key, value, "");
-            T old = entry.Value;
-            entry.Value = value;
-            try { body(); }
-            finally { entry.Value = old; }
-        }
+        private void WithConfig<T>(string section, string key, T value, Action body) => With(Config.Bind(section, key, value, ""), value, body);
 
         private static CharacterBody Chef(Vector3 position = default(Vector3))
         {
@@ -58,16 +52,9 @@ namespace RallaTra.Tests
 
         private static CharacterBody Enemy(string name, Vector3 position, HullClassification hull = HullClassification.Human)
         {
-            GameObject go = new GameObject(name);
-            go.transform.position = position;
-            HealthComponent health = go.AddComponent<HealthComponent>();
-            CharacterBody body = go.AddComponent<CharacterBody>();
+            CharacterBody body = Body(name, position, TeamIndex.Monster);
             body.hullClassification = hull;
-            go.AddComponent<TeamComponent>().teamIndex = TeamIndex.Monster;
-            go.AddComponent<CharacterMotor>();
-            HurtBox hurtBox = go.AddComponent<HurtBox>();
-            hurtBox.healthComponent = health;
-            hurtBox.teamIndex = TeamIndex.Monster;
+            body.gameObject.AddComponent<CharacterMotor>();
             return body;
         }
 
