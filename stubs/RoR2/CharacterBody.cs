@@ -199,16 +199,6 @@ namespace RoR2
             AddTimedBuff(buffDef, duration);
         }
 
-        public void ClearTimedBuffs(BuffDef buffDef)
-        {
-            for (int i = timedBuffs.Count - 1; i >= 0; i--)
-            {
-                if (timedBuffs[i].buffIndex != buffDef.buffIndex) continue;
-                timedBuffs.RemoveAt(i);
-                RemoveBuff(buffDef);
-            }
-        }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void RecalculateStats()
         {

@@ -66,11 +66,6 @@ namespace UnityEngine
 
         public static Object[] FindObjectsOfType(Type type) => FindAll(type).ToArray();
 
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            return FindAll(typeof(T)).Cast<T>().FirstOrDefault();
-        }
-
         private static IEnumerable<Object> FindAll(Type type)
         {
             foreach (GameObject go in GameObject.Live)

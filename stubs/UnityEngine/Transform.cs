@@ -39,8 +39,6 @@ namespace UnityEngine
 
         public Transform root => _parent == null ? this : _parent.root;
 
-        public int childCount => Children.Count;
-
         public Transform GetChild(int index) => Children[index];
 
         public void SetParent(Transform newParent)
