@@ -51,7 +51,7 @@ namespace RallaTra.Host
         }
     }
 
-    /// <summary>The engine's frame loop: each frame advances Time, then runs FixedUpdate and Update on every live MonoBehaviour.</summary>
+    /// <summary>The engine's frame loop: each frame advances Time, runs FixedUpdate and Update on every live MonoBehaviour, then destroys what was queued.</summary>
     public static class Frames
     {
         public static void Run(int count)
@@ -64,6 +64,7 @@ namespace RallaTra.Host
                 Time.time += Time.deltaTime;
                 Time.unscaledTime += Time.unscaledDeltaTime;
                 Send("Update");
+                UnityEngine.Object.DestroyQueued();
             }
         }
 

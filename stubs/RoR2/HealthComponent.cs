@@ -1,5 +1,6 @@
 // Stand-in for the game (RoR2.HealthComponent): a body's health, shield and barrier. TakeDamage
-// hands the hit to TakeDamageProcess, which takes it from barrier, then shield, then health.
+// hands the hit to TakeDamageProcess, which rejects it on a body with HiddenInvincibility or Immune
+// and otherwise takes it from barrier, then shield, then health.
 // A hit on a body with MercExpose consumes it for the attacker's damage × 3.5 more. damageInfo holds
 // the hit being taken. A damaged body of the player team gets one more PermanentCurse stack (the
 // eclipse curse).
@@ -67,6 +68,11 @@ namespace RoR2
         private void TakeDamageProcess(DamageInfo damageInfo)
         {
             if (damageInfo.rejected) return;
+            if (Body() != null && (Body().HasBuff(RoR2Content.Buffs.HiddenInvincibility) || Body().HasBuff(RoR2Content.Buffs.Immune)))
+            {
+                damageInfo.rejected = true;
+                return;
+            }
             float damage = damageInfo.damage;
             CharacterBody attackerBody = damageInfo.attacker != null ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
             if (attackerBody != null && Body() != null && Body().HasBuff(RoR2Content.Buffs.MercExpose))

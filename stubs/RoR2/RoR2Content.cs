@@ -33,7 +33,7 @@ namespace RoR2
             public static BuffDef CloakSpeed = Def(nameof(CloakSpeed));
             public static BuffDef SmallArmorBoost = Def(nameof(SmallArmorBoost));
             public static BuffDef ArmorBoost = Def(nameof(ArmorBoost));
-            public static BuffDef BanditSkull = Def(nameof(BanditSkull));
+            public static BuffDef BanditSkull = Stacking(Def(nameof(BanditSkull)));
             public static BuffDef Weak = Def(nameof(Weak));
             public static BuffDef Entangle = Def(nameof(Entangle));
             public static BuffDef Fruiting = Def(nameof(Fruiting));

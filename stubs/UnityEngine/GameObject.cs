@@ -120,9 +120,30 @@ namespace UnityEngine
             return default;
         }
 
+        /// <summary>Copies the object and its children; in the copy, a reference to an object of the
+        /// copied hierarchy points at the copy's counterpart, as the engine's Instantiate does.</summary>
         internal GameObject CloneObject()
         {
+            Dictionary<Object, Object> copies = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
+            GameObject copy = CopyHierarchy(copies);
+            foreach (Object clone in copies.Values)
+            {
+                if (clone is Component c && clone is not Transform) PointAtCopies(c, copies);
+            }
+            foreach (Object clone in copies.Values)
+            {
+                if (clone is not MonoBehaviour behaviour) continue;
+                behaviour.InvokeMessage("Awake");
+                if (behaviour.enabled) behaviour.InvokeMessage("OnEnable");
+            }
+            return copy;
+        }
+
+        private GameObject CopyHierarchy(Dictionary<Object, Object> copies)
+        {
             GameObject copy = new GameObject(name + "(Clone)");
+            copies[this] = copy;
+            copies[transform] = copy.transform;
             copy.layer = layer;
             copy.tag = tag;
             foreach (Component c in ComponentList)
@@ -137,20 +158,37 @@ namespace UnityEngine
                 Component clone = (Component)c.CloneShallow();
                 clone.Attach(copy);
                 copy.ComponentList.Add(clone);
+                copies[c] = clone;
             }
             foreach (Transform child in transform.Children.ToArray())
             {
-                GameObject childCopy = child.gameObject.CloneObject();
+                GameObject childCopy = child.gameObject.CopyHierarchy(copies);
                 childCopy.name = child.gameObject.name;
                 childCopy.transform.SetParent(copy.transform);
             }
-            foreach (Component c in copy.ComponentList.ToArray())
-            {
-                if (c is not MonoBehaviour behaviour) continue;
-                behaviour.InvokeMessage("Awake");
-                if (behaviour.enabled) behaviour.InvokeMessage("OnEnable");
-            }
             return copy;
+        }
+
+        /// <summary>Points the clone's fields (and arrays) that hold an object of the copied hierarchy at its copy.</summary>
+        private static void PointAtCopies(Component clone, Dictionary<Object, Object> copies)
+        {
+            for (Type type = clone.GetType(); type != typeof(Component); type = type.BaseType)
+            {
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    object value = field.GetValue(clone);
+                    if (value is Object o && copies.TryGetValue(o, out Object counterpart)) field.SetValue(clone, counterpart);
+                    else if (value is Object[] array && array.Any(e => e is not null && copies.ContainsKey(e)))
+                    {
+                        Array remapped = (Array)array.Clone();
+                        for (int i = 0; i < array.Length; i++)
+                        {
+                            if (array[i] is not null && copies.TryGetValue(array[i], out Object e)) remapped.SetValue(e, i);
+                        }
+                        field.SetValue(clone, remapped);
+                    }
+                }
+            }
         }
 
         internal override void DestroyNow()

@@ -22,7 +22,7 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>One engine frame for this behaviour: Start once, then the named update.</summary>
+        /// <summary>One engine frame for this behaviour: Start once, then the named update (FixedUpdate in the fixed step).</summary>
         public void RunFrameMessage(string update)
         {
             if (!isActiveAndEnabled || !this) return;
@@ -31,7 +31,10 @@ namespace UnityEngine
                 Started = true;
                 InvokeMessage("Start");
             }
-            if (this) InvokeMessage(update);
+            if (!this) return;
+            Time.inFixedTimeStep = update == "FixedUpdate";
+            try { InvokeMessage(update); }
+            finally { Time.inFixedTimeStep = false; }
         }
     }
 }

@@ -1,4 +1,5 @@
-// Stand-in for the game engine (UnityEngine.Object): a named object with an instance id. A
+// Stand-in for the game engine (UnityEngine.Object): a named object with an instance id. Destroy
+// takes effect at the end of the current frame (the start's frame loop calls DestroyQueued); a
 // destroyed object compares equal to null and is false as a bool, as the engine's objects are.
 using System;
 using System.Collections.Generic;
@@ -10,6 +11,7 @@ namespace UnityEngine
     public class Object
     {
         private static int _nextId;
+        private static readonly List<Object> _destroyQueue = new List<Object>();
         private readonly int _instanceId = Interlocked.Increment(ref _nextId);
         internal bool _destroyed;
 
@@ -21,8 +23,19 @@ namespace UnityEngine
 
         public static void Destroy(Object obj)
         {
-            if ((object)obj == null || obj._destroyed) return;
-            obj.DestroyNow();
+            if ((object)obj == null || obj._destroyed || _destroyQueue.Exists(o => ReferenceEquals(o, obj))) return;
+            _destroyQueue.Add(obj);
+        }
+
+        /// <summary>The end of a frame: destroys what Destroy queued (and what that queues in turn).</summary>
+        public static void DestroyQueued()
+        {
+            while (_destroyQueue.Count > 0)
+            {
+                Object obj = _destroyQueue[0];
+                _destroyQueue.RemoveAt(0);
+                if (!obj._destroyed) obj.DestroyNow();
+            }
         }
 
         public static void Destroy(Object obj, float t) => Destroy(obj);

@@ -175,12 +175,13 @@ namespace RallaTra.Tests
             CharacterBody boss = Body("BrotherBody", new Vector3(-26000f, 0f, 50f));
             boss.isBoss = true;
             Events().ProcessHitEnemy(new DamageInfo { attacker = bandit.gameObject, damageType = DamageType.GiveSkullOnKill }, boss.gameObject);
-            Assert.Equal(1, bandit.GetBuffCount(RoR2Content.Buffs.BanditSkull));
+            Events().ProcessHitEnemy(new DamageInfo { attacker = bandit.gameObject, damageType = DamageType.GiveSkullOnKill }, boss.gameObject);
+            Assert.Equal(2, bandit.GetBuffCount(RoR2Content.Buffs.BanditSkull));
 
-            // With 1 stack the vanilla +10% is swapped for +5%.
+            // With 2 stacks the vanilla +10% a stack is swapped for +5% a stack.
             BulletAttack stacked = new BulletAttack { owner = bandit.gameObject, damage = 60f };
             new FireSidearmSkullRevolver().ModifyBullet(stacked);
-            Assert.Equal(80f * 1.05f / 1.1f, stacked.damage, 3);
+            Assert.Equal(80f * 1.1f / 1.2f, stacked.damage, 3);
         }
 
         [Fact]
@@ -548,6 +549,7 @@ namespace RallaTra.Tests
             Assert.True(blade.forceFire);
 
             for (int i = 0; i < 20; i++) dash.RunFrameMessage("FixedUpdate");
+            UnityEngine.Object.DestroyQueued();
             Assert.Null(DashOf(bandit));
             Assert.False(blade.forceFire);
         }
@@ -562,9 +564,11 @@ namespace RallaTra.Tests
 
             SlashBlade blade = new SlashBlade { duration = 0.5f };
             machine.SetNextState(blade);
+            UnityEngine.Object.DestroyQueued();
             DashOf(bandit).RunFrameMessage("FixedUpdate");
             Assert.True(blade.forceFire);
             machine.SetNextState(new EntityState());   // OnExit takes the dash off
+            UnityEngine.Object.DestroyQueued();
             Assert.Null(DashOf(bandit));
             Assert.False(blade.forceFire);
 

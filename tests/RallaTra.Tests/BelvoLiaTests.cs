@@ -470,6 +470,7 @@ namespace RallaTra.Tests
             public void Dispose()
             {
                 foreach (GameObject go in _objects) UnityEngine.Object.Destroy(go);
+                UnityEngine.Object.DestroyQueued();
             }
         }
 
@@ -484,6 +485,7 @@ namespace RallaTra.Tests
         {
             using Fleet fleet = new Fleet(Spot(), (BodyIndex)9101, true, 0, 0);
             ScanNow();
+            UnityEngine.Object.DestroyQueued();
             CharacterBody kept = fleet.Drones.Single(d => d != null);
             Assert.Equal(1, fleet.Upgrades(kept));
         }

@@ -425,6 +425,7 @@ namespace RallaTra.Tests
             Enter(mage, new FlyUpState());
             IonSurgePlasmaOrbDriver orb = OrbsOf(mage).First();
             orb.GetComponent<ProjectileExplosion>().DetonateNoDestroy();
+            UnityEngine.Object.DestroyQueued();
             Assert.False(orb.Alive);
             Assert.True(orb.gameObject == null);
         }

@@ -247,6 +247,7 @@ namespace RallaTra.Tests
             Assert.True(GlobalEventManager.IsImmuneToFallDamage(enemy));
 
             slam.OnExit();
+            UnityEngine.Object.DestroyQueued();
             Assert.Equal(1f, enemy.characterMotor.gravityScale);
             Assert.False(GlobalEventManager.IsImmuneToFallDamage(enemy));
             drifter.GetComponent<DrifterTornadoPull.TornadoLaunchRunner>().RunFrameMessage("FixedUpdate");

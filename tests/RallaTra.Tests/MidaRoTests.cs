@@ -46,6 +46,7 @@ namespace RallaTra.Tests
         public void Dispose()
         {
             foreach (GameObject go in _made) UnityEngine.Object.Destroy(go);
+            UnityEngine.Object.DestroyQueued();
             Time.time = _time;
             Time.deltaTime = _deltaTime;
         }
@@ -244,6 +245,7 @@ namespace RallaTra.Tests
             CharacterBody rex = NewRex(Vector3.zero);
             ProliferationTeleport teleport = Enter(rex, new ProliferationTeleport());
             teleport.DestroyTurretServer();
+            UnityEngine.Object.DestroyQueued();
             Assert.True(rex.HasBuff(RoR2Content.Buffs.Cloak));
             Assert.Contains(rex.timedBuffs, t => t.buffIndex == RoR2Content.Buffs.Cloak.buffIndex && Math.Abs(t.timer - 3f) < 0.001f);
         }
@@ -560,6 +562,7 @@ namespace RallaTra.Tests
 
             ProliferationTeleport teleport = Enter(rex, new ProliferationTeleport { trackedTarget = flowerBody });
             teleport.DestroyTurretServer();
+            UnityEngine.Object.DestroyQueued();
 
             Assert.Empty(rex.master.deployables);
             Assert.True(flowerMaster == null);

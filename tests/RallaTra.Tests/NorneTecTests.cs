@@ -162,6 +162,7 @@ namespace RallaTra.Tests
         private static void Destroy(params Component[] parts)
         {
             foreach (Component part in parts) UnityEngine.Object.Destroy(part.gameObject);
+            UnityEngine.Object.DestroyQueued();
         }
 
         private ConfigEntry<T> Entry<T>(string key)
@@ -309,8 +310,9 @@ namespace RallaTra.Tests
         {
             CharacterBody body = FalseSon(Spot());
             GenericSkill secondary = Skill(body, Content.Spikes, (l, s) => l.secondary = s);
-            secondary.stock = 3;
-            Enter(body, new LunarSpikes());
+            secondary.stateMachine = body.gameObject.AddComponent<EntityStateMachine>();
+            secondary.stock = 4;
+            Assert.True(secondary.ExecuteIfReady());
 
             Assert.Equal(4, UnityEngine.Object.FindObjectsOfType<ProjectileController>().Count(p => p.owner == body.gameObject));
             Assert.Equal(0, secondary.stock);
@@ -360,10 +362,15 @@ namespace RallaTra.Tests
         {
             CharacterBody body = FalseSon(Spot());
             HurtBox enemy = Enemy(body.corePosition + new Vector3(0f, 0f, 30f));
-            Enter(body, new LaserFatherCharged());
+            LaserFatherCharged laser = Enter(body, new LaserFatherCharged());
 
             ProjectileController strike = UnityEngine.Object.FindObjectsOfType<ProjectileController>()
                 .Single(p => p.owner == body.gameObject && p.name.StartsWith("SST_LaserStrikeLightning"));
+            Time.time += 1f;
+            for (int i = 0; i < 74; i++) laser.outer.RunFrameMessage("FixedUpdate"); // 1.48 s of fixed steps
+            Assert.Equal(1, Strikes(body));
+            for (int i = 0; i < 2; i++) laser.outer.RunFrameMessage("FixedUpdate"); // 1.52 s: the next strike
+            Assert.Equal(2, Strikes(body));
             Assert.Equal(enemy.transform.position, strike.transform.position);
             Assert.Equal(DamageType.LunarRuin, strike.GetComponent<ProjectileDamage>().damageType.damageType & DamageType.LunarRuin);
             Assert.Equal("LunarStakeLightning", Content.LightningPrefab.name);

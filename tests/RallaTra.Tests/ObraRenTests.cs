@@ -160,6 +160,7 @@ namespace RallaTra.Tests
                 if (part is CharacterBody body && body.master != null) UnityEngine.Object.Destroy(body.master.gameObject);
                 UnityEngine.Object.Destroy(part.gameObject);
             }
+            UnityEngine.Object.DestroyQueued();
         }
 
 
@@ -238,6 +239,7 @@ namespace RallaTra.Tests
             Assert.All(first, t => Assert.Same(engineer, EngineerTurretPair.PlayerOwnerOf(t)));
 
             List<CharacterBody> second = Summon(engineer);
+            UnityEngine.Object.DestroyQueued();
             Assert.Equal(2, second.Count);
             Assert.All(first, t => Assert.True(t == null));
             Destroy(second.Cast<Component>().Append(engineer).ToArray());

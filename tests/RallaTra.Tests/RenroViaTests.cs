@@ -67,6 +67,7 @@ namespace RallaTra.Tests
         private static void Destroy(params Component[] parts)
         {
             foreach (Component part in parts) UnityEngine.Object.Destroy(part.gameObject);
+            UnityEngine.Object.DestroyQueued();
         }
 
         private ConfigEntry<T> Entry<T>(string section, string key, T defaultValue) => _fixture.Config.Bind(section, key, defaultValue);
@@ -216,10 +217,12 @@ namespace RallaTra.Tests
             EnforcerSurvivorController shields = Shields(enforcer);
 
             shields.SetKineticChargeShieldEnabled(false);
-            Assert.False(enforcer.HasBuff(RoR2Content.Buffs.HiddenInvincibility));
+            enforcer.healthComponent.TakeDamage(new DamageInfo { damage = 10f });
+            Assert.Equal(90f, enforcer.healthComponent.health); // no invincibility: the hit is taken
             shields.SetKineticChargeShieldEnabled(true);
             shields.SetKineticChargeShieldEnabled(false);
-            Assert.True(enforcer.HasBuff(RoR2Content.Buffs.HiddenInvincibility));
+            enforcer.healthComponent.TakeDamage(new DamageInfo { damage = 10f });
+            Assert.Equal(90f, enforcer.healthComponent.health); // invincible: not taken
             Assert.Equal(0.5f, enforcer.timedBuffs.Single().timer);
             Destroy(enforcer);
         }
@@ -596,6 +599,7 @@ namespace RallaTra.Tests
             DamageInfo hit = new DamageInfo { attacker = tackle.attacker.gameObject, inflictor = fireball, damage = 20f, inflictedHurtbox = tackle.shieldBox, position = tackle.enforcer.corePosition };
 
             tackle.shields.OnIncomingDamageServer(hit);
+            UnityEngine.Object.DestroyQueued();
 
             ProjectileDamage reflected = UnityEngine.Object.FindObjectsOfType<ProjectileDamage>()
                 .Single(d => d.GetComponent<ProjectileController>().owner == tackle.enforcer.gameObject);

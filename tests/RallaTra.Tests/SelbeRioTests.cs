@@ -183,6 +183,7 @@ namespace RallaTra.Tests
 
             Assert.Equal(0f, attack.damage);
             Assert.Equal(1000f - (20f * 8f + 100f * 3f), target.healthComponent.health, 3);
+            Assert.Equal(1000f, merc.healthComponent.health); // the parried hit is not taken
         }
 
         [Fact]
@@ -465,6 +466,7 @@ namespace RallaTra.Tests
             EndState(merc);
 
             Assert.Equal(1000f - 20f * 8f, target.healthComponent.health, 3);
+            Assert.Equal(900f, merc.healthComponent.health); // only the hit before the window is taken
         }
 
         [Fact]

@@ -52,6 +52,7 @@ namespace RallaTra.Tests
         {
             TimeStop.End();
             foreach (GameObject go in _made) UnityEngine.Object.Destroy(go);
+            UnityEngine.Object.DestroyQueued();
         }
 
         private RailgunnerModule Module => (RailgunnerModule)_fixture.Modules["SolbeVan.RailgunnerModule"];
@@ -156,6 +157,7 @@ namespace RallaTra.Tests
             GenericSkill utility = caster.skillLocator.utility;
 
             PressPolarField(caster);
+            UnityEngine.Object.DestroyQueued();
 
             Assert.True(TimeStop.IsActive);
             Assert.Same(caster, TimeStop.Caster);
@@ -227,7 +229,10 @@ namespace RallaTra.Tests
             Assert.True(rigidbody.isKinematic);
             Assert.Equal(Vector3.zero, rigidbody.velocity);
 
+            int warnings = _fixture.LogLines(LogLevel.Warning).Count();
             TimeStop.End();
+            UnityEngine.Object.DestroyQueued();
+            Assert.Equal(warnings, _fixture.LogLines(LogLevel.Warning).Count()); // a normal end, not a lost host
 
             enemy.RecalculateStats();
             Assert.Equal(7f, enemy.moveSpeed);
@@ -441,6 +446,7 @@ namespace RallaTra.Tests
                 Assert.Empty(camera.overrides);
                 Time.unscaledTime += 1f;
                 Module.Tick();
+                UnityEngine.Object.DestroyQueued();
                 Assert.Null(GameObject.Find("RailgunnerScopeHeavyOverlay(Clone)"));
             }
             finally

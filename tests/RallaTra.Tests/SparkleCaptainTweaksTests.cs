@@ -497,7 +497,10 @@ namespace RallaTra.Tests
                 health.TakeDamage(new DamageInfo { damage = 500f });
                 Assert.Equal(1f, health.health, 3);
                 Assert.True(captain.HasBuff(RoR2Content.Buffs.HiddenInvincibility));
+                health.TakeDamage(new DamageInfo { damage = 500f });
+                Assert.Equal(1f, health.health, 3); // invincible: the hit is not taken
                 Time.time += 2f;
+                for (int i = 0; i < 80; i++) captain.FixedUpdate(); // 1.6 s: the 1.5 s invincibility runs out
                 Tick();
                 Assert.Equal(26f, health.health, 3); // + 25% of 100 max health
                 Assert.Same(special.baseSkill, special.skillDef); // used up: back to the original

@@ -240,6 +240,7 @@ namespace RallaTra.Tests
             float before = enemy.healthComponent.health;
 
             grenade.GetComponent<ProjectileImpactExplosion>().OnProjectileImpact(new ProjectileImpactInfo { estimatedPointOfImpact = at });
+            UnityEngine.Object.DestroyQueued();
 
             Assert.True(grenade == null);
             Assert.Equal(3f * 0.7f * commando.damage, before - enemy.healthComponent.health, 3);
@@ -303,6 +304,7 @@ namespace RallaTra.Tests
         private static void WatcherFrame()
         {
             foreach (MonoBehaviour watcher in GameObject.Find("SparkleGrenadeAimWatcher").GetComponents<MonoBehaviour>()) watcher.RunFrameMessage("Update");
+            UnityEngine.Object.DestroyQueued();
         }
 
         [Fact]
@@ -372,7 +374,9 @@ namespace RallaTra.Tests
         {
             CharacterBody commando = Commando();
             Enter(commando, new DodgeState());
-            Assert.True(commando.HasBuff(RoR2Content.Buffs.HiddenInvincibility));
+            float health = commando.healthComponent.health;
+            commando.healthComponent.TakeDamage(new DamageInfo { damage = 10f });
+            Assert.Equal(health, commando.healthComponent.health); // invincible: the hit is not taken
             Assert.Equal(0.5f, commando.timedBuffs.Single(t => t.buffIndex == RoR2Content.Buffs.HiddenInvincibility.buffIndex).timer, 3);
         }
 

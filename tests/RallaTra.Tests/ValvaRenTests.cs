@@ -158,6 +158,11 @@ namespace RallaTra.Tests
             Assert.Same(fist.GetComponent<TeamFilter>(), force.teamFilter);
             Assert.False(fist.GetComponent<PullNearby>().enabled);
             Assert.Equal(15f, fist.GetComponent<PullNearby>().pullRadius);
+
+            CharacterBody enemy = Body("LemurianBody", "LEMURIAN_BODY_NAME", new Vector3(51800f, 0f, 10f));
+            GameObject thrown = Object.Instantiate(fist, new Vector3(51800f, 0f, 0f), Quaternion.identity);
+            thrown.GetComponent<RadialForce>().RunFrameMessage("FixedUpdate");
+            Assert.True(enemy.characterMotor.velocity.z < 0f); // pulled toward the thrown fist
         }
 
         // ---- SeekerSpiritPunchTiming ----

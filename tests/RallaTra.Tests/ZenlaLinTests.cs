@@ -71,6 +71,7 @@ namespace RallaTra.Tests
         private static void Destroy(params Component[] parts)
         {
             foreach (Component part in parts) UnityEngine.Object.Destroy(part.gameObject);
+            UnityEngine.Object.DestroyQueued();
         }
 
         private const string NormalCleaver = "ChefCleaver";
@@ -206,6 +207,7 @@ namespace RallaTra.Tests
             Assert.True(GlobalEventManager.IsImmuneToFallDamage(enemy));
 
             roll.OnExit();
+            UnityEngine.Object.DestroyQueued();
             Assert.Null(chef.GetComponent<ChefRolyPolyPull.ChefRolyPullRunner>());
             Assert.Equal(1f, enemy.characterMotor.gravityScale);
             Assert.False(GlobalEventManager.IsImmuneToFallDamage(enemy));
@@ -353,6 +355,7 @@ namespace RallaTra.Tests
                 Assert.False(boosted == null);
                 Time.time += 0.25f;
                 boosted.FixedUpdate();
+                UnityEngine.Object.DestroyQueued();
                 Assert.True(boosted == null);
                 Destroy(chef, normal);
             });

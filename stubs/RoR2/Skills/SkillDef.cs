@@ -43,16 +43,16 @@ namespace RoR2.Skills
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public bool HasRequiredStockAndDelay(GenericSkill skillSlot) => skillSlot.stock >= requiredStock;
 
-        /// <summary>Starts the skill's state on its machine and takes its stock.</summary>
+        /// <summary>Takes the skill's stock, then starts its state on its machine (the state sees the stock left).</summary>
         public virtual void OnExecute(GenericSkill skillSlot)
         {
+            skillSlot.stock -= stockToConsume;
+            if (resetCooldownTimerOnUse) skillSlot.rechargeStopwatch = 0f;
             EntityStateMachine machine = skillSlot.stateMachine;
             if (machine != null && activationState.stateType != null)
             {
                 machine.SetNextState((EntityState)System.Activator.CreateInstance(activationState.stateType));
             }
-            skillSlot.stock -= stockToConsume;
-            if (resetCooldownTimerOnUse) skillSlot.rechargeStopwatch = 0f;
         }
     }
 }
