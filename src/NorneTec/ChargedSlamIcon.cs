@@ -12,7 +12,8 @@ namespace NorneTec
 {
     /// <summary>
     /// 主技能图标上显示「蓄力重击可用」：槌还有充能层数（MaulChargeStock 的层数），或 SHIFT 窗口还开着
-    /// （ChargedSlamRework.IsSlamWindowOpen）时，主技能图标换成重击图标（dll 旁的 chargedSlamIcon.png），
+    /// （ChargedSlamRework.IsSlamWindowOpen）且槌充能关闭（开着时 0 层的那一下会被换成普通挥击）时，
+    /// 主技能图标换成重击图标（dll 旁的 chargedSlamIcon.png），
     /// 否则显示原图标。挂 GenericSkill.icon 的 getter；每帧由 Tick 重算各个主技能的可用状态。
     /// </summary>
     public static class ChargedSlamIcon
@@ -114,7 +115,7 @@ namespace NorneTec
             }
         }
 
-        /// <summary>每帧重算：槌还有层数，或 SHIFT 窗口开着，就算可用。</summary>
+        /// <summary>每帧重算：槌还有层数，或 SHIFT 窗口开着且槌充能关闭，就算可用。</summary>
         public static void Tick()
         {
             if (!IsEnabled || Watched.Count == 0) return;
@@ -132,7 +133,7 @@ namespace NorneTec
                         Ready.Remove(id);
                         continue;
                     }
-                    if (skill.stock > 0 || ChargedSlamRework.IsSlamWindowOpen(skill.characterBody)) Ready.Add(id);
+                    if (skill.stock > 0 || (!MaulChargeStock.Enabled() && ChargedSlamRework.IsSlamWindowOpen(skill.characterBody))) Ready.Add(id);
                     else Ready.Remove(id);
                 }
             }

@@ -83,7 +83,7 @@ namespace NorneTec
             return " [槌充能:" + MaxStock() + "层/" + Cooldown().ToString("0.##") + "s固定冷却，仅蓄力猛击消耗]";
         }
 
-        private static bool Enabled()
+        internal static bool Enabled()
         {
             // The default applies until Init binds the entry, so Patch sees defaults unless Init
             // ran first.

@@ -38,6 +38,8 @@ namespace SelbeRio
             // There is one Harmony instance for every patch. Both expose modules add to
             // HealthComponent.TakeDamageProcess through it.
             var harmony = new Harmony(PluginGUID);
+            EvisZeroArmorDouble.Init(Config, Logger);   // 剔除内脏：对护甲 <= 0 的目标双倍伤害
+            EvisZeroArmorDouble.Patch(harmony);
             MercExposeBleed.Init(Config, Logger);       // 暴露出血：剔骨命中带暴露的敌人时施加 SuperBleed
             MercExposeBleed.Patch(harmony);
             MercSlicingWindsTweak.Patch(harmony);
@@ -55,7 +57,7 @@ namespace SelbeRio
 
             // This runs after every Init, so each summary reflects the bound config rather than
             // fallback defaults.
-            Logger.LogInfo(PluginName + " v" + PluginVersion + " 已加载。" + MercEvisTweak.Summary() + MercExposeBleed.Summary() + MercSlicingWindsTweak.Summary() + MercSlicingWindsArmorBreak.Summary() + MercExposeCripple.Summary() + MercSecondaryTweaks.Summary() + MercUtilityTweaks.Summary() + MercBodyStatsTweaks.Summary() + MercWhirlwindAgile.Summary() + MercShiftParry.Summary() + MercParrySound.Summary() + MercEviscerateNoHurtbox.Summary());
+            Logger.LogInfo(PluginName + " v" + PluginVersion + " 已加载。" + MercEvisTweak.Summary() + EvisZeroArmorDouble.Summary() + MercExposeBleed.Summary() + MercSlicingWindsTweak.Summary() + MercSlicingWindsArmorBreak.Summary() + MercExposeCripple.Summary() + MercSecondaryTweaks.Summary() + MercUtilityTweaks.Summary() + MercBodyStatsTweaks.Summary() + MercWhirlwindAgile.Summary() + MercShiftParry.Summary() + MercParrySound.Summary() + MercEviscerateNoHurtbox.Summary());
         }
 
         public void Tick()

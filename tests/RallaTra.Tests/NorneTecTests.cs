@@ -534,7 +534,11 @@ namespace RallaTra.Tests
             Assert.Equal("texFalseSonChargedSlamIcon", primary.icon.name);
 
             primary.stock = 0;
-            ModuleTick();
+            With("ChargedSlamAfterUtilityEnabled", true, () =>
+            {
+                ChargedSlamRework.OpenWindow(body); // at 0 stock a press in the SHIFT window swings overhead
+                ModuleTick();
+            });
             Assert.Equal("texFalseSonPrimary", primary.icon.name);
             Destroy(body);
         }

@@ -240,6 +240,21 @@ namespace RallaTra.Tests
         }
 
         [Fact]
+        public void EvisDoublesDamageOnTargetsWithoutArmor()
+        {
+            CharacterBody merc = Merc(new Evis());
+            CharacterBody bare = Body("LemurianBody");
+            CharacterBody armored = Body("GolemBody");
+            armored.armor = 20f;
+            Hit(bare, new DamageInfo { damage = 30f, attacker = merc.gameObject });
+            Hit(armored, new DamageInfo { damage = 30f, attacker = merc.gameObject });
+            EndState(merc);
+
+            Assert.Equal(1000f - 60f, bare.healthComponent.health, 3);
+            Assert.Equal(1000f - 30f, armored.healthComponent.health, 3);
+        }
+
+        [Fact]
         public void ConsumingExposeAddsOnceDamageAndCrits()
         {
             CharacterBody merc = Merc(new EntityState(), damage: 10f);
