@@ -410,6 +410,13 @@ namespace RallaTra.Tests
                 Time.time = 800.5f;
                 Tick();
                 Assert.Equal(100f, behind.healthComponent.health);
+
+                FireLightsOut(bandit, Vector3.forward);   // no camera and room: the chain takes the enemy behind
+                Time.time = 800.7f;
+                Tick();
+                Assert.True(behind.healthComponent.health < 100f);
+                Time.time = 800.9f;
+                Tick();   // chain ends
             }
             finally
             {

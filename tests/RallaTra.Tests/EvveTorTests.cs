@@ -369,7 +369,7 @@ namespace RallaTra.Tests
             primary.canceledFromSprinting = true;
             primary.keywordTokens = new string[0];
             SkillCatalog.Register(primary);
-            for (int i = 0; i < 30; i++) new DrifterModule().Tick();
+            RallaTra.Host.Frames.Run(30);
             Assert.False(primary.canceledFromSprinting);
             Assert.False(primary.cancelSprintingOnActivation);
             Assert.Contains("KEYWORD_AGILE", primary.keywordTokens);

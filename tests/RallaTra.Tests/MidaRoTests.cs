@@ -8,6 +8,7 @@ using EntityStates;
 using EntityStates.Treebot;
 using EntityStates.Treebot.TreebotFlower;
 using EntityStates.Treebot.Weapon;
+using HarmonyLib;
 using MidaRo;
 using RallaTra.Shared;
 using RoR2;
@@ -204,6 +205,7 @@ namespace RallaTra.Tests
         {
             CharacterBody rex = NewRex(Vector3.zero);
             FirePlantSonicBoom state = new FirePlantSonicBoom { damageCoefficient = 2f };
+            AccessTools.Field(typeof(RexBrambleVolley), "_originalDamage").SetValue(null, float.NaN);   // the class keeps the first coefficient it sees: let it see this one
             Enter(rex, state);
             Assert.Equal(3f, state.damageCoefficient, 3);
         }

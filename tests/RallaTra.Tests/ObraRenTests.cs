@@ -317,8 +317,10 @@ namespace RallaTra.Tests
 
             With("主要技能.激光切割机", "LaserCutterRadiusEnabled", true, () =>
             {
-                EngiLaserCutterRadius.Patch(new Harmony("tests.obraren.lasercutterradius"));
+                Harmony harmony = new Harmony("tests.obraren.lasercutterradius");
+                EngiLaserCutterRadius.Patch(harmony);
                 laser.FireLaser();
+                harmony.UnpatchAll(harmony.Id);   // later laser tests run at the stock radius
             });
             Assert.Equal(0.1f, laser.laserRadius);
             Destroy(laser.characterBody, ally, enemy);

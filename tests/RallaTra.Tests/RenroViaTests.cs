@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using EntityStates.Enforcer;
+using HarmonyLib;
 using RoR2;
 using RoR2.Items;
 using RoR2.Orbs;
@@ -127,6 +129,10 @@ namespace RallaTra.Tests
             Destroy(enforcer, enforcer.master, broken.turret, broken.turret.master);
         }
 
+        private static readonly List<(PurchaseInteraction, int)> _costsAtInteraction = new List<(PurchaseInteraction, int)>();
+
+        private static void SeeCost(PurchaseInteraction __instance) => _costsAtInteraction.Add((__instance, __instance.cost));
+
         [Fact]
         public void RallyDeployWithoutBrokenTurretFiresNearbyTurretInteractionsForFree()
         {
@@ -140,9 +146,13 @@ namespace RallaTra.Tests
             PurchaseInteraction far = new GameObject("Turret1Broken").AddComponent<PurchaseInteraction>();
             far.transform.position = new Vector3(3200f, 0f, 0f);
             far.contextToken = "TURRET1_CONTEXT";
+            var probe = new Harmony("RenroViaTests.probe");
+            probe.Patch(AccessTools.Method(typeof(PurchaseInteraction), "OnInteractionBegin"), prefix: new HarmonyMethod(typeof(RenroViaTests), nameof(SeeCost)));
 
-            Slam(enforcer).DeployOnceServer();
+            try { Slam(enforcer).DeployOnceServer(); }
+            finally { probe.UnpatchAll("RenroViaTests.probe"); }
 
+            Assert.Equal(new[] { (near, 0) }, _costsAtInteraction);
             Assert.Contains(_fixture.LogLines(LogLevel.Info), l => l == "集结据点修塔兜底：附近 TURRET1 交互触发数 = 1");
             Assert.Equal(35, near.cost);
             Assert.False(near.available);

@@ -1,8 +1,11 @@
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using EntityStates;
 using EntityStates.Merc;
+using HarmonyLib;
 using RoR2;
 using RoR2.Projectile;
 using RoR2.Skills;
@@ -185,13 +188,27 @@ namespace RallaTra.Tests
             Assert.Equal(1000f - (20f * 8f + 100f * 3f), target.healthComponent.health, 3);
         }
 
+        private static readonly List<string> _soundsPlayed = new List<string>();
+
+        private static void SeePlay(string path, bool __result) { if (__result) _soundsPlayed.Add(Path.GetFileName(path)); }
+
         [Fact]
         public void ParryPlaysTheBundledSoundOnFirstAbsorb()
         {
             CharacterBody merc = Merc(new FocusedAssaultDash());
             merc.AddBuff(RoR2Content.Buffs.HiddenInvincibility);
-            Hit(merc, new DamageInfo { damage = 10f, attacker = Body("LemurianBody").gameObject });
-            Assert.Contains(_fixture.LogLines(LogLevel.Info), l => l.Contains("破招音效：已播放") && l.Contains("MercParryCounter.wav"));
+            GameObject lemurian = Body("LemurianBody").gameObject;
+            var probe = new Harmony("SelbeRioTests.probe");
+            probe.Patch(AccessTools.Method(typeof(RallaTra.Shared.CustomSfx), "Play"), postfix: new HarmonyMethod(typeof(SelbeRioTests), nameof(SeePlay)));
+            try
+            {
+                Hit(merc, new DamageInfo { damage = 10f, attacker = lemurian });
+                Hit(merc, new DamageInfo { damage = 10f, attacker = lemurian });
+                merc.GetComponent<EntityStateMachine>().SetNextState(new FocusedAssaultDash());   // the next use
+                Hit(merc, new DamageInfo { damage = 10f, attacker = lemurian });
+            }
+            finally { probe.UnpatchAll("SelbeRioTests.probe"); }
+            Assert.Equal(new[] { "MercParryCounter.wav", "MercParryCounter.wav" }, _soundsPlayed);
         }
 
         [Fact]

@@ -85,7 +85,7 @@ namespace RallaTra.Tests
             Assert.False(_tagSeen);
         }
 
-        private static string WriteWav(params short[] samples)
+        internal static string WriteWav(params short[] samples)
         {
             string path = Path.Combine(Path.GetTempPath(), "rallatra-test-" + Guid.NewGuid().ToString("N") + ".wav");
             using (BinaryWriter w = new BinaryWriter(File.Create(path)))

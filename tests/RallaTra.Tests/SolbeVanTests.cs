@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -275,14 +276,16 @@ namespace RallaTra.Tests
         public void TimeStopSoundPlaysTheLayerThroughAudioSourceAndFallsBackToTheSystemPlayerWithGain()
         {
             CharacterBody caster = Railgunner();
+            string wav = SharedTests.WriteWav(1000, -2000);   // a loop with sound (the bundled one is silent); the file is read once per run, first here
             using (With("PolarField.Sound", "Enabled", true))
+            using (With("PolarField.Sound", "FileName", wav))
             using (With("PolarField.Sound", "Volume", 0.5f))
             {
                 PressPolarField(caster);
 
                 AudioSource[] sources = GameObject.Find("SparkleTimeStopSound").GetComponents<AudioSource>();
                 AudioSource layer = sources.Single(s => s.clip != null && s.clip.name == "TimeStopLayer.wav");
-                AudioSource loop = sources.Single(s => s.clip != null && s.clip.name == "TimeStopLoop.wav");
+                AudioSource loop = sources.Single(s => s.clip != null && s.clip.name == wav);
                 Assert.True(layer.isPlaying);
                 Assert.True(loop.isPlaying);
                 Assert.True(loop.loop);
@@ -295,6 +298,8 @@ namespace RallaTra.Tests
 
                 Assert.False(loop.isPlaying);
                 Assert.True(Logged(LogLevel.Warning, "「极性力场」音效：改用 Windows 系统播放器播放"));
+                byte[] played = File.ReadAllBytes(Assert.Single(Directory.GetFiles(Path.GetTempPath(), "RallaTra_" + Path.GetFileNameWithoutExtension(wav) + "_*")));
+                Assert.Equal(new short[] { 500, -1000 }, new[] { BitConverter.ToInt16(played, 44), BitConverter.ToInt16(played, 46) });
             }
         }
 
