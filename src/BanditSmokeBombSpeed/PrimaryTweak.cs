@@ -160,9 +160,10 @@ namespace BanditSmokeBombSpeed
             // 弹道偏移（基础偏移）。
             if (RifleSpreadMultiplier != null)
             {
-                // All four spread fields share one multiplier, so the spread keeps its shape and
-                // only its size shrinks, e.g. a max spread of 2 becomes 0.3 at 0.15.
-                float mul = RifleSpreadMultiplier.Value;
+                // All four spread fields share one factor, the square root of the multiplier, since
+                // angle and axis scale compound; the spread keeps its shape and its size shrinks to
+                // the multiplier, e.g. 15% at 0.15.
+                float mul = (float)Math.Sqrt(RifleSpreadMultiplier.Value);
                 bulletAttack.minSpread *= mul;
                 bulletAttack.maxSpread *= mul;
                 bulletAttack.spreadPitchScale *= mul;

@@ -600,8 +600,9 @@ namespace RallaTra.Tests
             rifle.ModifyBullet(shot);
             Assert.Equal(38f, shot.damage, 3);
             Assert.Equal(1f, shot.procCoefficient);
-            Assert.Equal(0.3f, shot.maxSpread, 3);
-            Assert.Equal(0.15f, shot.spreadYawScale, 3);
+            // The deviation is angle × axis scale: 15% of the vanilla 2 on both axes.
+            Assert.Equal(0.3f, shot.maxSpread * shot.spreadYawScale, 3);
+            Assert.Equal(0.3f, shot.maxSpread * shot.spreadPitchScale, 3);
             Assert.Equal(0.15f, rifle.spreadBloomValue, 3);
 
             BulletAttack other = new BulletAttack { damage = 33f, procCoefficient = 1f };
