@@ -72,6 +72,10 @@ namespace MidaRo
         private static readonly ConditionalWeakTable<HealthPickup, StrongBox<bool>> AlreadyGranted =
             new ConditionalWeakTable<HealthPickup, StrongBox<bool>>();
 
+        // 每个角色上一次结算后的最终最大生命值，只补真正新增的那部分。
+        private static readonly ConditionalWeakTable<CharacterBody, StrongBox<float>> LastMaxHealth =
+            new ConditionalWeakTable<CharacterBody, StrongBox<float>>();
+
         private static bool _iconResolved;
         private static bool _grantedLogged;
         private static bool _statsLogged;
@@ -598,6 +602,7 @@ namespace MidaRo
                 var stacks = __instance.GetBuffCount(_buffIndex);
                 if (stacks <= 0)
                 {
+                    LastMaxHealth.Remove(__instance);
                     return;
                 }
                 var cap = MaxStacksValue();
@@ -607,6 +612,8 @@ namespace MidaRo
                 }
 
                 var oldMax = __instance.maxHealth;
+                var lastMax = LastMaxHealth.GetOrCreateValue(__instance);
+                var previousMax = lastMax.Value;
                 // Example: maxHealth 500, HealthPercentPerStack 1, 3 stacks gives 500 × 1.03 =
                 // 515. A percent of 0 gives newMax == oldMax, so the health write is skipped.
                 var newMax = oldMax * (1f + HealthPercentPerStack() / 100f * stacks);
@@ -615,11 +622,11 @@ namespace MidaRo
                 {
                     healthChanged = true;
                     var health = __instance.healthComponent;
-                    if (health != null)
+                    if (health != null && NetworkServer.active)
                     {
                         // Example: going from 500 to 515 heals 15, so the current-health fraction
                         // does not drop when the cap rises.
-                        var grow = newMax - oldMax;
+                        var grow = newMax - Mathf.Max(oldMax, previousMax);
                         if (grow > 0f)
                         {
                             // 新增的最大生命值立刻生效，和升级/珍珠一样是直接补上的。
@@ -632,6 +639,8 @@ namespace MidaRo
                         }
                     }
                 }
+
+                lastMax.Value = __instance.maxHealth;
 
                 // The armor bonus is flat, so it does not scale with level. Example: 2.5 per stack
                 // × 4 stacks = +10 armor. A value of 0 or less skips the write.
