@@ -94,7 +94,7 @@ namespace MidaRo
         /// </summary>
         private static float TargetHealthPercent()
         {
-            return (null != _healthPercent) ? _healthPercent.Value / 100f : 75f;
+            return (null != _healthPercent) ? _healthPercent.Value / 100f : 0.75f;
         }
 
         public static void Init(ConfigFile config, ManualLogSource log)
@@ -394,12 +394,12 @@ namespace MidaRo
             // NaN compares false here, so an uncaptured original prints only the configured
             // percent, with no arrow.
             string damage = (0f < _originalDamageCoefficient)
-                ? (_originalDamageCoefficient * 100f).ToString("0") + "% → " + _damagePercent.Value.ToString("0") + "%"
-                : _damagePercent.Value.ToString("0") + "%";
+                ? (_originalDamageCoefficient * 100f).ToString("0") + "% → " + ((null == _damagePercent) ? 900f : _damagePercent.Value).ToString("0") + "%"
+                : ((null == _damagePercent) ? 900f : _damagePercent.Value).ToString("0") + "%";
 
             string self = (0f < _originalHealthCost)
-                ? (_originalHealthCost * 100f).ToString("0") + "% → " + _selfDamagePercent.Value.ToString("0") + "%"
-                : _selfDamagePercent.Value.ToString("0") + "%";
+                ? (_originalHealthCost * 100f).ToString("0") + "% → " + ((null == _selfDamagePercent) ? 25f : _selfDamagePercent.Value).ToString("0") + "%"
+                : ((null == _selfDamagePercent) ? 25f : _selfDamagePercent.Value).ToString("0") + "%";
 
             Log(LogLevel.Info, "种子大炮已生效：伤害 " + damage + "，自伤 " + self);
         }
