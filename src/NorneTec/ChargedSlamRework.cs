@@ -7,7 +7,6 @@ using EntityStates;
 using HarmonyLib;
 using RoR2;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace NorneTec
 {
@@ -197,9 +196,8 @@ namespace NorneTec
             try
             {
                 if (!AfterUtility() || !__result || __instance == null) return;
-                if (!NetworkServer.active) return;                                      // 只在服务器做
                 CharacterBody body = __instance.characterBody;
-                if (body == null || body.skillLocator == null || body.skillLocator.utility != __instance) return;
+                if (body == null || !body.hasEffectiveAuthority || body.skillLocator == null || body.skillLocator.utility != __instance) return;   // 只在有权限的一端做
                 if (IsMeridiansWill(__instance)) return;                                // 子午线意志在 MeridiansWillTeleport.OnEnter 里开窗口（传送才算激活）
                 bool falseSon = IsFalseSon(body);
                 OpenWindow(body);
@@ -215,9 +213,9 @@ namespace NorneTec
         {
             try
             {
-                if (!AfterUtility() || !NetworkServer.active || __instance == null) return;
+                if (!AfterUtility() || __instance == null) return;
                 CharacterBody body = GetBody(__instance);
-                if (body == null) return;
+                if (body == null || !body.hasEffectiveAuthority) return;
                 OpenWindow(body);
                 if (IsFalseSon(body) && Time.time - _lastWindowLogAt >= 3f) { _lastWindowLogAt = Time.time; Log(BepInEx.Logging.LogLevel.Info, "子午线意志已释放（传送）：接下来 " + WindowSeconds().ToString("0.##") + " 秒内 M1 = 蓄力重击（只能用一次）。"); }
             }
@@ -253,9 +251,9 @@ namespace NorneTec
         {
             try
             {
-                if (!AfterUtility() || !NetworkServer.active || __instance == null || ClubSwing3Type == null) return;
+                if (!AfterUtility() || __instance == null || ClubSwing3Type == null) return;
                 CharacterBody body = GetBody(__instance);
-                if (body == null) return;
+                if (body == null || !body.hasEffectiveAuthority) return;
                 int id = body.GetInstanceID();
                 float until;
                 if (!PendingUntil.TryGetValue(id, out until) || Time.time > until) return;
@@ -300,7 +298,7 @@ namespace NorneTec
         {
             try
             {
-                if (!AutoRelease() || !NetworkServer.active || __instance == null) return true;
+                if (!AutoRelease() || __instance == null) return true;
                 if (ChargeGetter == null) return true;
                 if (Convert.ToSingle(ChargeGetter.Invoke(__instance, null)) < 0.999f) return false;   // 还没蓄满：继续蓄（松手也不会取消）
                 EntityStateMachine mach = OuterField.GetValue(__instance) as EntityStateMachine;
