@@ -128,9 +128,9 @@ namespace NorneTec
             {
                 // OR keeps the flags already set and only adds Stun1s; running it twice on the
                 // same blast changes nothing.
-                var dt = (DamageType)__instance.damageType;
-                dt |= DamageType.Stun1s;
-                __instance.damageType = (DamageTypeCombo)dt;
+                var dt = __instance.damageType;
+                dt.damageType |= DamageType.Stun1s;
+                __instance.damageType = dt;
 
                 if (!_logged)
                 {
