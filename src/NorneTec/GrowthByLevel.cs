@@ -202,8 +202,8 @@ namespace NorneTec
         }
 
         /// <summary>
-        /// This postfix runs whether or not GrowthForceSpecialStock is on. That option only
-        /// controls isLaserBurstAvailable in UpdatePrefix.
+        /// When GrowthForceSpecialStock is off, this postfix leaves the original stock alone
+        /// unless isLaserBurstAvailable is set.
         /// </summary>
         private static void UpdateSpecialSkillPostfix(object __instance, bool __0)
         {
@@ -216,6 +216,11 @@ namespace NorneTec
                 object bodyValue = CharacterBodyField != null ? CharacterBodyField.GetValue(__instance) : null;
                 RoR2.CharacterBody body = bodyValue as RoR2.CharacterBody;
                 if (body == null)
+                {
+                    return;
+                }
+                if (!ForceSpecialStock() && IsLaserBurstAvailableField != null
+                    && !Convert.ToBoolean(IsLaserBurstAvailableField.GetValue(__instance)))
                 {
                     return;
                 }
