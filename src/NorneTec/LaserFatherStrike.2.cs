@@ -269,15 +269,15 @@ namespace NorneTec
         private static void FireWithLunarRuin(RoR2.Projectile.FireProjectileInfo info)
         {
             RoR2.Projectile.ProjectileDamage pd = _childProjectilePrefab.GetComponent<RoR2.Projectile.ProjectileDamage>();
-            DamageType oldType = DamageType.Generic;
+            DamageTypeCombo oldType = (DamageTypeCombo)DamageType.Generic;
             bool patched = false;
             if (pd != null)
             {
-                oldType = (DamageType)pd.damageType;
+                oldType = pd.damageType;
                 // The LunarRuin bit is OR-ed onto the shared prefab only for the duration of the
                 // FireWithProc call. The finally block restores the old value even if firing
                 // throws, so other users of the prefab never see the extra bit.
-                pd.damageType = oldType | DamageType.LunarRuin;
+                pd.damageType = oldType | (DamageTypeCombo)DamageType.LunarRuin;
                 patched = true;
             }
             try
@@ -286,9 +286,9 @@ namespace NorneTec
             }
             finally
             {
-                // The restore goes through DamageType and back to DamageTypeCombo. Any parts of
-                // the combo that a plain DamageType cannot hold are not carried back.
-                if (patched) pd.damageType = (DamageTypeCombo)oldType;
+                // The restore writes back the whole saved DamageTypeCombo, so every part of the
+                // combo is carried back.
+                if (patched) pd.damageType = oldType;
             }
         }
 
