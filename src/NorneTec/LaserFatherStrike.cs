@@ -430,15 +430,17 @@ namespace NorneTec
         private static void FireWithLunarRuin(FireProjectileInfo info)
         {
             var damage = _childProjectilePrefab.GetComponent<ProjectileDamage>();
-            var originalType = DamageType.Generic;
+            var originalType = default(DamageTypeCombo);
             var tampered = false;
             if (damage != null)
             {
-                originalType = (DamageType)damage.damageType;
+                originalType = damage.damageType;
+                var combo = originalType;
+                combo.damageType |= LunarRuinDamageType;
                 // The LunarRuin bit is ORed onto the flags the prefab already has, so its existing
                 // damage types stay on our strike. Together with FireWithProc the order is: flag
                 // on, proc and name swapped, fire, proc and name restored, flag restored.
-                damage.damageType = (DamageTypeCombo)(originalType | LunarRuinDamageType);
+                damage.damageType = combo;
                 tampered = true;
             }
 
@@ -450,7 +452,7 @@ namespace NorneTec
             {
                 if (tampered)
                 {
-                    damage.damageType = (DamageTypeCombo)originalType; // 还原，别影响月之尖桩
+                    damage.damageType = originalType; // 还原，别影响月之尖桩
                 }
             }
         }

@@ -64,6 +64,7 @@ namespace RallaTra.Tests
                 SkillCatalog.Init();
 
                 LightningPrefab = new GameObject("LunarStakeLightning", typeof(ProjectileController), typeof(ProjectileDamage));
+                LightningPrefab.GetComponent<ProjectileDamage>().damageType = DamageTypeCombo.GenericSecondary;
                 SpikePrefab = new GameObject("LunarSpikeProjectile", typeof(ProjectileController), typeof(LunarStakesLightningController));
                 SpikePrefab.GetComponent<LunarStakesLightningController>().childProjectilePrefab = LightningPrefab;
                 ProjectileCatalog.Register(SpikePrefab);
@@ -373,6 +374,7 @@ namespace RallaTra.Tests
             Assert.Equal(2, Strikes(body));
             Assert.Equal(enemy.transform.position, strike.transform.position);
             Assert.Equal(DamageType.LunarRuin, strike.GetComponent<ProjectileDamage>().damageType.damageType & DamageType.LunarRuin);
+            Assert.Equal(DamageTypeCombo.GenericSecondary, Content.LightningPrefab.GetComponent<ProjectileDamage>().damageType); // the spikes' own lightning is left whole
             Assert.Equal("LunarStakeLightning", Content.LightningPrefab.name);
             Assert.Equal(0f, strike.procCoefficient);
 
