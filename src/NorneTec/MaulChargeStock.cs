@@ -10,7 +10,6 @@ using RoR2;
 using RoR2.Skills;
 using RallaTra.Shared;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace NorneTec
 {
@@ -305,9 +304,9 @@ namespace NorneTec
         // 0 层时把它指向普通挥击 OverheadClubSwing。
         public static bool GetNextStateAuthorityPrefix(object __instance, ref EntityState __result)
         {
-            // Server only. On clients, when disabled, or on any early return, the original method
-            // picks the next state.
-            if (!Enabled() || !NetworkServer.active || __instance == null)
+            // Runs wherever the state has authority. When disabled, or on any early return, the
+            // original method picks the next state.
+            if (!Enabled() || __instance == null)
             {
                 return true;
             }
@@ -351,8 +350,8 @@ namespace NorneTec
         // 如果进入时可用层数已经为 0，就把下一个状态换成普通挥击。
         public static void ClubSwing3OnEnterPostfix(object __instance)
         {
-            // Server only, as in the prefix, so the deduction happens once, on the server.
-            if (!Enabled() || !NetworkServer.active || __instance == null)
+            // Only where the body has authority, as in the prefix, so the deduction happens once.
+            if (!Enabled() || __instance == null)
             {
                 return;
             }
@@ -360,7 +359,7 @@ namespace NorneTec
             try
             {
                 var characterBody = BodyGetter != null ? BodyGetter.Invoke(__instance, null) as CharacterBody : null;
-                if (characterBody == null || !ChargedSlamRework.IsFalseSon(characterBody) || characterBody.skillLocator == null)
+                if (characterBody == null || !characterBody.hasEffectiveAuthority || !ChargedSlamRework.IsFalseSon(characterBody) || characterBody.skillLocator == null)
                 {
                     return;
                 }
