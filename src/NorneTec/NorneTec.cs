@@ -234,6 +234,11 @@ namespace NorneTec
                 if (body == null)
                     return;
 
+                // 不强制且未装备激光爆发变体时，保留原版结果。
+                if (!ForceSpecialStock() && IsLaserBurstAvailableField != null
+                    && !Convert.ToBoolean(IsLaserBurstAvailableField.GetValue(__instance)))
+                    return;
+
                 // Without the growthLevel getter, growth counts as 0, so the extra special stock
                 // is 0.
                 int growthLevel = GrowthLevelGetter != null
