@@ -520,9 +520,9 @@ namespace ObraRen
             for (int k = 0; k < keys.Count; k++)
             {
                 List<CharacterBody> list = _byOwner[keys[k]];
-                // Unity's == reports destroyed objects as null; pruning first keeps the count
-                // below true.
-                for (int i = list.Count - 1; i >= 0; i--) if (list[i] == null) list.RemoveAt(i);
+                // Unity's == reports destroyed objects as null; those and dead-but-present bodies
+                // are pruned first, which keeps the count below true.
+                for (int i = list.Count - 1; i >= 0; i--) if (list[i] == null || (list[i].healthComponent != null && !list[i].healthComponent.alive)) list.RemoveAt(i);
                 int target = CapFor(keys[k], list);
                 while (list.Count > target)
                 {

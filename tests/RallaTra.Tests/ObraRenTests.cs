@@ -513,7 +513,15 @@ namespace RallaTra.Tests
             Tick();
             List<CharacterBody> now = WalkerTurrets().Except(before).ToList();
             Assert.Equal(3, now.Count);
-            Destroy(now.Cast<Component>().Append(engineer).ToArray());
+
+            // A dying turret still standing is replaced, and the cap spares the live ones.
+            now[1].healthComponent.health = 0f;
+            Tick();
+            UnityEngine.Object.DestroyQueued();
+            List<CharacterBody> after = WalkerTurrets().Except(before).ToList();
+            Assert.True(now[0] != null && now[2] != null);
+            Assert.Equal(3, after.Count(t => t.healthComponent.alive));
+            Destroy(after.Cast<Component>().Append(engineer).ToArray());
         }
 
         [Fact]
