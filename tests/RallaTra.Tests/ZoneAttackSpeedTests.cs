@@ -1,3 +1,4 @@
+using EntityStates.Huntress;
 using RoR2;
 using RoR2.Projectile;
 using UnityEngine;
@@ -32,6 +33,17 @@ namespace RallaTra.Tests
         public void OtherZonesKeepTheirRate()
         {
             Assert.Equal(4, TicksInOneSecond("SomeOtherDotZone(Clone)", 2f));
+
+            // A zone already burning when Arrow Rain is cast is not taken for the rain's zone.
+            ProjectileDotZone burning = new GameObject("SomeOtherDotZone(Clone)").AddComponent<ProjectileDotZone>();
+            burning.fireFrequency = 4f;
+            burning.Start();
+            CharacterBody huntress = TestKit.Body("HuntressBody(Clone)");
+            huntress.attackSpeed = 2f;
+            TestKit.Enter(huntress, new ArrowRain()).DoFireArrowRain();
+            for (int i = 0; i < 55; i++) burning.FixedUpdate(); // 1.1 s
+            Time.time += 2f; // the cast window closes
+            Assert.Equal(4, burning.ticksFired);
         }
     }
 }

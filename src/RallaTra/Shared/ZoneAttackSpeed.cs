@@ -52,6 +52,7 @@ namespace RallaTra.Shared
 		private static float _drillPendingUntil = -1f;
 		private static float _arrowRainPendingSpeed;
 		private static float _drillPendingSpeed;
+		private static bool _zoneStarting;
 
 		public static void Init(ConfigFile config, ManualLogSource log)
 		{
@@ -151,7 +152,9 @@ namespace RallaTra.Shared
 		// 信号槽一（区域射弹 Start 前）：先调一次。
 		private static void Postfix_DotZoneStart(ProjectileDotZone __instance)
 		{
-			TryApply(__instance);
+			_zoneStarting = true;
+			try { TryApply(__instance); }
+			finally { _zoneStarting = false; }
 		}
 
 		// 信号槽二（每帧 FixedUpdate 前）：从基础频率重采样到目标——攻速变化直接跟随
@@ -185,9 +188,10 @@ namespace RallaTra.Shared
 
 				// attackSpeed 先取施法记录，取不到再从射弹 owner body 读。
 				float attackSpeed = 0f;
-				// The cast-window fallback runs only when the name matched nothing. If both
-				// windows are open, arrow rain wins.
-				if (!arrowRain && !drill)
+				// The cast-window fallback runs only when the name matched nothing, and only for a
+				// zone that is starting now or was already adjusted. If both windows are open,
+				// arrow rain wins.
+				if (!arrowRain && !drill && (_zoneStarting || _baseFrequency.ContainsKey(zone.GetInstanceID())))
 				{
 					float now = Time.time;
 					if (_arrowRainEnabled.Value && now <= _arrowRainPendingUntil)
