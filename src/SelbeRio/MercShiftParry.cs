@@ -343,8 +343,9 @@ namespace SelbeRio
             try
             {
                 // Returning false from a Harmony prefix skips the original method. When disabled,
-                // or on any exception, true is returned so the original runs.
+                // when not running as server, or on any exception, true is returned so the original runs.
                 if (_enabled == null || !_enabled.Value) return true;
+                if (!NetworkServer.active) return true;
                 if (!_loggedFirstFocused) { _loggedFirstFocused = true; Log(LogLevel.Info, "凝神一击：已短路原版延迟斩击 HandleHit，伤害改为技能收尾结算"); }
                 return false;
             }
