@@ -48,8 +48,8 @@ namespace SelsaNex
         private static readonly FieldInfo BlastDamageCoefficientField = AccessTools.Field(typeof(EntityStates.Croco.BaseLeap), "blastDamageCoefficient");
         private static readonly MethodInfo CharacterBodyGetter = AccessTools.PropertyGetter(typeof(EntityStates.EntityState), "characterBody");
         /// <summary>
-        /// One static buffer is shared by every ChainableLeap running in this process. It is
-        /// cleared on each OnEnter and after each landing.
+        /// One static buffer is shared by every ChainableLeap running in this process. Each sample
+        /// is tagged with its leap, whose samples are removed on its OnEnter and after its landing.
         /// </summary>
         private static readonly List<SpeedSample> _samples = new List<SpeedSample>();
         private static readonly List<HurtBox> _hurtBoxBuffer = new List<HurtBox>();
@@ -180,7 +180,7 @@ namespace SelsaNex
                         + " = " + total.ToString("0.##") + "（" + (total * 100f).ToString("0") + "%）。");
                 }
 
-                _samples.Clear(); // 落地结算完，清掉采样缓冲，下一次跳跃重新记
+                _samples.RemoveAll(s => s.owner == __instance); // 落地结算完，清掉采样缓冲，下一次跳跃重新记
 
                 if (MissSelfDamageEnabled() && MissSelfDamageFraction() > 0f)
                     ApplyMissSelfDamage(__instance);
@@ -225,6 +225,7 @@ namespace SelsaNex
             SpeedSample current;
             current.time = now;
             current.speed = CurrentSpeed(state);
+            current.owner = state;
             _samples.Add(current);
 
             // 样本数兜底封顶。
@@ -242,7 +243,7 @@ namespace SelsaNex
             float max = 0f;
             for (int i = 0; i < _samples.Count; i++)
             {
-                if (_samples[i].speed > max) max = _samples[i].speed;
+                if (_samples[i].owner == state && _samples[i].speed > max) max = _samples[i].speed;
             }
             peak = max;
             // For example, a 14 m/s peak and a 6 m/s landing give 10 m/s.
@@ -318,10 +319,10 @@ namespace SelsaNex
         // 起跳时清空上次跳跃的样本，并把爆炸倍率设成配置值。
         private static void OnEnterPostfix(object __instance)
         {
-            // There is no type check here, so the base coefficient is applied to every BaseLeap
-            // subclass, not only ChainableLeap.
-            if (__instance == null || !IsEnabled) return;
-            _samples.Clear();
+            // The base coefficient is applied only to ChainableLeap, not to other BaseLeap
+            // subclasses.
+            if (__instance == null || !IsEnabled || __instance.GetType() != typeof(EntityStates.Croco.ChainableLeap)) return;
+            _samples.RemoveAll(s => s.owner == __instance);
 
             try
             {
@@ -377,6 +378,7 @@ namespace SelsaNex
         {
             public float time;   // Time.fixedTime
             public float speed;  // CharacterMotor.velocity.magnitude
+            public object owner; // the leap state that recorded this sample
         }
     }
 }

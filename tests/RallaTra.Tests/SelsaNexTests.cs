@@ -126,16 +126,21 @@ namespace RallaTra.Tests
             croco.GetComponent<CharacterMotor>().velocity = new Vector3(10f, 0f, 0f);
             ChainableLeap leap = Enter(croco, new ChainableLeap());
             Assert.Equal(3.2f, leap.blastDamageCoefficient, 3);
+            // A second Acrid leaping at the same time while standing still gets no share of that speed.
+            ChainableLeap still = Enter(Body("CrocoBody", Vector3.zero, TeamIndex.Player), new ChainableLeap());
             leap.FixedUpdate();
+            still.FixedUpdate();
+            still.DetonateAuthority();
+            Assert.Equal(3.2f, still.blastDamageCoefficient, 3);
             leap.DetonateAuthority();
             Assert.Equal(3.2f + 0.3f * 10f, leap.blastDamageCoefficient, 3);
             Assert.Equal(90f, croco.healthComponent.health, 3);
 
-            // Another leap (not the chainable one) keeps the base coefficient and takes no self-damage.
+            // Another leap (not the chainable one) keeps its own coefficient and takes no self-damage.
             CharacterBody other = Body("CrocoBody", Vector3.zero, TeamIndex.Player);
-            BaseLeap plain = Enter(other, new BaseLeap());
+            BaseLeap plain = Enter(other, new BaseLeap { blastDamageCoefficient = 2f });
             plain.DetonateAuthority();
-            Assert.Equal(3.2f, plain.blastDamageCoefficient, 3);
+            Assert.Equal(2f, plain.blastDamageCoefficient, 3);
             Assert.Equal(100f, other.healthComponent.health);
         }
 
