@@ -469,12 +469,12 @@ namespace SolbeVan
 
         /// <summary>
         /// The buff is tried first; the bodyFlags bit is used only when no usable buff is found or
-        /// adding it fails. Resetting the release time cancels a release still pending from the
-        /// previous stop.
+        /// adding it fails. A release still pending from the previous stop is carried out first.
         /// </summary>
         private static void ApplyFallDamageImmunity()
         {
             if (!_ignoreFallDamage || _caster == null) return;
+            if (_fallBuffApplied || _bodyFlagsSaved) RestoreFallDamageImmunity();
             _fallImmunityBody = _caster;
             _fallImmunityReleaseAt = 0f;
             if (TryAddFallDamageBuff()) return;

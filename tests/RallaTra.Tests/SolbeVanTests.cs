@@ -612,6 +612,17 @@ namespace RallaTra.Tests
             Module.FixedTick();
             Assert.False(caster.HasBuff(GlobalEventManager.IgnoreFallDamage));
 
+            // Another caster's stop begun while this release is pending leaves no immunity behind.
+            CharacterBody next = Railgunner();
+            PressPolarField(caster);
+            TimeStop.End();
+            PressPolarField(next);
+            TimeStop.End();
+            Time.unscaledTime += 2.1f;
+            Module.FixedTick();
+            Assert.False(caster.HasBuff(GlobalEventManager.IgnoreFallDamage));
+            Assert.False(next.HasBuff(GlobalEventManager.IgnoreFallDamage));
+
             using (With("PolarField", "IgnoreFallDamage", false))
             {
                 PressPolarField(caster);
