@@ -178,6 +178,10 @@ namespace SolbeVan
             // A source counts as moving if its position changed since the last check, or is simply
             // nonzero. A looping clip that wrapped back to exactly 0 would count as stalled.
             bool progressed = src != null && src.isPlaying && (samples != _lastSamples || samples != 0);
+            // A non-looping clip that already played to its end stops by itself and is not silent.
+            bool finished = !progressed && src != null && !src.loop && !src.isPlaying && src.clip != null
+                && (_lastSamples > 0 || src.clip.length <= 0.6f);
+            if (finished) return;
 
             if (Diagnostics)
                 Log(LogLevel.Info, "「极性力场」音效检查：Unity AudioSource，isPlaying="
