@@ -329,6 +329,8 @@ namespace SolbeVan
 
             AudioSource src = _source;
             int samples = src == null ? 0 : src.timeSamples;
+            // A one-shot clip that was seen moving and has now stopped has simply finished.
+            if (src != null && !src.loop && !src.isPlaying && _lastSamples != 0) return;
             // The source counts as playing when its position moved since the last check or is
             // anywhere but 0. A source that reports isPlaying but stays at sample 0 is treated as
             // silent.
