@@ -546,7 +546,7 @@ namespace SparkleCaptainTweaks
                 Log(LogLevel.Warning, "肾上腺素：找不到 RoR2Content.Buffs.WarCryBuff，战吼未给予。");
                 return;
             }
-            body.AddTimedBuff(warCry, duration);
+            body.AddTimedBuffAuthority(warCry.buffIndex, duration);
             Log(LogLevel.Info, "肾上腺素：给予 " + duration.ToString("0.##") + " 秒原版战吼（WarCryBuff：+100% 攻速 / +50% 移速）。");
         }
 
