@@ -316,10 +316,11 @@ namespace SparkleCaptainTweaks
                 for (int i = 0; i < list.Count; i++)
                 {
                     DroneRecord record = list[i];
-                    // A record counts unless its drone has been seen alive and is now dead.
+                    // A record counts unless it is waiting to respawn, or its drone has been seen
+                    // alive and is now dead.
                     // Example: 2 beacons, one drone alive and one confirmed dead gives 1 < 2, so a
                     // spawn is allowed.
-                    if (!record.HasBeenAlive || !IsDead(record.Master))
+                    if (record.RespawnAt < 0f && (!record.HasBeenAlive || !IsDead(record.Master)))
                     {
                         liveDrones++;
                     }

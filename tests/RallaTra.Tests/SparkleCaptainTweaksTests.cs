@@ -275,6 +275,23 @@ namespace RallaTra.Tests
             Assert.Single(drones);
             Assert.Same(captain, drones[0].minionOwnership.ownerMaster);
             Assert.Equal(new Vector3(5600f, 1f, 0f), drones[0].transform.position);
+
+            // The drone has no body before any check sees it alive: once the delay is up the beacon sends another.
+            Run before = Run.instance;
+            Run.instance = new GameObject("Run").AddComponent<Run>();
+            try
+            {
+                MonoBehaviour manager = GameObject.Find("SST_CaptainSupplyDroneRespawnManager").GetComponent<SparkleCaptainTweaks.CaptainSupplyDroneRespawnManager>();
+                Time.time += 2.1f;
+                manager.RunFrameMessage("Update");
+                Time.time += 15.1f;
+                manager.RunFrameMessage("Update");
+                Assert.Equal(2, Object.FindObjectsOfType<CharacterMaster>().Count(m => m.name == "DroneBackupMaster(Clone)"));
+            }
+            finally
+            {
+                Run.instance = before;
+            }
         }
 
         // ---- Defense matrix ranged reduction ----
