@@ -75,10 +75,16 @@ namespace SparkleLoaderTweaks
 
         internal static void Tick()
         {
-            // Turning this off at runtime only stops further writes. It does not restore the
-            // cached base.
+            // Turning this off at runtime stops further writes and puts the cached base back
+            // if the field still holds our last write.
             if (!Enabled)
             {
+                if (_knockbackField != null && _base > 0f
+                    && Math.Abs((float)_knockbackField.GetValue(null) - _lastWritten) <= 0.001f)
+                {
+                    _knockbackField.SetValue(null, _base);
+                    _lastWritten = _base;
+                }
                 return;
             }
 
@@ -95,9 +101,8 @@ namespace SparkleLoaderTweaks
                 }
 
                 float current = (float)_knockbackField.GetValue(null);
-                // With multiplier 0 the field is written to 0, and every later Tick stops here
-                // without rewriting it.
-                if (current <= 0f)
+                // A value of 0 or less stops here unless it is our own last write.
+                if (current <= 0f && !(_base > 0f && Math.Abs(current - _lastWritten) <= 0.001f))
                 {
                     return;
                 }

@@ -108,6 +108,26 @@ namespace RallaTra.Tests
         {
             Tick();
             Assert.Equal(0f, SwingZapFist.selfKnockback);
+
+            // Raised from 0 at runtime the multiplier takes effect; switched off, the game's value is back.
+            ConfigEntry<float> multiplier = Config.Bind("辅助技能.雷电铁手套", "SelfKnockbackMultiplier", 0f, "");
+            ConfigEntry<bool> enabled = Config.Bind("辅助技能.雷电铁手套", "NoSelfKnockback", true, "");
+            try
+            {
+                multiplier.Value = 0.5f;
+                Tick();
+                Assert.Equal(3500f, SwingZapFist.selfKnockback);
+                enabled.Value = false;
+                Tick();
+                Assert.Equal(7000f, SwingZapFist.selfKnockback);
+            }
+            finally
+            {
+                multiplier.Value = 0f;
+                enabled.Value = true;
+                Tick();
+            }
+            Assert.Equal(0f, SwingZapFist.selfKnockback);
         }
 
         [Fact]
