@@ -180,7 +180,7 @@ namespace ValvaRen
     private static void IncreaseHitEnd() => _suppressVanillaTranquility = false;
 
     /// <summary>IncrementChakraGateServer 的 Prefix：true = 放行；原版爆裂掌路径发放的那一层触发时拦掉。</summary>
-    private static bool IncrementChakraGateServerPrefix() => !_suppressVanillaTranquility;
+    private static bool IncrementChakraGateServerPrefix() => !_suppressVanillaTranquility || !_tranquilityOnAnyHit.Value;
 
     /// <summary>ApplyDamageToEnemy 的 Postfix：掌打中了目标后登记拉力目标并发一层宁静。</summary>
     private static void ApplyDamageToEnemyPostfix(object __instance, object[] __args)
@@ -209,7 +209,7 @@ namespace ValvaRen
       }
 
       // This runs even when no victim was found. GrantTranquility then returns at once.
-      GrantTranquility(__instance, victim);
+      if (_tranquilityOnAnyHit.Value) GrantTranquility(__instance, victim);
     }
 
     /// <summary>服务器端发一层宁静，每发掌只发一次。</summary>
