@@ -309,7 +309,7 @@ namespace ValvaRen
         internal static void ConfigureLikeUnseenHand(Component radial, Transform center, TeamFilter teamFilter)
         {
             if (radial == null) return;
-            SetValue(_rfTransformProp, radial, center, null);
+            if (_rfTransformProp != null && _rfTransformProp.CanWrite) SetValue(_rfTransformProp, radial, center, null);
             SetValue(_rfTeamProp, radial, teamFilter, null);
             // Radius() must run before ForceMagnitude(). Radius() triggers LookupSource, and
             // ForceMagnitude() only reads the copied force without looking it up.
