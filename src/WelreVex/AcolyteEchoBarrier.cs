@@ -273,7 +273,7 @@ namespace WelreVex
         private static void Convert(CharacterBody body)
         {
             HealthComponent hc = body.healthComponent;
-            if (hc == null || !hc.alive) return;
+            if (!NetworkServer.active || hc == null || !hc.alive) return;
             float fullHealth = hc.fullHealth;
             if (fullHealth <= 0f) return;
             float floorHealth = fullHealth * HealthFloorFraction;
