@@ -78,17 +78,22 @@ namespace SparkleLoaderTweaks
         }
         private static float Multiplier()
         {
-            // Negative multipliers clamp to 0. With 0 the target becomes 0; later ticks then read
-            // 0 and stop at the cur <= 0 check.
+            // Negative multipliers clamp to 0.
             return _multiplier == null ? 2f : Math.Max(0f, _multiplier.Value);
         }
 
         /// <summary>由 LoaderModule.Tick() 每帧调用。幂等。</summary>
         internal static void Tick()
         {
-            // When disabled, a value written earlier is left in place.
+            // When disabled, the cached base is put back if the field still holds our last write.
             if (!Enabled)
             {
+                if (_coefficientField != null && _base > 0f
+                    && Math.Abs((float)_coefficientField.GetValue(null) - _lastWritten) <= 0.0001f)
+                {
+                    _coefficientField.SetValue(null, _base);
+                    _lastWritten = _base;
+                }
                 return;
             }
             try
@@ -107,9 +112,9 @@ namespace SparkleLoaderTweaks
                 // logs it.
                 float cur = (float)_coefficientField.GetValue(null);
 
-                if (cur <= 0f)
+                if (cur <= 0f && !(_base > 0f && Math.Abs(cur - _lastWritten) <= 0.0001f))
                 {
-                    // 读到 0 或负数时不写回。
+                    // 读到 0 或负数时不写回（除非是本模组上次写入的）。
                     return;
                 }
                 // 当前值不是本模组上次写入的，就当作原版基准。

@@ -138,9 +138,16 @@ namespace RallaTra.Tests
             {
                 Tick();
                 Assert.Equal(0.3f, BaseSwingChargedFist.velocityDamageCoefficient, 4);
+                multiplier.Value = 0f;
+                Tick();
                 multiplier.Value = 2f;
                 Tick();
                 Assert.Equal(0.6f, BaseSwingChargedFist.velocityDamageCoefficient, 4);
+                With(Config.Bind("辅助技能.铁手套速度伤害", "Enabled", true, ""), false, () =>
+                {
+                    Tick();
+                    Assert.Equal(0.3f, BaseSwingChargedFist.velocityDamageCoefficient, 4);
+                });
             }
             finally
             {
