@@ -385,9 +385,10 @@ namespace NorneTec
 
         private static void CancelCharge(object state)
         {
-            // Runs only on the server. Returning the state machine to its main state drops the
-            // held charge.
-            if (!NetworkServer.active || OuterField == null)
+            // Runs only where the body has authority. Returning the state machine to its main
+            // state drops the held charge.
+            var body = GetBody(state);
+            if (body == null || !body.hasEffectiveAuthority || OuterField == null)
             {
                 return;
             }
