@@ -186,7 +186,7 @@ namespace BanditSmokeBombSpeed
             // 弹道偏移：最小 / 最大散布与俯仰 / 偏航缩放一起按倍率缩小
             if (RifleSpreadMultiplier != null)
             {
-                float scale = RifleSpreadMultiplier.Value;
+                float scale = (float)Math.Sqrt(RifleSpreadMultiplier.Value);
                 bulletAttack.minSpread      *= scale;
                 bulletAttack.maxSpread      *= scale;
                 bulletAttack.spreadPitchScale *= scale;
