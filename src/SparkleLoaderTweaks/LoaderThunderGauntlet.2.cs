@@ -62,9 +62,14 @@ namespace SparkleLoaderTweaks
 
         internal static void Tick()
         {
-            // Switching this off returns here without writing the base back, so the field keeps
-            // the last value written.
-            if (!Enabled) return;
+            // Switching this off puts the cached base back if the field still holds our last write.
+            if (!Enabled)
+            {
+                if (_knockbackField != null && _base > 0f
+                    && Math.Abs((float)_knockbackField.GetValue(null) - _lastWritten) <= 0.001f)
+                { _knockbackField.SetValue(null, _base); _lastWritten = _base; }
+                return;
+            }
             try
             {
                 if (_knockbackField == null)
@@ -74,9 +79,8 @@ namespace SparkleLoaderTweaks
                 }
 
                 float cur = (float)_knockbackField.GetValue(null);
-                // With multiplier 0 the written value is 0, so every later tick stops here, and
-                // that 0 is never taken as a new base.
-                if (cur <= 0f) return;
+                // A value of 0 or less stops here unless it is our own last write.
+                if (cur <= 0f && !(_base > 0f && Math.Abs(cur - _lastWritten) <= 0.001f)) return;
 
                 // 当前值不是自己上次写入的：记下来当作「原版值」（之后倍率都乘这个，而不是乘当前已被改过的值）。
                 if (Math.Abs(cur - _lastWritten) > 0.001f)
