@@ -104,12 +104,9 @@ namespace BelvoLia
                 if (CritOnly && !__instance.crit)
                     return;
 
-                // The combo is reduced to its plain DamageType flags here, and any other parts of
-                // the combo are not carried back on the assignment below.
-                DamageType damageType = (DamageType)__instance.damageType;
-                damageType &= ~DamageType.IgniteOnHit;
-                damageType |= DamageType.Stun1s;
-                __instance.damageType = (DamageTypeCombo)damageType;
+                // Only the combo's DamageType flags change; its other parts are kept.
+                __instance.damageType.damageType &= ~DamageType.IgniteOnHit;
+                __instance.damageType.damageType |= DamageType.Stun1s;
 
                 if (!_logged)
                 {
