@@ -273,26 +273,24 @@ namespace BanditSmokeBombSpeed
         private static void OnHitEnemy(On.RoR2.GlobalEventManager.orig_OnHitEnemy orig, GlobalEventManager self,
                                        DamageInfo damageInfo, GameObject victim)
         {
-            DamageInfo info = damageInfo;
             try
             {
                 // Must run before orig, or vanilla has already applied the crit bleed by the time
                 // the bit is removed.
                 if (ShouldSuppressBleed(damageInfo))
                 {
-                    info.damageType = StripSuperBleed(damageInfo.damageType);
+                    damageInfo.damageType = StripSuperBleed(damageInfo.damageType);
                 }
             }
             catch (Exception e)
             {
                 Log(LogLevel.Warning, "剥离出血标记时出错（已忽略）：" + e.Message);
-                info = damageInfo;
             }
 
             // Vanilla runs with the possibly stripped damage type, and the extra bleed is judged
             // afterwards. Stripping happens only on crits and the extra bleed only on non-crits,
             // so the strip never hides a hit that the second step would handle.
-            orig(self, info, victim);
+            orig(self, damageInfo, victim);
 
             try
             {

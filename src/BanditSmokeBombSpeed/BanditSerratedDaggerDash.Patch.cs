@@ -275,13 +275,13 @@ namespace BanditSmokeBombSpeed
         /// </summary>
         private static float DistanceFor(CharacterBody body, float moveSpeed)
         {
-            float mercDistance;
+            float distance;
             // A baseline of 2 m per point at move speed 7 gives 7 × 2 × 0.5 = 7 m; × 1.25 = 8.75
             // m.
             if (MatchMerc && _mercDistancePerMoveSpeed > 0f)
             {
                 // 每 1 点移动速度折合的盲目突击距离 × 当前移速 × 0.5 = 盲目突击这一次距离的一半
-                mercDistance = moveSpeed * _mercDistancePerMoveSpeed * 0.5f;
+                distance = moveSpeed * _mercDistancePerMoveSpeed * 0.5f;
             }
             else
             {
@@ -289,10 +289,10 @@ namespace BanditSmokeBombSpeed
                 // FallbackDistance. With 6 m at base 7 and current speed 10.5, the dash is 9 m,
                 // then × 1.25 = 11.25 m.
                 float baseMoveSpeed = body.baseMoveSpeed > 0f ? body.baseMoveSpeed : moveSpeed;
-                mercDistance = moveSpeed * (FallbackDistance / baseMoveSpeed);
+                distance = moveSpeed * (FallbackDistance / baseMoveSpeed);
             }
 
-            return mercDistance * DistanceMultiplier;
+            return distance * DistanceMultiplier;
         }
 
         // ---------------- 方向解析 ----------------

@@ -92,7 +92,7 @@ namespace BanditSmokeBombSpeed
                 MethodInfo postfix = AccessTools.Method(typeof(BanditSecondaryTweak), "MarkBladeOverlapAttack");
                 harmony.Patch(target, null, new HarmonyMethod(postfix));
                 Log(LogLevel.Info, "补丁已挂载：SlashBlade.AuthorityModifyOverlapAttack <- MarkBladeOverlapAttack（锯齿匕首识别位）");
-                Log(LogLevel.Info, "锯齿匕首识别位 = FREE_SLOT(0x" + 1048576u.ToString("X") + ")，对照 0x1000 = " + OccupiedFlag.ToString() + "（不能拿它当空位用）。");
+                Log(LogLevel.Info, "锯齿匕首识别位 = FREE_SLOT(0x" + ((uint)BladeMarker).ToString("X") + ")，对照 0x1000 = " + OccupiedFlag.ToString() + "（不能拿它当空位用）。");
             }
             catch (Exception ex)
             {

@@ -431,7 +431,7 @@ namespace BanditSmokeBombSpeed
             {
                 // ResetCooldownsOnKill 是否打上，交给 DetonateKillReset 决定。
                 // 打上后，游戏在 OnCharacterDeath 里检测到该标记，就会对攻击者调用 ResetSkills()。
-                RoR2.DamageInfo chill = new RoR2.DamageInfo
+                RoR2.DamageInfo detonation = new RoR2.DamageInfo
                 {
                     damage = baseDamage,
                     attacker = attacker,
@@ -446,10 +446,10 @@ namespace BanditSmokeBombSpeed
                 bool resetKills = DetonateKillReset != null && DetonateKillReset.Value;
                 // Generic leaves the detonation without the marker bit and without
                 // ResetCooldownsOnKill, so it can never pass IsLightsOutHit.
-                chill.damageType = resetKills ? DamageType.ResetCooldownsOnKill : DamageType.Generic;
-                chill.procChainMask = default(ProcChainMask);
+                detonation.damageType = resetKills ? DamageType.ResetCooldownsOnKill : DamageType.Generic;
+                detonation.procChainMask = default(ProcChainMask);
 
-                victimHealth.TakeDamage(chill);
+                victimHealth.TakeDamage(detonation);
             }
             finally
             {

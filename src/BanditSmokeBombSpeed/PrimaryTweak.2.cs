@@ -90,8 +90,7 @@ namespace BanditSmokeBombSpeed
         {
             // 一个补丁同时照顾两把枪：它们都继承自 Bandit2FirePrimaryBase，
             // 直接补 Bandit2FirePrimaryBase.ModifyBullet 即可。
-            string constructed =
-                $"Bandit2FirePrimaryBase.ModifyBullet";
+            string targetTag = "Bandit2FirePrimaryBase.ModifyBullet";
             // Both primaries inherit ModifyBullet from this base class, so a single postfix covers
             // them; the type check in the postfix sends each to its own handler.
             MethodInfo original = AccessTools.Method(
@@ -103,18 +102,18 @@ namespace BanditSmokeBombSpeed
 
             if (original == null)
             {
-                Log(LogLevel.Error, $"补丁失败：找不到目标方法 {constructed}");
+                Log(LogLevel.Error, $"补丁失败：找不到目标方法 {targetTag}");
                 return;
             }
 
             try
             {
                 harmony.Patch(original, postfix: new HarmonyMethod(postfix));
-                Log(LogLevel.Info, $"补丁已挂载：{constructed} <- {nameof(PrimaryPostfix)}()");
+                Log(LogLevel.Info, $"补丁已挂载：{targetTag} <- {nameof(PrimaryPostfix)}()");
             }
             catch (Exception ex)
             {
-                Log(LogLevel.Error, $"补丁异常：{constructed} -- {ex.Message}");
+                Log(LogLevel.Error, $"补丁异常：{targetTag} -- {ex.Message}");
             }
         }
 
@@ -173,7 +172,7 @@ namespace BanditSmokeBombSpeed
         // ------------------------------------------------------------------
         // 轰击 = 1 颗子弹，改伤害与弹道偏移（触发系数保持原版）
         // ------------------------------------------------------------------
-        private static void ApplyRifle(Bandit2FirePrimaryBase __instance, BulletAttack bulletAttack)
+        private static void ApplyRifle(Bandit2FirePrimaryBase instance, BulletAttack bulletAttack)
         {
             if (RifleDamagePercent == null || VanillaRifleDamagePercent == null) return;
 
@@ -194,7 +193,7 @@ namespace BanditSmokeBombSpeed
             }
 
             // 开火后准星扩大造成的偏移（spreadBloomValue）也按同一倍率缩放
-            if (__instance is Bandit2FireRifle rifle)
+            if (instance is Bandit2FireRifle rifle)
             {
                 float scale = RifleSpreadMultiplier != null ? RifleSpreadMultiplier.Value : 1f;
                 // spreadBloomValue belongs to the state instance. A multiplier of 1 leaves it

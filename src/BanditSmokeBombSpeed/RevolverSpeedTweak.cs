@@ -72,8 +72,7 @@ namespace BanditSmokeBombSpeed
                 return;
             }
 
-            string constructed =
-                $"BaseSidearmState.OnEnter";
+            string targetTag = "BaseSidearmState.OnEnter";
             MethodInfo original = AccessTools.Method(
                 typeof(BaseSidearmState),
                 "OnEnter");
@@ -83,7 +82,7 @@ namespace BanditSmokeBombSpeed
 
             if (original == null)
             {
-                Log(LogLevel.Error, $"补丁失败：找不到目标方法 {constructed}");
+                Log(LogLevel.Error, $"补丁失败：找不到目标方法 {targetTag}");
                 return;
             }
 
@@ -96,11 +95,11 @@ namespace BanditSmokeBombSpeed
             try
             {
                 harmony.Patch(original, postfix: new HarmonyMethod(postfix));
-                Log(LogLevel.Info, $"补丁已挂载：{constructed} <- {nameof(OnEnterPostfix)}()");
+                Log(LogLevel.Info, $"补丁已挂载：{targetTag} <- {nameof(OnEnterPostfix)}()");
             }
             catch (Exception ex)
             {
-                Log(LogLevel.Error, $"补丁异常：{constructed} -- {ex.Message}");
+                Log(LogLevel.Error, $"补丁异常：{targetTag} -- {ex.Message}");
             }
         }
 
