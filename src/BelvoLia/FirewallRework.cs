@@ -649,7 +649,7 @@ namespace BelvoLia
             {
                 return;
             }
-            Color fallback = Color25Field.GetValue(null) is Color c ? c : Color.white;
+            Color pushedColor = Color25Field.GetValue(null) is Color c ? c : Color.white;
             foreach (var pair in Infos)
             {
                 var info = pair.Value;
@@ -661,23 +661,23 @@ namespace BelvoLia
                 {
                     continue;
                 }
-                fallback = PickColor(info.charge);
+                pushedColor = PickColor(info.charge);
                 try
                 {
                     // SetShieldColor is itself hooked, so SetShieldColorPrefix recomputes this
                     // colour from ControllerBodies before the original runs. A failing invoke is
                     // swallowed so the other controllers still get their colours.
-                    SetShieldColorMethod.Invoke(info.controller, new object[] { fallback });
+                    SetShieldColorMethod.Invoke(info.controller, new object[] { pushedColor });
                 }
                 catch (Exception)
                 {
                 }
                 // A line is logged each time the pushed colour differs from the previous push. The
                 // comparison is shared across all bodies.
-                if (!_hasPushedColor || fallback != _lastPushedColor)
+                if (!_hasPushedColor || pushedColor != _lastPushedColor)
                 {
                     _hasPushedColor = true;
-                    _lastPushedColor = fallback;
+                    _lastPushedColor = pushedColor;
                     if (!_colorLogged)
                     {
                         _colorLogged = true;

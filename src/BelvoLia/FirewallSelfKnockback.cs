@@ -14,10 +14,6 @@ namespace BelvoLia
     // 乘数 ≤ 0 时保持原版（目标状态找不到也不打补丁）。
     internal static class FirewallSelfKnockback
     {
-        /// <summary>
-        /// The 1.5 default is also hard-coded in Bind and in Multiplier, so changing it here alone
-        /// changes nothing.
-        /// </summary>
         private const string Section = "Operator";
         private const string StateName = "EntityStates.DroneTech.Weapon.FireShield";
         private const string FieldName = "selfKnockbackForce";
@@ -29,13 +25,13 @@ namespace BelvoLia
         private static bool _reported;
 
         // EntityStates.DroneTech.Weapon.FireShield.selfKnockbackForce（静态字段）
-        private static readonly Type StateType = AccessTools.TypeByName("EntityStates.DroneTech.Weapon.FireShield");
+        private static readonly Type StateType = AccessTools.TypeByName(StateName);
         /// <summary>
         /// This is null when the state type is missing. Patch then logs an error and attaches
         /// nothing, and both patch methods return early.
         /// </summary>
         private static readonly FieldInfo KnockbackField = StateType != null
-            ? AccessTools.Field(StateType, "selfKnockbackForce") : null;
+            ? AccessTools.Field(StateType, FieldName) : null;
 
         internal static void Init(ConfigFile cfg, ManualLogSource logger)
         {
@@ -43,7 +39,7 @@ namespace BelvoLia
             _multiplier = cfg.Bind(
                 Section,
                 "FirewallSelfKnockbackMultiplier",
-                1.5f,
+                DefaultMultiplier,
                 "ALT-SHIFT「FIREWALL」释放护盾时，给角色自身的反向推力（反向速度）的倍率。\n" +
                 "1.5 = 原版的 1.5 倍。1 = 保持原版；0 或负数 = 不改动。");
         }
@@ -58,7 +54,7 @@ namespace BelvoLia
         {
             // Before Init binds the entry, the 1.5 default applies, so Summary and Patch still see
             // a positive multiplier.
-            return _multiplier == null ? 1.5f : _multiplier.Value;
+            return _multiplier == null ? DefaultMultiplier : _multiplier.Value;
         }
 
         internal static void Patch(Harmony harmony)
@@ -75,7 +71,7 @@ namespace BelvoLia
                 Log(LogLevel.Error, "防火墙反向推力补丁失败：取不到 EntityStates.DroneTech.Weapon.FireShield.selfKnockbackForce。");
                 return;
             }
-            MethodInfo fire = AccessTools.Method(StateType, "FireProjectile");
+            MethodInfo fire = AccessTools.Method(StateType, MethodName);
             if (fire == null)
             {
                 Log(LogLevel.Error, "防火墙反向推力补丁失败：取不到 EntityStates.DroneTech.Weapon.FireShield.FireProjectile。");

@@ -100,7 +100,7 @@ namespace BelvoLia
             _interval = cfg.Bind(
                 Section,
                 "AutoDroneUpgradeInterval",
-                5f,
+                DefaultInterval,
                 "每多少秒视作交互了一次原版 DLC3 无人机组合站（秒）。默认 5。每次最多合成一对。");
 
             // The reflection lookups are static and resolved once, so the availability report is
@@ -185,12 +185,11 @@ namespace BelvoLia
             if (!IsUsableDrone(pair[0]) || !IsUsableDrone(pair[1])) return false;
 
             // 第一架受保护（在 doNotDestroy 集合里）时留下它升级，否则留下第二架。
-            BodyIndex tierCheck = pair[0].bodyIndex;
             // Only pair[0] is looked up. If it is not protected, it is consumed whether or not
             // pair[1] is protected. FindBestPair's busy check follows the same rule.
-            bool should = ContainsBodyIndex(DoNotDestroyField == null ? null : DoNotDestroyField.GetValue(null), tierCheck);
-            CharacterBody drone = should ? pair[0] : pair[1];   // 留下升级的那架
-            CharacterBody doomed = should ? pair[1] : pair[0];  // 被销毁的那架
+            bool keepFirst = ContainsBodyIndex(DoNotDestroyField == null ? null : DoNotDestroyField.GetValue(null), pair[0].bodyIndex);
+            CharacterBody drone = keepFirst ? pair[0] : pair[1];   // 留下升级的那架
+            CharacterBody doomed = keepFirst ? pair[1] : pair[0];  // 被销毁的那架
 
             // 被消耗的那架正在骑乘时跳过。
             if (IsBusyDrone(player.GetComponent(ControllerType), doomed)) return false;
@@ -216,7 +215,7 @@ namespace BelvoLia
 
             // _upgradeCount stops at 8. It counts logged upgrades and caps the log at eight lines,
             // not the total number of merges.
-            if (_upgradeCount < 8)
+            if (_upgradeCount < LogLimit)
             {
                 _upgradeCount++;
                 Log(LogLevel.Info,
@@ -281,8 +280,7 @@ namespace BelvoLia
                     // The cast throws if the method returns something other than an int. The catch
                     // below then switches to the fallback.
                     int tier = (int)GetDroneUpgradeTierMethod.Invoke(combiner, new object[] { body });
-                    bool pro = ContainsBodyIndex(destroyList, body.bodyIndex);
-                    candidates.Add(new DroneEntry { Body = body, PairIndex = pairIndex, Tier = tier, Protected = pro });
+                    candidates.Add(new DroneEntry { Body = body, PairIndex = pairIndex, Tier = tier, Protected = ContainsBodyIndex(destroyList, body.bodyIndex) });
                 }
 
                 // 在所有合法配对里评分，取最高分；同分取靠前。
@@ -535,7 +533,7 @@ namespace BelvoLia
         {
             // Clamped to at least 0.01 s so a zero or negative setting still gives a positive
             // wait. For example, -3 becomes 0.01.
-            return (_interval == null) ? 5f : Mathf.Max(0.01f, _interval.Value);
+            return (_interval == null) ? DefaultInterval : Mathf.Max(0.01f, _interval.Value);
         }
 
         private static void LogOnce(string message)
