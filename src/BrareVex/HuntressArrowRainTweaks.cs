@@ -97,10 +97,10 @@ namespace BrareVex
             _log.LogInfo($"补丁已挂载：ArrowRain.DoFireArrowRain <- Prefix_DoFireArrowRain() [target={doFire != null}]");
 
             // 触发系数：射弹 Start / OnEnable 之后以及每帧重叠检测之前，把箭雨射弹的触发系数写成目标值。
-            MethodInfo myStart = AccessTools.Method(typeof(ProjectileOverlapAttack), "Start");
-            harmony.Patch(myStart,
+            MethodInfo start = AccessTools.Method(typeof(ProjectileOverlapAttack), "Start");
+            harmony.Patch(start,
                 postfix: PatchMethod(nameof(Postfix_ProjectileOverlapAttackStart)));
-            _log.LogInfo($"补丁已挂载：ProjectileOverlapAttack.Start <- Postfix_ProjectileOverlapAttackStart() [target={myStart != null}]");
+            _log.LogInfo($"补丁已挂载：ProjectileOverlapAttack.Start <- Postfix_ProjectileOverlapAttackStart() [target={start != null}]");
 
             MethodInfo onEnable = AccessTools.Method(typeof(ProjectileOverlapAttack), "OnEnable");
             harmony.Patch(onEnable,
@@ -355,8 +355,8 @@ namespace BrareVex
         private static bool IsArrowRainProjectile(ProjectileOverlapAttack attack)
         {
             if (attack.gameObject == null) return false;
-            string go = attack.gameObject.name;
-            return !string.IsNullOrEmpty(go) && go.IndexOf(ProjectileName, StringComparison.Ordinal) >= 0;
+            string name = attack.gameObject.name;
+            return !string.IsNullOrEmpty(name) && name.IndexOf(ProjectileName, StringComparison.Ordinal) >= 0;
         }
 
         // ============================================================

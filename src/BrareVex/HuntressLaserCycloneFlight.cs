@@ -326,8 +326,8 @@ namespace BrareVex
                 ProjectileController pc = go != null ? go.GetComponent<ProjectileController>() : null;
                 // combo counts from 0, so +1 turns it into a layer count. combo 0 gives 5s, combo
                 // 3 gives 8s, and combo 5 or higher clamps to 10s.
-                int combo = pc != null ? pc.combo + 1 : 1;
-                float hoverSeconds = HoverDurationForLayers(combo);
+                int layers = pc != null ? pc.combo + 1 : 1;
+                float hoverSeconds = HoverDurationForLayers(layers);
                 if (_slowDurationField != null)
                 {
                     // The duration field is static, so this write applies to every SlowDown that
@@ -354,7 +354,7 @@ namespace BrareVex
                 if (_diagCount < DiagnosticCount)
                 {
                     _diagCount++;
-                    Log(LogLevel.Message, "激光旋风悬停（照搬侍僧时长）：层数 " + combo + " → 悬停 " + hoverSeconds.ToString("0.#") + "s，命中停顿已清零，期满飞回手中。");
+                    Log(LogLevel.Message, "激光旋风悬停（照搬侍僧时长）：层数 " + layers + " → 悬停 " + hoverSeconds.ToString("0.#") + "s，命中停顿已清零，期满飞回手中。");
                 }
             }
             catch (Exception e)

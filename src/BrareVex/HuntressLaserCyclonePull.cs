@@ -158,7 +158,7 @@ namespace BrareVex
                 {
                     _diagCount++;
                     Log(LogLevel.Info, "激光旋风推击：弹体进入推击阶段，combo=" + projCtrl.combo +
-                        "（消耗 " + comp.layersConsumed + " 层），力=刀速×" + (comp.layersConsumed / 2f).ToString("0.##") + "。");
+                        "（消耗 " + comp.layersConsumed + " 层），力=刀速×" + (comp.layersConsumed / ForcePerLayerDivisor).ToString("0.##") + "。");
                 }
             }
             catch (Exception ex)
@@ -357,7 +357,7 @@ namespace BrareVex
                     float layerScale = layersConsumed / ForcePerLayerDivisor;
                     // This has no upper bound, so the push grows linearly with layers. For
                     // example, 5 layers gives 2.5 × blade speed.
-                    Vector3 detectVel = bladeVel * layerScale;
+                    Vector3 pushForce = bladeVel * layerScale;
 
                     // ③ 逐帧施加力；顺手清理已死/已销毁的登记，防止集合只增不减
                     List<HealthComponent> toClear = null;
@@ -367,7 +367,7 @@ namespace BrareVex
                         // destroyed targets are collected and removed after the loop.
                         if (t == null || !t.alive) { (toClear ?? (toClear = new List<HealthComponent>())).Add(t); continue; }
 
-                        ApplyPushForce(t, detectVel);
+                        ApplyPushForce(t, pushForce);
                     }
                     if (toClear != null) for (int i = 0; i < toClear.Count; i++) _pushTargets.Remove(toClear[i]);
 
@@ -378,7 +378,7 @@ namespace BrareVex
                         log.Log(LogLevel.Info,
                             "激光旋风推击（照搬侍僧）：刀速 " + bladeVel.magnitude.ToString("0.#")
                             + " × (层数 " + layersConsumed + "/" + ForcePerLayerDivisor.ToString("0.#")
-                            + ") = 力 " + detectVel.magnitude.ToString("0.#")
+                            + ") = 力 " + pushForce.magnitude.ToString("0.#")
                             + "，当前推击目标 " + _pushTargets.Count + " 个。");
                     }
                 }

@@ -123,7 +123,7 @@ namespace BrareVex
                     _prefabPatched = true;
                     return;
                 }
-                // PassiveSkill is a struct, so this edits a copy, and line 122 has to write it
+                // PassiveSkill is a struct, so this edits a copy, and the assignment below has to write it
                 // back or nothing on the locator changes.
                 SkillLocator.PassiveSkill passive = locator.passiveSkill;
                 passive.enabled = true;
