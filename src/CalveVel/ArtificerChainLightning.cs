@@ -351,9 +351,9 @@ namespace CalveVel
                 if (!isPlasma && !isNano) return;
 
                 // 爆炸伤害 = 射弹伤害 × 爆炸伤害系数
-                float procDamage = pd.damage * __instance.blastDamageCoefficient;
+                float blastDamage = pd.damage * __instance.blastDamageCoefficient;
                 // 每跳 ≥1 点；比例默认 0.8 = 尤克里里
-                float lightningDamage = Mathf.Max(1f, procDamage * DamageRatio());
+                float lightningDamage = Mathf.Max(1f, blastDamage * DamageRatio());
                 TeamIndex team = TeamOf(ctrl);
                 // The blast radius bounds only the search for the directly hit enemy. Bounce
                 // distance comes from range.
@@ -370,7 +370,7 @@ namespace CalveVel
                     InheritCrit() ? pd.crit : false,
                     lightningDamage, radius,
                     isPlasma ? PlasmaLabel : NanoLabel,
-                    procDamage,
+                    blastDamage,
                     range, targets, electrical);
             }
             catch (Exception e)

@@ -222,8 +222,8 @@ namespace CalveVel
                     }
 
                     // 原版时长 / 新时长，用来摊薄每一跳的触发系数，让技能总触发预算不变
-                    var realDuration = changedDuration && duration > 0f ? current / duration : 1f;
-                    _procField.SetValue(null, KeepProcBudget() ? _baseProcCoefficient * realDuration : _baseProcCoefficient);
+                    var durationRatio = changedDuration && duration > 0f ? current / duration : 1f;
+                    _procField.SetValue(null, KeepProcBudget() ? _baseProcCoefficient * durationRatio : _baseProcCoefficient);
                 }
 
                 ApplyRange(__instance);

@@ -87,15 +87,15 @@ namespace CalveVel
                 return;
             }
 
-            var refreshAll = AccessTools.Method(typeof(CharacterBody), "RecalculateStats");
-            if (refreshAll == null)
+            var recalculateStats = AccessTools.Method(typeof(CharacterBody), "RecalculateStats");
+            if (recalculateStats == null)
             {
                 Log(LogLevel.Error, "喷火移速补丁失败：取不到 CharacterBody.RecalculateStats。");
                 return;
             }
 
             harmony.Patch(
-                refreshAll,
+                recalculateStats,
                 postfix: new HarmonyMethod(AccessTools.Method(typeof(ArtificerFlamethrowerSpeed), "RecalculateStatsPostfix")));
             Log(LogLevel.Info, "补丁已挂载：CharacterBody.RecalculateStats <- RecalculateStatsPostfix（喷火期间移速独立乘 " + Multiplier().ToString("0.##") + "）");
 

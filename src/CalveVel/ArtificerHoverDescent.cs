@@ -70,14 +70,14 @@ namespace CalveVel
                 return;
             }
 
-            var fixed_ = AccessTools.Method(typeof(JetpackOn), "FixedUpdate");
-            if (fixed_ == null)
+            var fixedUpdate = AccessTools.Method(typeof(JetpackOn), "FixedUpdate");
+            if (fixedUpdate == null)
             {
                 Log(LogLevel.Error, "悬浮下降补丁失败：取不到 JetpackOn.FixedUpdate。");
                 return;
             }
             harmony.Patch(
-                fixed_,
+                fixedUpdate,
                 transpiler: new HarmonyMethod(
                     AccessTools.Method(typeof(ArtificerHoverDescent), nameof(FixedUpdateTranspiler))));
             Log(LogLevel.Message, "补丁已挂载：JetpackOn.FixedUpdate <- Transpiler（悬浮下降速度 ×" + Multiplier().ToString("0.##") + "）");

@@ -168,16 +168,16 @@ namespace CalveVel
             {
                 if (!IsEnabled || __instance == null) return;
                 var comp = __instance as Component;
-                var owner2d = comp != null ? comp.gameObject : null;
-                if (owner2d == null) return;
-                var driver = owner2d.GetComponent<IonSurgePlasmaOrbDriver>();
+                var orbObject = comp != null ? comp.gameObject : null;
+                if (orbObject == null) return;
+                var driver = orbObject.GetComponent<IonSurgePlasmaOrbDriver>();
                 // Projectiles without a driver, and orbs already marked dead, pass through
                 // untouched, so ordinary plasma bolts keep their normal behaviour.
                 if (driver == null || !driver.Alive) return;   // 不是环绕球或已销毁 → 忽略
 
                 // 置 Alive=false 并销毁。
                 driver.Alive = false;
-                UnityEngine.Object.Destroy(owner2d);
+                UnityEngine.Object.Destroy(orbObject);
             }
             catch (Exception ex)
             {
@@ -410,18 +410,18 @@ namespace CalveVel
 
             // 发射前先用浪涌补等离子弹充能（最多 MaxRefillPerCast=3 层），
             // 补了几层就少生成几枚环绕球。
-            int payout = RefillPrimaryCharges(body);
+            int refilled = RefillPrimaryCharges(body);
 
             // 只在「上限 − 现存枚数」内补足本次应生成数量。
             int room = MaxOrbs() - list.Count;
             // For example, with 3 per cast, 2 charges refilled, 5 existing orbs and a cap of 6:
             // room is 1 and the spawn count is min(3−2, 1) = 1. If the refill covers the whole
             // per-cast count, nothing spawns.
-            int n = Mathf.Min(Mathf.Max(0, PerCast() - payout), room);
+            int n = Mathf.Min(Mathf.Max(0, PerCast() - refilled), room);
             if (n <= 0)
             {
                 // 没有补能且已满上限 → 本次不生成，只刷新已存在环绕球的寿命。
-                if (payout <= 0 && room <= 0)
+                if (refilled <= 0 && room <= 0)
                 {
                     for (int i = 0; i < list.Count; i++)
                     {

@@ -88,9 +88,7 @@ namespace CalveVel
 
         private static void PatchOne(Harmony harmony, Type targetType, string methodName, string patchName, string what, bool asPrefix = false)
         {
-            // Both lookups name the method with no argument types, so the second one only repeats
-            // the first.
-            MethodInfo target = AccessTools.Method(targetType, methodName) ?? AccessTools.Method(targetType, methodName, null, null);
+            MethodInfo target = AccessTools.Method(targetType, methodName);
             if (target == null)
             {
                 Log(LogLevel.Error, "攻击纳米枪：取不到 " + targetType.Name + "." + methodName + "，" + what + "不会生效。");

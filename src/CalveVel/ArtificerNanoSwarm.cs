@@ -238,11 +238,11 @@ namespace CalveVel
                 // lookup, so they never run it.
                 if (!NetworkServer.active) return;
 
-                BuffDef slow = FrostBuffDef();
-                if (slow == null) return;
+                BuffDef frost = FrostBuffDef();
+                if (frost == null) return;
 
                 // This uses the duration and stack settings as they stand at hit time.
-                body.AddTimedBuff(slow, FrostDuration(), FrostStacks());
+                body.AddTimedBuff(frost, FrostDuration(), FrostStacks());
                 if (!_frostLogged)
                 {
                     _frostLogged = true;
@@ -264,11 +264,11 @@ namespace CalveVel
             // GameObject Unity 重载的 == null 语义：inflictor 为 Unity 侧视角下的空对象（含已销毁）时返 true
             if (inflictor == null || string.IsNullOrEmpty(inflictor.name)) return false;
 
-            string prefix = _projectileName == null ? "MageIceBombProjectile" : _projectileName.Value;
+            string namePart = _projectileName == null ? "MageIceBombProjectile" : _projectileName.Value;
             // This is a case-insensitive substring match, so a name with a suffix such as
             // "(Clone)" still matches. An empty setting matches nothing.
-            if (string.IsNullOrEmpty(prefix)
-                || inflictor.name.IndexOf(prefix, StringComparison.OrdinalIgnoreCase) < 0)
+            if (string.IsNullOrEmpty(namePart)
+                || inflictor.name.IndexOf(namePart, StringComparison.OrdinalIgnoreCase) < 0)
                 return false;
 
             return (damageInfo.damageType.damageType & (DamageType)Freeze2sBit) != 0;

@@ -140,8 +140,8 @@ namespace CalveVel
             var targetPosition = Owner.transform.position + Quaternion.AngleAxis(revolveMagnitude, Vector3.up) * _orbitDirection * Radius;
             // Dividing by the speed turns the angle back into time. At 2 waves per second the 0.2
             // m bob repeats every 0.5 s, and each slot is phase-shifted by its own offset.
-            var verticalOffset = revolveMagnitude / DegreesPerSecond * SineWavesPerSecond;
-            targetPosition.y += Mathf.Cos(verticalOffset * Mathf.PI * 2f) * VerticalSineWaveOffset;
+            var wavePhase = revolveMagnitude / DegreesPerSecond * SineWavesPerSecond;
+            targetPosition.y += Mathf.Cos(wavePhase * Mathf.PI * 2f) * VerticalSineWaveOffset;
             // Easing is measured from the shared epoch, not from this orb's spawn. An orb that
             // joins more than 1 s after the epoch snaps straight to its slot.
             if (EaseInDuration > 0f && since < EaseInDuration)
