@@ -91,9 +91,9 @@ namespace EvveTor
             // DeathState 的私有 hasDied/_controller/Explode 经反射取
             Type deathStateType = typeof(EntityStates.JunkCube.DeathState);
             _hasDiedField = deathStateType.GetField("hasDied",
-                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                FL);
             _controllerField = deathStateType.GetField("_controller",
-                BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                FL);
             _explodeMethod = AccessTools.Method(deathStateType, "Explode");
 
             // Missing members only produce a warning here. Patch still installs whatever hooks it
@@ -218,8 +218,7 @@ namespace EvveTor
                     return;
                 }
 
-                object controllerObj = _controllerField.GetValue(__instance);
-                JunkCubeController controller = controllerObj as JunkCubeController;
+                JunkCubeController controller = _controllerField.GetValue(__instance) as JunkCubeController;
                 if (controller == null || controller.gameObject == null)
                 {
                     return;

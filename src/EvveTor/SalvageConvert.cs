@@ -22,7 +22,7 @@ namespace EvveTor {
     /// state seen before the clear could convert again.
     /// </summary>
     private static readonly HashSet<Salvage> _handled = new HashSet<Salvage>();
-    private static readonly string[] ScrapNames = { "ScrapWhite", "ScrapGreen", "ScrapYellow", "ScrapRed" };
+    private static readonly string[] ScrapNames = { ScrapWhite, ScrapGreen, ScrapYellow, ScrapRed };
     private const string ScrapWhite = "ScrapWhite";
     private const string ScrapGreen = "ScrapGreen";
     private const string ScrapYellow = "ScrapYellow";

@@ -110,7 +110,7 @@ namespace EvveTor
 
             _enabled = cfg.Bind(Section, "ScrapTempItemEnabled", true,
                 "拾荒者新被动：某种稀有度的物品碎片多于同稀有度的临时物品时，补一件该稀有度的随机临时物品。");
-            _maxGrants = cfg.Bind(Section, "ScrapTempItemMaxPerCheck", 8,
+            _maxGrants = cfg.Bind(Section, "ScrapTempItemMaxPerCheck", DefaultMaxGrantsPerCheck,
                 "一次检查最多补几件临时物品（正常情况下不会触发这个上限）。");
             _excludeDropListBlacklist = cfg.Bind(Section, "PandoraExcludeDropListBlacklist", true,
                 "潘多拉：只从本局掉落表（Run.availableTier*DropList，和打印机是同一张表）里随机，于是打印机出不了的那些物品（带 ItemTag.IgnoreForDropList 的、本局被禁的、DLC 没开的）都不会出。");
@@ -588,11 +588,11 @@ namespace EvveTor
                 // icon is kept.
                 if (passive.icon == null)
                 {
-                    var greenIndex = FindItemIndex(ScrapItemNames[0]);
-                    if (greenIndex != ItemIndex.None)
+                    var whiteScrapIndex = FindItemIndex(ScrapItemNames[0]);
+                    if (whiteScrapIndex != ItemIndex.None)
                     {
-                        var greenDef = ItemCatalog.GetItemDef(greenIndex);
-                        passive.icon = greenDef != null ? greenDef.pickupIconSprite : null;
+                        var whiteScrapDef = ItemCatalog.GetItemDef(whiteScrapIndex);
+                        passive.icon = whiteScrapDef != null ? whiteScrapDef.pickupIconSprite : null;
                     }
                 }
 
