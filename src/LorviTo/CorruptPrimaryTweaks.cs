@@ -330,9 +330,9 @@ namespace LorviTo
             // Example: step 7 → wrapped 7 → value 10 − 7 = 3 → position 3 / 5 × 3 = 1.8, which is
             // 80% of the way from Rose to Hot. Step 5 gives position 3, which is pure Magenta.
             int wrapped = Mathf.Abs(_numberColorStep % (DamageNumberSteps * 2 - 2));
-            int clamped = DamageNumberSteps - 1;
-            float value = wrapped <= clamped ? wrapped : (DamageNumberSteps * 2 - 2) - wrapped;
-            float position = (float)value / clamped * 3f;
+            int lastStep = DamageNumberSteps - 1;
+            float value = wrapped <= lastStep ? wrapped : (DamageNumberSteps * 2 - 2) - wrapped;
+            float position = value / lastStep * 3f;
             if (position < 1f)
                 return Color.Lerp(DamageNumberBright, DamageNumberRose, position);
             if (position < 2f)

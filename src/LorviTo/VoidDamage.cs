@@ -193,10 +193,10 @@ namespace LorviTo
 
             // 情境乘算 × 虚空物品乘算作为最终伤害写回 damageInfo，再挂上虚无伤害用的伤害类型
             float multiplier = ComputeMultiplier(damageInfo, __instance);
-            float voidCount = VoidItemMultiplier(AttackerBody(damageInfo));
+            float voidMultiplier = VoidItemMultiplier(AttackerBody(damageInfo));
             // Example: base 10 with crowbar ×2.5 and crit ×2 gives 50, and ×1.6 for three void
             // items at 0.2 gives 80.
-            damageInfo.damage = state.Damage * multiplier * voidCount;
+            damageInfo.damage = state.Damage * multiplier * voidMultiplier;
 
             // These type bits and the colour below last only for this call. The postfix restores
             // the saved Combo and Color.
@@ -248,7 +248,7 @@ namespace LorviTo
                 Log(LogLevel.Info, "虚无伤害诊断 #" + _diagCount
                     + "：原始 " + state.Damage.ToString("0.##")
                     + " × 乘算 " + multiplier.ToString("0.###")
-                    + " × 虚空物品 " + voidCount.ToString("0.###")
+                    + " × 虚空物品 " + voidMultiplier.ToString("0.###")
                     + " = " + damageInfo.damage.ToString("0.##")
                     + "（暴击 " + (damageInfo.crit ? "是" : "否") + "，目标 " + (victim != null ? victim.name : "?") + "）");
             }
