@@ -866,10 +866,10 @@ namespace MidaRo
             // The buff parameter type is taken from the Weak field itself, so the overload found
             // matches whatever type that field declares; BuffIndex is used only when the field is
             // missing.
-            Type buffIndex = weakField != null ? weakField.FieldType : AccessTools.TypeByName("RoR2.BuffIndex");
-            if (buffIndex == null) return null;
+            Type buffType = weakField != null ? weakField.FieldType : AccessTools.TypeByName("RoR2.BuffIndex");
+            if (buffType == null) return null;
 
-            MethodInfo timed = AccessTools.Method(typeof(CharacterBody), "AddTimedBuff", new[] { buffIndex, typeof(float) });
+            MethodInfo timed = AccessTools.Method(typeof(CharacterBody), "AddTimedBuff", new[] { buffType, typeof(float) });
             if (timed != null) return timed;
 
             // 形态扫描兜底：两个参数、第 1 个是 buff 类型、第 2 个是 float 的公开实例方法 AddTimedBuff
@@ -879,7 +879,7 @@ namespace MidaRo
                 ParameterInfo[] req = m.GetParameters();
                 // An overload matches only on the exact parameter types, so a CharacterBody
                 // overload with more or different parameters is ignored.
-                if (req.Length == 2 && req[0].ParameterType == buffIndex && req[1].ParameterType == typeof(float)) return m;
+                if (req.Length == 2 && req[0].ParameterType == buffType && req[1].ParameterType == typeof(float)) return m;
             }
 
             return null;

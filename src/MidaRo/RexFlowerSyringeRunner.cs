@@ -130,7 +130,7 @@ namespace MidaRo
         private GameObject FindOwnerGameObject()
         {
             CharacterBody flowerBody = FlowerBody();
-            CharacterMaster body = flowerBody != null ? flowerBody.master : null;
+            CharacterMaster flowerMaster = flowerBody != null ? flowerBody.master : null;
 
             Deployable deployable = _flower.GetComponent<Deployable>();
             if (deployable == null)
@@ -151,9 +151,9 @@ namespace MidaRo
                 }
             }
 
-            if (body != null)
+            if (flowerMaster != null)
             {
-                GameObject owner = RexFlowerSyringe.OwnerBodyObjectFrom(body);
+                GameObject owner = RexFlowerSyringe.OwnerBodyObjectFrom(flowerMaster);
                 if (owner != null)
                 {
                     return owner;

@@ -225,7 +225,7 @@ namespace MidaRo
 
         private static float HealthPercentPerStack()
         {
-            return _healthPercentPerStack == null ? 0f : _healthPercentPerStack.Value;
+            return _healthPercentPerStack == null ? DefaultHealthPercentPerStack : _healthPercentPerStack.Value;
         }
 
         private static float ArmorPerStack()
@@ -335,14 +335,14 @@ namespace MidaRo
             // 2.5 joins both with " and ". If both are 0 or less, the generic sentence is used.
             var zhDesc = "";
             var enDesc = "";
-            var healthPerStackZh = HealthPercentPerStack();
-            var armorPerStackZh = ArmorPerStack();
-            if (healthPerStackZh > 0f)
+            var healthPerStack = HealthPercentPerStack();
+            var armorPerStack = ArmorPerStack();
+            if (healthPerStack > 0f)
             {
-                zhDesc += "每层使<style=cIsHealing>最大生命值</style>提升 " + healthPerStackZh.ToString("0.##") + "%（按当前最大生命值计算，随等级成长）";
-                enDesc += "Increases <style=cIsHealing>maximum health</style> by " + healthPerStackZh.ToString("0.##") + "% per stack";
+                zhDesc += "每层使<style=cIsHealing>最大生命值</style>提升 " + healthPerStack.ToString("0.##") + "%（按当前最大生命值计算，随等级成长）";
+                enDesc += "Increases <style=cIsHealing>maximum health</style> by " + healthPerStack.ToString("0.##") + "% per stack";
             }
-            if (armorPerStackZh > 0f)
+            if (armorPerStack > 0f)
             {
                 if (zhDesc.Length > 0)
                 {
@@ -354,8 +354,8 @@ namespace MidaRo
                     zhDesc += "每层提升";
                     enDesc += "Increases ";
                 }
-                zhDesc += "<style=cIsHealing>" + armorPerStackZh.ToString("0.##") + " 点护甲</style>";
-                enDesc += "<style=cIsHealing>armor</style> by " + armorPerStackZh.ToString("0.##");
+                zhDesc += "<style=cIsHealing>" + armorPerStack.ToString("0.##") + " 点护甲</style>";
+                enDesc += "<style=cIsHealing>armor</style> by " + armorPerStack.ToString("0.##");
             }
             if (zhDesc.Length > 0)
             {
@@ -415,8 +415,7 @@ namespace MidaRo
             {
                 // FindBuffIndex returns BuffIndex.None (−1) when the name is unknown. That still
                 // counts as not ready.
-                object found = BuffCatalog.FindBuffIndex(_buffDef.name);
-                index = found == null ? -1 : Convert.ToInt32(found);
+                index = Convert.ToInt32(BuffCatalog.FindBuffIndex(_buffDef.name));
             }
             if (index < 0)
             {
@@ -452,15 +451,15 @@ namespace MidaRo
 
             // OnTriggerStay runs every physics tick while a collider overlaps. This is why
             // AlreadyGranted is needed to give one stack per fruit.
-            var pickupUpdate = AccessTools.Method(typeof(HealthPickup), "OnTriggerStay");
-            if (pickupUpdate == null)
+            var onTriggerStay = AccessTools.Method(typeof(HealthPickup), "OnTriggerStay");
+            if (onTriggerStay == null)
             {
                 Log(LogLevel.Error, "果实生机补丁失败：取不到 HealthPickup.OnTriggerStay。");
             }
             else
             {
                 harmony.Patch(
-                    original: pickupUpdate,
+                    original: onTriggerStay,
                     prefix: new HarmonyMethod(AccessTools.Method(typeof(RexFruitHarvest), nameof(HealthPickupPrefix))));
                 Log(LogLevel.Info, "补丁已挂载：HealthPickup.OnTriggerStay <- HealthPickupPrefix（拾取果实发一层 buff）");
             }
@@ -712,13 +711,13 @@ namespace MidaRo
         private static float GetStat(CharacterBody body, string propertyName)
         {
             EnsureWriter(propertyName);
-            var getter = typeof(CharacterBody).GetProperty(propertyName,
+            var property = typeof(CharacterBody).GetProperty(propertyName,
                 BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-            if (getter == null)
+            if (property == null)
             {
                 return 0f;
             }
-            return Convert.ToSingle(getter.GetGetMethod(true).Invoke(body, null));
+            return Convert.ToSingle(property.GetGetMethod(true).Invoke(body, null));
         }
 
         private static void EnsureWriter(string propertyName)

@@ -250,9 +250,7 @@ namespace MidaRo
                 // assembly lookup misses.
                 Type buffsType = typeof(CharacterBody).Assembly.GetType("RoR2.RoR2Content+Buffs") ?? AccessTools.TypeByName("RoR2.RoR2Content+Buffs");
                 if (buffsType == null) return false;
-                // Section is "Fruiting" and doubles as the field name on RoR2Content.Buffs;
-                // renaming Section breaks this lookup.
-                _fFruiting = AccessTools.Field(buffsType, Section);
+                _fFruiting = AccessTools.Field(buffsType, "Fruiting");
                 _fWeak = AccessTools.Field(buffsType, "Weak");
                 if (_fFruiting == null || _fWeak == null) return false;
                 Type defType = _fFruiting.FieldType;

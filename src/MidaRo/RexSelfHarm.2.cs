@@ -130,8 +130,8 @@ namespace MidaRo
             var teamComparand = AccessTools.Method(typeof(RexSelfHarm), nameof(TeamComparand));
             var getTeamComponent = FindGetter("get_teamComponent");
             var getTeamIndex = FindGetter("get_teamIndex");
-            var getBody = AccessTools.Field(typeof(HealthComponent), "body");
-            if (getTeamComponent == null || getTeamIndex == null || getBody == null)
+            var bodyField = AccessTools.Field(typeof(HealthComponent), "body");
+            if (getTeamComponent == null || getTeamIndex == null || bodyField == null)
             {
                 Log(LogLevel.Error, "日食诅咒改写失败：取不到 teamComponent / teamIndex / body 引用。");
                 return list;
@@ -159,7 +159,7 @@ namespace MidaRo
                 var replacement = new List<CodeInstruction>
                 {
                     new CodeInstruction(OpCodes.Ldarg_0), // HealthComponent
-                    new CodeInstruction(OpCodes.Ldfld, getBody), // .body
+                    new CodeInstruction(OpCodes.Ldfld, bodyField), // .body
                     new CodeInstruction(OpCodes.Ldarg_1), // damageInfo
                     new CodeInstruction(OpCodes.Call, teamComparand),
                 };

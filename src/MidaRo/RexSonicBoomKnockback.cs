@@ -141,10 +141,10 @@ namespace MidaRo
                 // returned untouched.
                 for (int k = Math.Max(0, applyForce - 8); k < applyForce; k++)
                 {
-                    var m2 = codes[k].operand as MethodInfo;
-                    if (m2 == null) continue;
-                    if (m2.Name == "get_direction") hasDirectionMul = true;
-                    if (m2.Name == "op_Multiply")  hasOpMultiply = true;
+                    var called = codes[k].operand as MethodInfo;
+                    if (called == null) continue;
+                    if (called.Name == "get_direction") hasDirectionMul = true;
+                    if (called.Name == "op_Multiply")  hasOpMultiply = true;
                 }
                 if (!hasDirectionMul || !hasOpMultiply)
                 {

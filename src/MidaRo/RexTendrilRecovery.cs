@@ -55,8 +55,7 @@ namespace MidaRo
                 return;
             }
 
-            HarmonyMethod transpiler = new HarmonyMethod(AccessTools.Method(typeof(RexTendrilRecovery), "OnEnterTranspiler"));
-            harmony.Patch(onEnter, transpiler: transpiler);
+            harmony.Patch(onEnter, transpiler: new HarmonyMethod(AccessTools.Method(typeof(RexTendrilRecovery), "OnEnterTranspiler")));
             Log(LogLevel.Info, "补丁已挂载：EntityStates.FireFlower2.OnEnter <- OnEnterTranspiler（duration = baseDuration × 0.5 / 攻速，后摇与动画同步减半）");
         }
 
@@ -83,7 +82,7 @@ namespace MidaRo
                             // ldsfld left baseDuration on the stack. Pushing 0.5 and multiplying
                             // leaves half in its place, e.g. 1.0 becomes 0.5. Only this first read
                             // is halved.
-                            codes.Insert(i + 1, new CodeInstruction(OpCodes.Ldc_R4, 0.5f));
+                            codes.Insert(i + 1, new CodeInstruction(OpCodes.Ldc_R4, RecoveryMultiplier));
                             codes.Insert(i + 2, new CodeInstruction(OpCodes.Mul));
                             Log(LogLevel.Info, "触须生长：baseDuration 已乘 0.5（后摇 / 动画同步减半）。");
                             // Returning at once means the indexes shifted by the two inserts are
