@@ -331,9 +331,9 @@ namespace NorneTec
             if (state == null || BodyGetter == null || ControllerType == null || GrowthLevelProperty == null) return 0;
             CharacterBody body = BodyGetter.Invoke(state, null) as CharacterBody;
             if (body == null) return 0;
-            Component ccc = body.GetComponent(ControllerType);
-            if (ccc == null) return 0;
-            object g = GrowthLevelProperty.GetValue(ccc, null);
+            Component controller = body.GetComponent(ControllerType);
+            if (controller == null) return 0;
+            object g = GrowthLevelProperty.GetValue(controller, null);
             return g is int ? (int)g : 0;
         }
 

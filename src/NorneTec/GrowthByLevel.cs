@@ -213,8 +213,7 @@ namespace NorneTec
                 {
                     return;
                 }
-                object bodyValue = CharacterBodyField != null ? CharacterBodyField.GetValue(__instance) : null;
-                RoR2.CharacterBody body = bodyValue as RoR2.CharacterBody;
+                RoR2.CharacterBody body = CharacterBodyField != null ? CharacterBodyField.GetValue(__instance) as RoR2.CharacterBody : null;
                 if (body == null)
                 {
                     return;

@@ -121,7 +121,7 @@ namespace NorneTec
                 if (!_logged)
                 {
                     _logged = true;
-                    Log(LogLevel.Info, "激光迸射伤害：原版 " + (1250f).ToString("0")
+                    Log(LogLevel.Info, "激光迸射伤害：原版 " + (VanillaCoefficient * 100f).ToString("0")
                         + "% → 基础 " + (Target() * 100f).ToString("0") + "%（读取到原值 " + (current * 100f).ToString("0") + "%），成长加成 "
                         + (GrowthScaling() ? (growth * GrowthScalePerPoint * 100f).ToString("0") + "%" : "关闭") + "。");
                 }

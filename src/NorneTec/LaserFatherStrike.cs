@@ -708,7 +708,7 @@ namespace NorneTec
             try
             {
                 var preferred = _lunarRuinBuffName != null ? _lunarRuinBuffName.Value : "LunarRuin";
-                var byName = (BuffIndex)(-1);
+                var fallback = (BuffIndex)(-1);
                 var candidates = "";
                 var defs = BuffDefsField != null ? BuffDefsField.GetValue(null) as BuffDef[] : null;
                 if (defs == null)
@@ -738,14 +738,14 @@ namespace NorneTec
                         _lunarRuinBuff = def.buffIndex;
                         break;
                     }
-                    if ((int)byName == -1 && lower.IndexOf("ruin", StringComparison.Ordinal) >= 0)
+                    if ((int)fallback == -1 && lower.IndexOf("ruin", StringComparison.Ordinal) >= 0)
                     {
-                        byName = def.buffIndex;
+                        fallback = def.buffIndex;
                     }
                 }
                 if ((int)_lunarRuinBuff == -1)
                 {
-                    _lunarRuinBuff = byName;
+                    _lunarRuinBuff = fallback;
                 }
                 Log(BepInEx.Logging.LogLevel.Info, "父之激光落雷：毁灭之月 buff 查到「" + ((int)_lunarRuinBuff != -1 ? ((int)_lunarRuinBuff).ToString() : "没找到") + "」，候选：" + (candidates.Length > 0 ? candidates : "（无）") + "。");
             }

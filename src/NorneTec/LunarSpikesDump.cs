@@ -153,7 +153,7 @@ namespace NorneTec
                 // static fields.
                 _pendingValid = false;
 
-                int extra = _pendingCount;
+                int shotCount = _pendingCount;
                 CharacterBody body = CharacterBodyGetter != null
                     ? CharacterBodyGetter.Invoke(__instance, null) as CharacterBody : null;
                 if (body == null || body.skillLocator == null) { return; }
@@ -162,7 +162,7 @@ namespace NorneTec
                 // filled circle around the reticle.  Then restore the original aim direction.
                 InputBankTest inputBank = InputBankGetter != null
                     ? InputBankGetter.Invoke(__instance, null) as InputBankTest : null;
-                if (inputBank != null && extra > 1)
+                if (inputBank != null && shotCount > 1)
                 {
                     Vector3 originalAim = inputBank.aimDirection;
                     Vector3 unitAim = originalAim.normalized;
@@ -175,7 +175,7 @@ namespace NorneTec
 
                     // One projectile is already fired by the state's own OnEnter, so only the
                     // remainder is fired here.
-                    int extraShots = extra - 1;
+                    int extraShots = shotCount - 1;
                     float spreadDeg = ConeAngle() > 0f
                         ? ConeAngle()
                         : AngleStep() * Mathf.Sqrt(extraShots);

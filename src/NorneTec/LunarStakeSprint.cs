@@ -62,8 +62,8 @@ namespace NorneTec
                 return;
             }
 
-            MethodInfo targetminus = AccessTools.Method(typeof(SkillCatalog), "Init");
-            if (targetminus == null)
+            MethodInfo catalogInit = AccessTools.Method(typeof(SkillCatalog), "Init");
+            if (catalogInit == null)
             {
                 Log(LogLevel.Error, "月之尖桩补丁失败：取不到 SkillCatalog.Init。");
                 return;
@@ -71,7 +71,7 @@ namespace NorneTec
 
             // Runs as a postfix on the catalog init because the SkillDefs to rewrite only exist in
             // allSkillDefs after it has run.
-            harmony.Patch(targetminus, postfix: new HarmonyMethod(
+            harmony.Patch(catalogInit, postfix: new HarmonyMethod(
                 AccessTools.Method(typeof(LunarStakeSprint), "SkillCatalogInitPostfix")));
             Log(LogLevel.Info,
                 "补丁已挂载：SkillCatalog.Init <- SkillCatalogInitPostfix"

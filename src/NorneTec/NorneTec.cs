@@ -290,30 +290,30 @@ namespace NorneTec
 
                 // Example with GrowthLevelsPerStep = 2: level 1 gives 0, level 9 gives 4, and
                 // level 10 also gives 4. Growth also drops when the level drops.
-                int gt = GetGrowthForLevel(body.level);
+                int newGrowthLevel = GetGrowthForLevel(body.level);
 
                 int currentGrowthLevel = Convert.ToInt32(GrowthLevelGetter.Invoke(__instance, null));
-                if (gt == currentGrowthLevel)
+                if (newGrowthLevel == currentGrowthLevel)
                     return false;
 
                 // The host sets growth through SetGrowthLevel. If IsServer cannot read
                 // NetworkServer.active, it counts as host.
                 if (SetGrowthLevelMethod != null && IsServer())
                 {
-                    SetGrowthLevelMethod.Invoke(__instance, new object[] { gt });
+                    SetGrowthLevelMethod.Invoke(__instance, new object[] { newGrowthLevel });
                 }
                 else if (CallCmdSetGrowthLevelMethod != null)
                 {
                     // A client sends the command and also sets growthLevel locally. That way the
                     // comparison above sees the new value on the next call and does not resend the
                     // command every frame while waiting for the server.
-                    CallCmdSetGrowthLevelMethod.Invoke(__instance, new object[] { gt });
-                    GrowthLevelSetter.Invoke(__instance, new object[] { gt });
+                    CallCmdSetGrowthLevelMethod.Invoke(__instance, new object[] { newGrowthLevel });
+                    GrowthLevelSetter.Invoke(__instance, new object[] { newGrowthLevel });
                 }
                 else
                 {
                     // With no command method found, the value is set locally only.
-                    GrowthLevelSetter.Invoke(__instance, new object[] { gt });
+                    GrowthLevelSetter.Invoke(__instance, new object[] { newGrowthLevel });
                 }
 
                 __result = true;

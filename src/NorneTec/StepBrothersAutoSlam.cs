@@ -357,11 +357,11 @@ namespace NorneTec
                 var blastEffect = StaticPrefab(ChargedSwingType, "blastEffectPrefab");
                 if (blastEffect != null)
                 {
-                    var velocityScale = StaticFloat(ChargedSwingType, "blastVFXScaleMultiplier");
+                    var vfxScale = StaticFloat(ChargedSwingType, "blastVFXScaleMultiplier");
                     var effectData = new EffectData
                     {
                         origin = position,
-                        scale = charge * (velocityScale > 0f ? velocityScale : 1f)
+                        scale = charge * (vfxScale > 0f ? vfxScale : 1f)
                     };
                     EffectManager.SpawnEffect(blastEffect, effectData, true);
                 }
