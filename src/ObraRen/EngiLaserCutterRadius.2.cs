@@ -24,7 +24,7 @@ namespace ObraRen
         /// Used only in the config description text; the radius actually written always comes from
         /// configuration.
         /// </summary>
-        private const float DefaultRadius = 0.6f; // 配置说明里写的原版半径
+        private const float VanillaRadius = 0.6f; // 配置说明里写的原版半径
 
         private static ConfigEntry<bool> _enabled; // LaserCutterRadiusEnabled：false = 保持原版判定半径不挂补丁
         private static ConfigEntry<float> _radius;  // LaserCutterRadius（米）；负数按 0 算
@@ -38,7 +38,7 @@ namespace ObraRen
                 "工程师 M1「激光切割机」：是否改攻击判定半径。\n" +
                 "false = 保持原版（默认）；true = 改成下面 LaserCutterRadius 的值。");
             _radius = cfg.Bind(Section, "LaserCutterRadius", 0.1f,
-                "工程师 M1「激光切割机」的攻击判定半径（米）。原版约 " + DefaultRadius + " 米，" +
+                "工程师 M1「激光切割机」的攻击判定半径（米）。原版约 " + VanillaRadius + " 米，" +
                 "调成这个值会让判定变细、更难命中。");
         }
 

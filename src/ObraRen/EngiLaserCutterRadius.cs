@@ -20,7 +20,7 @@ internal static class EngiLaserCutterRadius
     /// This value only appears in the config description. The actual config default and the null
     /// fallback are 0.1.
     /// </summary>
-    private const float DefaultRadius = 0.6f;
+    private const float VanillaRadius = 0.6f;
 
     private static ConfigEntry<bool> _enabled;
     private static ConfigEntry<float> _radius;
@@ -35,7 +35,7 @@ internal static class EngiLaserCutterRadius
             "工程师 M1「激光切割机」：是否改攻击判定半径。\nfalse = 保持原版（默认）；true = 改成下面 LaserCutterRadius 的值。");
         _radius = cfg.Bind(
             Section, "LaserCutterRadius", 0.1f,
-            "工程师 M1「激光切割机」的攻击判定半径（米）。原版约 " + DefaultRadius + " 米，调成这个值会让判定变细、更难命中。");
+            "工程师 M1「激光切割机」的攻击判定半径（米）。原版约 " + VanillaRadius + " 米，调成这个值会让判定变细、更难命中。");
     }
 
     internal static string Summary()

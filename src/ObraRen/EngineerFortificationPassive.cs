@@ -282,7 +282,7 @@ namespace ObraRen
                 return false;
             }
 
-            var isTown = false;
+            var trustedWithoutOwner = false;
             var recognized = false;
             for (var i = 0; i < TurretBodyNames.Length; i++)
             {
@@ -290,7 +290,7 @@ namespace ObraRen
                 {
                     recognized = true;
                     // Only the first two names are trusted without an owner.
-                    isTown = i < 2;
+                    trustedWithoutOwner = i < 2;
                     break;
                 }
             }
@@ -310,7 +310,7 @@ namespace ObraRen
             }
 
             // 兜底：没找到归属时按名字猜（EngiTurret/EngiWalkerTurret 是工程师专属，Turret1 太泛用）
-            return isTown;
+            return trustedWithoutOwner;
         }
 
         // 先看 minionOwnership，取不到再退到 Deployable 组件上的归属。
@@ -380,12 +380,12 @@ namespace ObraRen
         {
             try
             {
-                var sigs = SkillCatalog.allSkillDefs;
-                if (sigs == null)
+                var defs = SkillCatalog.allSkillDefs;
+                if (defs == null)
                 {
                     return null;
                 }
-                foreach (var def in sigs)
+                foreach (var def in defs)
                 {
                     if (def != null && def.skillNameToken == BubbleShieldToken && def.icon != null)
                     {

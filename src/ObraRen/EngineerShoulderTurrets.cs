@@ -461,8 +461,7 @@ namespace ObraRen
             // default 0.85 the centres are 1.7 apart.
             float offsetSide = a.slot == SlotLeft ? Side : -Side;
 
-            Vector3 position = owner.transform.position + Vector3.up * Height + right * offsetSide + forward * Forward;
-            a.turret.transform.position = position;
+            a.turret.transform.position = owner.transform.position + Vector3.up * Height + right * offsetSide + forward * Forward;
 
             // 两侧各自朝外倒。
             float tilt = a.slot == SlotLeft ? -Tilt : Tilt;
@@ -597,7 +596,7 @@ namespace ObraRen
         private static void Log(LogLevel level, string message)
         {
             if (_log != null)
-                _log.Log(level, (object)message);
+                _log.Log(level, message);
         }
 
         internal sealed class Attachment

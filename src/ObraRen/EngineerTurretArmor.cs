@@ -75,10 +75,10 @@ namespace ObraRen
                 // handled below.
                 body.baseArmor = Armor;
 
-                int fixedNative = ApplyToExisting();
+                int existingCount = ApplyToExisting();
 
                 _applied = true;
-                Log(LogLevel.Info, "固定炮台护甲：" + previous.ToString("0") + " → " + Armor.ToString("0") + "（prefab 已改" + (fixedNative > 0 ? "，并顺带把场上 " + fixedNative + " 座已存在的炮台一起改了" : "") + "）。");
+                Log(LogLevel.Info, "固定炮台护甲：" + previous.ToString("0") + " → " + Armor.ToString("0") + "（prefab 已改" + (existingCount > 0 ? "，并顺带把场上 " + existingCount + " 座已存在的炮台一起改了" : "") + "）。");
             }
             catch (System.Exception e)
             {
@@ -139,7 +139,7 @@ namespace ObraRen
         private static void Log(LogLevel level, string message)
         {
             if (_log != null)
-                _log.Log(level, (object)message);
+                _log.Log(level, message);
         }
     }
 }

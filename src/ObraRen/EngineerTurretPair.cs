@@ -83,11 +83,11 @@ namespace ObraRen
         {
             _log = log;
 
-            const string s = "特殊技能.移动炮台.数量";
-            _enabled = config.Bind(s, "PairTurrets", true, "是否让「移动炮台」成对生成：技能只有一层，但一次放出来两个（分别挂左右肩）。");
-            _maxStock = config.Bind(s, "MaxStock", 1, "移动炮台技能最多能攒几层：原版是 2，改成 1 就是「放一次就用完」。");
-            _recharge = config.Bind(s, "RechargeInterval", 60f, "移动炮台技能每层的充能时间（秒）：原版是 30 秒。");
-            _killOld = config.Bind(s, "KillOldOnRecast", true, "重放时是否先让上一次那两个炮台死亡（只杀同一个工程师名下的）。");
+            const string section = "特殊技能.移动炮台.数量";
+            _enabled = config.Bind(section, "PairTurrets", true, "是否让「移动炮台」成对生成：技能只有一层，但一次放出来两个（分别挂左右肩）。");
+            _maxStock = config.Bind(section, "MaxStock", 1, "移动炮台技能最多能攒几层：原版是 2，改成 1 就是「放一次就用完」。");
+            _recharge = config.Bind(section, "RechargeInterval", 60f, "移动炮台技能每层的充能时间（秒）：原版是 30 秒。");
+            _killOld = config.Bind(section, "KillOldOnRecast", true, "重放时是否先让上一次那两个炮台死亡（只杀同一个工程师名下的）。");
 
             // 类型解析失败只会让「认主」少一条退路——不致命。
             try
@@ -355,8 +355,7 @@ namespace ObraRen
         private static bool IsForeign(CharacterMaster master)
         {
             if (master == null) return false;
-            PlayerCharacterMasterController pcmc = master.playerCharacterMasterController;
-            return pcmc == null;
+            return master.playerCharacterMasterController == null;
         }
 
         private static bool IsPlayer(CharacterMaster master)
@@ -439,8 +438,8 @@ namespace ObraRen
             if (_lastSummon == null || _lastOwner == null) return;
             if (!EngineerLysateCell.HasItem(_lastOwner)) return;
 
-            CharacterBody owned = _lastOwner.GetBody();
-            if (owned == null || owned.healthComponent == null || !owned.healthComponent.alive) return;
+            CharacterBody ownerBody = _lastOwner.GetBody();
+            if (ownerBody == null || ownerBody.healthComponent == null || !ownerBody.healthComponent.alive) return;
 
             List<CharacterBody> mine = ListFor(KeyFor(_lastOwner));
             int target = EngineerLysateCell.TargetCount(_lastOwner);

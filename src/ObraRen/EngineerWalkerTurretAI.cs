@@ -227,29 +227,29 @@ namespace ObraRen
             var lines = new List<string>();
             for (int i = 0; i < dstDrivers.Length; i++)
             {
-                var dst2 = dstDrivers[i];
-                if (dst2 == null)
+                var dstDriver = dstDrivers[i];
+                if (dstDriver == null)
                     continue;
                 if (i < copyCount && srcDrivers[i] != null)
                 {
                     var srcDriver = srcDrivers[i];
                     // Read before Copy overwrites customName, so the log can show both the old and
                     // the new name.
-                    var oldName = dst2.customName;
-                    Copy(srcDriver, dst2, _driverFields);
+                    var oldName = dstDriver.customName;
+                    Copy(srcDriver, dstDriver, _driverFields);
                     // enabled is not in DriverFields, so it is copied here by hand.
-                    dst2.enabled = srcDriver.enabled;
+                    dstDriver.enabled = srcDriver.enabled;
                     lines.Add(
-                        "  " + oldName + " → " + dst2.customName
-                        + "（" + dst2.minDistance.ToString("0.#") + "~" + (float.IsInfinity(dst2.maxDistance) ? "∞" : dst2.maxDistance.ToString("0.#")) + "m"
-                        + "，skillSlot " + dst2.skillSlot + "）");
+                        "  " + oldName + " → " + dstDriver.customName
+                        + "（" + dstDriver.minDistance.ToString("0.#") + "~" + (float.IsInfinity(dstDriver.maxDistance) ? "∞" : dstDriver.maxDistance.ToString("0.#")) + "m"
+                        + "，skillSlot " + dstDriver.skillSlot + "）");
                 }
                 else
                 {
                     // 固定炮台没有对应的行 → 移动炮台这条行不照搬、直接停掉
-                    lines.Add("  " + dst2.customName + " → 停用");
-                    if (dst2.enabled)
-                        dst2.enabled = false;
+                    lines.Add("  " + dstDriver.customName + " → 停用");
+                    if (dstDriver.enabled)
+                        dstDriver.enabled = false;
                 }
             }
 

@@ -52,9 +52,9 @@ namespace ObraRen
         {
             if (!RangeEnabled) return "";
             // Before any beam has fired, the summary falls back to 25 as the displayed base.
-            float now = _beamBase > 0f ? _beamBase : 25f;
-            return " [激光射程 " + now.ToString("0.#") + " → "
-                + (now * RangeMul).ToString("0.#") + "m]";
+            float baseRange = _beamBase > 0f ? _beamBase : 25f;
+            return " [激光射程 " + baseRange.ToString("0.#") + " → "
+                + (baseRange * RangeMul).ToString("0.#") + "m]";
         }
 
         internal static void Patch(Harmony harmony)

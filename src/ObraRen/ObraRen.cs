@@ -168,11 +168,11 @@ namespace ObraRen
         {
             // 按地雷对象记录是否已蓄满，供等目标状态判定
             if (state.outer == null) return;
-            GameObject owner = state.outer.gameObject;
-            if (owner == null) return;
+            GameObject mine = state.outer.gameObject;
+            if (mine == null) return;
             // Keyed by the mine object's instance ID, which is also what the wait-for-target check
             // reads.
-            int id = owner.GetInstanceID();
+            int id = mine.GetInstanceID();
             if (full)
             {
                 // Entries are only removed when a mine re-enters a partial arming state, so
@@ -692,8 +692,8 @@ namespace ObraRen
             {
                 _firstFireLogged = true;
                 // The owner is looked up again here only for the one-time log.
-                CharacterMaster ownerMaster2 = body.master != null ? OwnerMasterOf(body.master) : null;
-                CharacterBody ownerBody = ownerMaster2 != null ? ownerMaster2.GetBody() : null;
+                CharacterMaster ownerMaster = body.master != null ? OwnerMasterOf(body.master) : null;
+                CharacterBody ownerBody = ownerMaster != null ? ownerMaster.GetBody() : null;
                 Log(LogLevel.Info, "肩炮鱼叉：第一发已打出 —— 伤害 " + damage.ToString("0.##") + "（"
                     + DamagePercent.ToString("0") + "% × 攻击力 " + body.damage.ToString("0.##")
                     + "），基础间隔 " + Interval.ToString("0.##") + " 秒，实际间隔 " + IntervalFor(body).ToString("0.##") + " 秒。"
