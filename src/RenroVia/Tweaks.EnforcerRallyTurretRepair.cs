@@ -162,9 +162,9 @@ namespace RenroVia
                         {
                             brokenBody = purchaseRepair.GetComponent<CharacterBody>();
                         }
-                        CharacterMaster ownerMaster = brokenBody != null ? brokenBody.master : null;
-                        DroneRepairMaster repair = ownerMaster != null
-                            ? ownerMaster.GetComponent<DroneRepairMaster>()
+                        CharacterMaster brokenMaster = brokenBody != null ? brokenBody.master : null;
+                        DroneRepairMaster repair = brokenMaster != null
+                            ? brokenMaster.GetComponent<DroneRepairMaster>()
                             : null;
                         if (repair == null)
                         {
@@ -185,7 +185,7 @@ namespace RenroVia
                         object defaultBodyIndex = DefaultBodyIndexField.GetValue(repair);
                         object currentBodyIndex = BodyIndexField.GetValue(brokenBody);
 
-                        CharacterMaster troubledOwner =
+                        CharacterMaster droneOwner =
                             OwnerMasterField.GetValue(repair) as CharacterMaster;
                         CharacterBody droneBody = DroneBodyField.GetValue(repair) as CharacterBody;
                         Log(LogLevel.Info,
@@ -195,7 +195,7 @@ namespace RenroVia
                             + "，current=" + Convert.ToInt32(currentBodyIndex)
                             + "（Turret1Body=" + turretIndex
                             + "），ownerMaster="
-                            + (troubledOwner != null ? troubledOwner.name : "null")
+                            + (droneOwner != null ? droneOwner.name : "null")
                             + "，droneBody="
                             + (droneBody != null ? droneBody.name : "null"));
                         // Only a broken Turret1Body qualifies: the repair must be pending, and
@@ -345,9 +345,9 @@ namespace RenroVia
                     {
                         continue;
                     }
-                    float dx = Vector3.Distance(
+                    float distance = Vector3.Distance(
                         purchase.transform.position, brokenBody.transform.position);
-                    if (dx > 5f)
+                    if (distance > 5f)
                     {
                         continue;
                     }
@@ -363,7 +363,7 @@ namespace RenroVia
                         }
                         Log(LogLevel.Info,
                             "集结据点修塔：已触发付费交互（距离 "
-                            + dx.ToString("F1") + "m，原价格 "
+                            + distance.ToString("F1") + "m，原价格 "
                             + oldCost + "）。");
                     }
                     finally
