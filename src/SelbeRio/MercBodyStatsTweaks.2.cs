@@ -74,9 +74,9 @@ namespace SelbeRio
             {
                 return " [生命恢复:原版]";
             }
-            float b = _baseRegen == null ? 2.5f : _baseRegen.Value;
-            float l = _levelRegen == null ? 0.5f : _levelRegen.Value;
-            return " [生命恢复:" + b.ToString("0.##") + "/s 每级+" + l.ToString("0.##") + "]";
+            float baseRegen = _baseRegen == null ? 2.5f : _baseRegen.Value;
+            float levelRegen = _levelRegen == null ? 0.5f : _levelRegen.Value;
+            return " [生命恢复:" + baseRegen.ToString("0.##") + "/s 每级+" + levelRegen.ToString("0.##") + "]";
         }
 
         public static void RecalculateStatsPrefix(CharacterBody __instance)

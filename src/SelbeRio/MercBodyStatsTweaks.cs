@@ -88,9 +88,9 @@ namespace SelbeRio
                 return " [生命恢复:原版]";
             }
             // These fallbacks match the Bind defaults and are only used if Init has not run.
-            float b = _baseRegen != null ? _baseRegen.Value : 2.5f;
-            float l = _levelRegen != null ? _levelRegen.Value : 0.5f;
-            return " [生命恢复:" + b.ToString("0.##") + "/s 每级+" + l.ToString("0.##") + "]";
+            float baseRegen = _baseRegen != null ? _baseRegen.Value : 2.5f;
+            float levelRegen = _levelRegen != null ? _levelRegen.Value : 0.5f;
+            return " [生命恢复:" + baseRegen.ToString("0.##") + "/s 每级+" + levelRegen.ToString("0.##") + "]";
         }
 
         // 只在 MercBody 重算属性时把基础生命恢复 / 每级生命恢复覆盖为配置值（填 0 或负数则跳过该项）。
@@ -107,8 +107,8 @@ namespace SelbeRio
 
             try
             {
-                float b = _baseRegen != null ? _baseRegen.Value : 2.5f;
-                float l = _levelRegen != null ? _levelRegen.Value : 0.5f;
+                float targetBase = _baseRegen != null ? _baseRegen.Value : 2.5f;
+                float targetLevel = _levelRegen != null ? _levelRegen.Value : 0.5f;
 
                 // The first Merc body is read before this prefix writes anything, so the log shows
                 // the body's own values. Later bodies are not logged.
@@ -119,18 +119,18 @@ namespace SelbeRio
                     _originalLevelRegen = __instance.levelRegen;
                     Log(LogLevel.Info,
                         "雇佣兵原版生命恢复基准：基础 " + _originalBaseRegen.ToString("0.##") + "/s、每级 +" + _originalLevelRegen.ToString("0.##") + "/s；" +
-                        "将覆写为基础 " + (b > 0f ? b.ToString("0.##") : _originalBaseRegen.ToString("0.##")) + "/s、每级 +" + (l > 0f ? l.ToString("0.##") : _originalLevelRegen.ToString("0.##")) + "/s。");
+                        "将覆写为基础 " + (targetBase > 0f ? targetBase.ToString("0.##") : _originalBaseRegen.ToString("0.##")) + "/s、每级 +" + (targetLevel > 0f ? targetLevel.ToString("0.##") : _originalLevelRegen.ToString("0.##")) + "/s。");
                 }
 
                 // A value of 0 or below keeps the body's own field. The tolerance skips a write
                 // when the field already holds the setting, e.g. 2.5 against 2.5.
-                if (b > 0f && Math.Abs(__instance.baseRegen - b) > 0.0001f)
+                if (targetBase > 0f && Math.Abs(__instance.baseRegen - targetBase) > 0.0001f)
                 {
-                    __instance.baseRegen = b;
+                    __instance.baseRegen = targetBase;
                 }
-                if (l > 0f && Math.Abs(__instance.levelRegen - l) > 0.0001f)
+                if (targetLevel > 0f && Math.Abs(__instance.levelRegen - targetLevel) > 0.0001f)
                 {
-                    __instance.levelRegen = l;
+                    __instance.levelRegen = targetLevel;
                 }
             }
             catch (Exception ex)

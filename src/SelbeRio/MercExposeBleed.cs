@@ -116,11 +116,11 @@ namespace SelbeRio
                 }
 
                 var mult = _bleedDamageMultiplier == null ? 1f : _bleedDamageMultiplier.Value;
-                // Despite its name, this holds the bleed duration in seconds. For example, 15 s ×
+                // This is the bleed duration in seconds. For example, 15 s ×
                 // proc 1.0 gives 15, and 15 s × proc 0.5 gives 7.5. A negative proc coefficient is
                 // clamped to 0 and the next line returns.
-                float procCoefficient = seconds * Mathf.Max(0f, damageInfo.procCoefficient);
-                if (procCoefficient <= 0f) return;
+                float bleedDuration = seconds * Mathf.Max(0f, damageInfo.procCoefficient);
+                if (bleedDuration <= 0f) return;
 
                 // 没有命中的 hurtbox 时退回目标的主 hurtbox
                 uint? maxStacks = null;
@@ -129,7 +129,7 @@ namespace SelbeRio
                     attacker,
                     hurtBox,
                     DotController.DotIndex.SuperBleed,
-                    procCoefficient,
+                    bleedDuration,
                     mult,
                     maxStacks);
 
@@ -141,7 +141,7 @@ namespace SelbeRio
                     _loggedFirst = true;
                     Log(LogLevel.Info,
                         "「暴露出血」已生效：剔骨命中带 MercExpose 的目标，施加 SuperBleed " +
-                        procCoefficient.ToString("0.##") + "s ×" + mult.ToString("0.##") + "。");
+                        bleedDuration.ToString("0.##") + "s ×" + mult.ToString("0.##") + "。");
                 }
                 else if (Time.time - _lastLogAt >= 5f)
                 {

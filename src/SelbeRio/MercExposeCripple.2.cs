@@ -253,7 +253,7 @@ namespace SelbeRio
         private static bool IsMercAttacker(GameObject attacker)
         {
             // With a missing config entry the attacker check is still required.
-            if (!(_requireMercAttacker == null ? true : _requireMercAttacker.Value))
+            if (_requireMercAttacker != null && !_requireMercAttacker.Value)
             {
                 return true;
             }

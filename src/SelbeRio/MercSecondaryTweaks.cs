@@ -43,21 +43,20 @@ public static class MercSecondaryTweaks
 
 	public static void Patch(Harmony harmony)
 	{
-		MethodInfo method = AccessTools.Method(typeof(MercSecondaryTweaks), "WhirlwindOnEnterPostfix", (Type[])null, (Type[])null);
-		string[] whirlwindTypeNames = WhirlwindTypeNames;
-		foreach (string text in whirlwindTypeNames)
+		MethodInfo method = AccessTools.Method(typeof(MercSecondaryTweaks), "WhirlwindOnEnterPostfix");
+		foreach (string typeName in WhirlwindTypeNames)
 		{
-			Type type = AccessTools.TypeByName(text);
-			if (!(type == null))
+			Type type = AccessTools.TypeByName(typeName);
+			if (type != null)
 			{
-				MethodInfo methodInfo = AccessTools.Method(type, "OnEnter", (Type[])null, (Type[])null);
+				MethodInfo methodInfo = AccessTools.Method(type, "OnEnter");
 				// Only types that declare their own OnEnter are patched, so an inherited base
 				// OnEnter is not patched again under a subclass name.
-				if (!(methodInfo == null) && !(methodInfo.DeclaringType != type))
+				if (methodInfo != null && methodInfo.DeclaringType == type)
 				{
-					harmony.Patch((MethodBase)methodInfo, (HarmonyMethod)null, new HarmonyMethod(method), (HarmonyMethod)null, (HarmonyMethod)null);
+					harmony.Patch(methodInfo, postfix: new HarmonyMethod(method));
 					_whirlwindPatched++;
-					Log(global::BepInEx.Logging.LogLevel.Info, "补丁已挂载：" + text + ".OnEnter() <- WhirlwindOnEnterPostfix()（旋风斩每段伤害系数覆写）");
+					Log(global::BepInEx.Logging.LogLevel.Info, "补丁已挂载：" + typeName + ".OnEnter() <- WhirlwindOnEnterPostfix()（旋风斩每段伤害系数覆写）");
 				}
 			}
 		}
@@ -72,9 +71,9 @@ public static class MercSecondaryTweaks
 	public static string Summary()
 	{
 		// Before Init the config entries are null, so the config defaults are shown.
-		float num = ((_whirlwindCoefficient == null) ? 3.5f : _whirlwindCoefficient.Value);
-		float num2 = ((_uppercutCoefficient == null) ? 7f : _uppercutCoefficient.Value);
-		return " [旋风斩:" + ((num > 0f) ? ((num * 100f).ToString("0") + "%") : "原版 200%") + "] [升雷:" + ((num2 > 0f) ? ((num2 * 100f).ToString("0") + "%") : "原版 550%") + "]";
+		float whirlwind = ((_whirlwindCoefficient == null) ? 3.5f : _whirlwindCoefficient.Value);
+		float uppercut = ((_uppercutCoefficient == null) ? 7f : _uppercutCoefficient.Value);
+		return " [旋风斩:" + ((whirlwind > 0f) ? ((whirlwind * 100f).ToString("0") + "%") : "原版 200%") + "] [升雷:" + ((uppercut > 0f) ? ((uppercut * 100f).ToString("0") + "%") : "原版 550%") + "]";
 	}
 
 	public static void ApplyCoefficients()
@@ -85,30 +84,30 @@ public static class MercSecondaryTweaks
 
 	public static void WhirlwindOnEnterPostfix(object __instance)
 	{
-		float num = ((_whirlwindCoefficient == null) ? 3.5f : _whirlwindCoefficient.Value);
+		float coefficient = ((_whirlwindCoefficient == null) ? 3.5f : _whirlwindCoefficient.Value);
 		// Zero or a negative setting keeps the game's own coefficient.
-		if (num <= 0f || __instance == null)
+		if (coefficient <= 0f || __instance == null)
 		{
 			return;
 		}
 		Type type = __instance.GetType();
 		try
 		{
-			FieldInfo fieldInfo = AccessTools.Field(type, "baseDamageCoefficient");
-			FieldInfo fieldInfo2 = AccessTools.Field(type, "overlapAttack");
-			if (fieldInfo == null || fieldInfo2 == null)
+			FieldInfo coefficientField = AccessTools.Field(type, "baseDamageCoefficient");
+			FieldInfo attackField = AccessTools.Field(type, "overlapAttack");
+			if (coefficientField == null || attackField == null)
 			{
 				return;
 			}
-			float num2 = Convert.ToSingle(fieldInfo.GetValue(__instance));
+			float original = Convert.ToSingle(coefficientField.GetValue(__instance));
 			// A non-positive original is left alone; it would make the division below by zero or
 			// flip the sign.
-			if (num2 <= 0f)
+			if (original <= 0f)
 			{
 				return;
 			}
-			OverlapAttack val = fieldInfo2.GetValue(__instance) as OverlapAttack;
-			if ((object)val == null)
+			OverlapAttack attack = attackField.GetValue(__instance) as OverlapAttack;
+			if ((object)attack == null)
 			{
 				return;
 			}
@@ -117,18 +116,18 @@ public static class MercSecondaryTweaks
 			if (!_whirlwindLogged)
 			{
 				_whirlwindLogged = true;
-				_whirlwindOriginal = num2;
-				Log(global::BepInEx.Logging.LogLevel.Info, "旋风斩原版伤害系数基准 = " + num2.ToString("0.##") + "（= " + (num2 * 100f).ToString("0") + "%），将覆写为 " + num.ToString("0.##") + "（= " + (num * 100f).ToString("0") + "%）。");
+				_whirlwindOriginal = original;
+				Log(global::BepInEx.Logging.LogLevel.Info, "旋风斩原版伤害系数基准 = " + original.ToString("0.##") + "（= " + (original * 100f).ToString("0") + "%），将覆写为 " + coefficient.ToString("0.##") + "（= " + (coefficient * 100f).ToString("0") + "%）。");
 			}
 			// Once the field holds the target, later calls skip the rescale, so damage is never
 			// multiplied twice.
-			if (Mathf.Abs(num2 - num) > 0.0001f)
+			if (Mathf.Abs(original - coefficient) > 0.0001f)
 			{
 				// OnEnter has already built the attack's damage from the old coefficient, so it is
 				// rescaled rather than recomputed. Example: damage 200 at coefficient 2 with
 				// target 3.5 gives 200 / 2 * 3.5 = 350.
-				val.damage = val.damage / num2 * num;
-				fieldInfo.SetValue(__instance, num);
+				attack.damage = attack.damage / original * coefficient;
+				coefficientField.SetValue(__instance, coefficient);
 			}
 		}
 		catch (Exception ex)
@@ -150,19 +149,19 @@ public static class MercSecondaryTweaks
 		}
 		try
 		{
-			float num = Convert.ToSingle(field.GetValue(null));
-			if (!(num <= 0f))
+			float current = Convert.ToSingle(field.GetValue(null));
+			if (!(current <= 0f))
 			{
 				if (!logged)
 				{
 					logged = true;
-					original = num;
-					Log(global::BepInEx.Logging.LogLevel.Info, label + "原版伤害系数基准 = " + num.ToString("0.##") + "（= " + (num * 100f).ToString("0") + "%），将覆写为 " + target.ToString("0.##") + "（= " + (target * 100f).ToString("0") + "%）。");
+					original = current;
+					Log(global::BepInEx.Logging.LogLevel.Info, label + "原版伤害系数基准 = " + current.ToString("0.##") + "（= " + (current * 100f).ToString("0") + "%），将覆写为 " + target.ToString("0.##") + "（= " + (target * 100f).ToString("0") + "%）。");
 				}
 				// The field is static, so one write changes every later use of this state. Tick
 				// calls this repeatedly, but once the value matches the target, nothing is
 				// written.
-				if (Mathf.Abs(num - target) > 0.0001f)
+				if (Mathf.Abs(current - target) > 0.0001f)
 				{
 					field.SetValue(null, target);
 				}
@@ -197,7 +196,7 @@ public static class MercSecondaryTweaks
 	{
 		if (_log != null)
 		{
-			_log.Log(level, (object)("[SelbeRio] " + message));
+			_log.Log(level, "[SelbeRio] " + message);
 		}
 	}
 }

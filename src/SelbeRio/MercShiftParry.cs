@@ -83,9 +83,7 @@ namespace SelbeRio
 
         public static string Summary()
         {
-            bool en = _enabled == null || _enabled.Value;
-            float m = Multiplier;
-            return en ? $" [Shift蓄伤:×{m:0.##}]" : " [Shift蓄伤:关]";
+            return (_enabled == null || _enabled.Value) ? $" [Shift蓄伤:×{Multiplier:0.##}]" : " [Shift蓄伤:关]";
         }
 
         /// <summary>
@@ -160,13 +158,13 @@ namespace SelbeRio
                 GameObject attacker = damageInfo.attacker;
                 if (attacker == null || attacker == body.gameObject) return;   // 只计敌人
                 // 攻击者须是活着的、与本体不同阵营的角色。
-                HealthComponent ah = attacker.GetComponent<HealthComponent>();
-                if (ah == null || !ah.alive) return;
-                CharacterBody ab = ah.body;
-                if (ab == null) return;
+                HealthComponent attackerHealth = attacker.GetComponent<HealthComponent>();
+                if (attackerHealth == null || !attackerHealth.alive) return;
+                CharacterBody attackerBody = attackerHealth.body;
+                if (attackerBody == null) return;
                 // The same-team check needs both team components. If either is missing, the
                 // attacker counts as an enemy.
-                if (ab.teamComponent != null && body.teamComponent != null && ab.teamComponent.teamIndex == body.teamComponent.teamIndex) return;
+                if (attackerBody.teamComponent != null && body.teamComponent != null && attackerBody.teamComponent.teamIndex == body.teamComponent.teamIndex) return;
 
                 float dmg = damageInfo.damage;
                 // Zero or negative damage is ignored, so stored stays at zero until a real hit and
@@ -181,10 +179,10 @@ namespace SelbeRio
                 if (firstAbsorb)
                 {
                     // 首次吸收时通知提示，第二参数表示当前处于准备阶段。
-                    string sn = CurrentShiftStateName(body);
+                    string stateName = CurrentShiftStateName(body);
                     // The second argument is true only for the two prep states.
-                    bool isFocused = sn == "FocusedAssaultPrep" || sn == "PrepAssaulter2";
-                    MercParrySound.NotifyAbsorbed(body, isFocused);
+                    bool isPrepState = stateName == "FocusedAssaultPrep" || stateName == "PrepAssaulter2";
+                    MercParrySound.NotifyAbsorbed(body, isPrepState);
                 }
 
                 if (!_loggedFirstCharge)
@@ -283,11 +281,11 @@ namespace SelbeRio
                 // Example: 100 stored × multiplier 3 = 300. Adding a segment base of 50 gives 350
                 // to each recorded target.
                 float add = charge.stored * Multiplier;
-                float mult = charge.assaultBase + add;
+                float hitDamage = charge.assaultBase + add;
                 int hits = 0;
                 // When the sum is not positive nothing is dealt, but stored, base and targets are
                 // still cleared below.
-                if (mult > 0f)
+                if (hitDamage > 0f)
                 {
                     // The flag is set before the loop and cleared in finally, so an exception
                     // thrown from TakeDamage cannot leave charging switched off for the rest of
@@ -303,7 +301,7 @@ namespace SelbeRio
                             if (!hc.alive || hc.gameObject == body.gameObject) continue;
                             DamageInfo di = new DamageInfo
                             {
-                                damage = mult,
+                                damage = hitDamage,
                                 attacker = body.gameObject,
                                 inflictor = body.gameObject,
                                 position = hc.transform.position,
@@ -321,7 +319,7 @@ namespace SelbeRio
                 if (!_loggedFirstSettle)
                 {
                     _loggedFirstSettle = true;
-                    Log(LogLevel.Info, $"盲目突击段结算：第 {charge.segmentIndex} 段，命中 {hits} 个目标，原本 {charge.assaultBase:0.#} + 蓄伤 {charge.stored:0.#}×{Multiplier:0.##} = 单发 {mult:0.#}");
+                    Log(LogLevel.Info, $"盲目突击段结算：第 {charge.segmentIndex} 段，命中 {hits} 个目标，原本 {charge.assaultBase:0.#} + 蓄伤 {charge.stored:0.#}×{Multiplier:0.##} = 单发 {hitDamage:0.#}");
                 }
                 // 结算后清空本段蓄伤与目标；没有下一段时重置提示状态。
                 charge.stored = 0f;
@@ -458,11 +456,10 @@ namespace SelbeRio
                 // Example: body damage 20 × coefficient 8 = 160. Adding 100 stored × 3 = 300 gives
                 // 460 to each recorded target.
                 float baseDamage = body.damage * FocusedCoefficient;
-                float totalRaw = baseDamage + add;
-                float mult = totalRaw;
+                float hitDamage = baseDamage + add;
 
                 int hits = 0;
-                if (mult > 0f)
+                if (hitDamage > 0f)
                 {
                     _settling = true;
                     // Crit is rolled once, so every target in this settlement shares the same crit
@@ -476,7 +473,7 @@ namespace SelbeRio
                             if (!hc.alive || hc.gameObject == body.gameObject) continue;
                             DamageInfo di = new DamageInfo
                             {
-                                damage = mult,
+                                damage = hitDamage,
                                 attacker = body.gameObject,
                                 inflictor = body.gameObject,
                                 position = hc.transform.position,
@@ -496,7 +493,7 @@ namespace SelbeRio
                 if (!_loggedFirstFocusedExit)
                 {
                     _loggedFirstFocusedExit = true;
-                    Log(LogLevel.Info, $"凝神一击收尾结算：命中 {hits} 个目标，攻击力 ×{FocusedCoefficient:0.##} = {baseDamage:0.#} + 蓄伤 {charge.stored:0.#}×{Multiplier:0.##} = 单发 {mult:0.#}（Stun1s + ApplyMercExpose）");
+                    Log(LogLevel.Info, $"凝神一击收尾结算：命中 {hits} 个目标，攻击力 ×{FocusedCoefficient:0.##} = {baseDamage:0.#} + 蓄伤 {charge.stored:0.#}×{Multiplier:0.##} = 单发 {hitDamage:0.#}（Stun1s + ApplyMercExpose）");
                 }
                 // Stored and focused targets are cleared even when nothing was dealt, ready for
                 // the next use.
@@ -545,9 +542,9 @@ namespace SelbeRio
                 for (Type t = state.GetType(); t != null; t = t.BaseType)
                 {
                     PropertyInfo pi = t.GetProperty("characterBody", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                    if (pi != null) { CharacterBody b1 = pi.GetValue(state, null) as CharacterBody; if (b1 != null) return b1; }
+                    if (pi != null) { CharacterBody body = pi.GetValue(state, null) as CharacterBody; if (body != null) return body; }
                     FieldInfo fi = t.GetField("characterBody", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                    if (fi != null) { CharacterBody b2 = fi.GetValue(state) as CharacterBody; if (b2 != null) return b2; }
+                    if (fi != null) { CharacterBody body = fi.GetValue(state) as CharacterBody; if (body != null) return body; }
                 }
             }
             catch { }

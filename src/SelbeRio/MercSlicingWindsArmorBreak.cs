@@ -53,13 +53,13 @@ namespace SelbeRio
 		public static string Summary()
 		{
 			// Before Init, the summary reports the defaults: on, 8 seconds.
-			bool flag = _enabled == null || _enabled.Value;
-			float num = ((_duration == null) ? 8f : _duration.Value);
-			if (!flag)
+			bool enabled = _enabled == null || _enabled.Value;
+			float duration = ((_duration == null) ? 8f : _duration.Value);
+			if (!enabled)
 			{
 				return " [裂片之风护甲破裂:关]";
 			}
-			return " [裂片之风护甲破裂:" + num.ToString("0.#") + "s]";
+			return " [裂片之风护甲破裂:" + duration.ToString("0.#") + "s]";
 		}
 
 		public static void Patch(Harmony harmony)
@@ -96,8 +96,8 @@ namespace SelbeRio
 				}
 				// Falls back to 8 seconds if Init has not run yet, matching the configured
 				// default.
-				float num = ((_duration == null) ? 8f : _duration.Value);
-				if (num <= 0f)
+				float duration = ((_duration == null) ? 8f : _duration.Value);
+				if (duration <= 0f)
 				{
 					return;
 				}
@@ -106,10 +106,10 @@ namespace SelbeRio
 				{
 					return;
 				}
-				string text = inflictor.name;
+				string inflictorName = inflictor.name;
 				// Prefix match because Unity appends "(Clone)" to instantiated object names, so an
 				// exact comparison would miss spawned projectiles.
-				if (!text.StartsWith("EvisProjectile", StringComparison.Ordinal) && !text.StartsWith("EvisOverlapProjectile", StringComparison.Ordinal))
+				if (!inflictorName.StartsWith("EvisProjectile", StringComparison.Ordinal) && !inflictorName.StartsWith("EvisOverlapProjectile", StringComparison.Ordinal))
 				{
 					return;
 				}
@@ -122,11 +122,11 @@ namespace SelbeRio
 				{
 					return;
 				}
-				__instance.body.AddTimedBuff(pulverized, num);
+				__instance.body.AddTimedBuff(pulverized, duration);
 				if (!_loggedFirst)
 				{
 					_loggedFirst = true;
-					Log(LogLevel.Info, "「裂片之风护甲破裂」已生效：来自 " + text + " 的挂暴露那一下给目标施加 Pulverized（-60 护甲）" + num.ToString("0.#") + "s。");
+					Log(LogLevel.Info, "「裂片之风护甲破裂」已生效：来自 " + inflictorName + " 的挂暴露那一下给目标施加 Pulverized（-60 护甲）" + duration.ToString("0.#") + "s。");
 				}
 				else if (Time.time - _lastLogAt >= 5f)
 				{
@@ -148,15 +148,14 @@ namespace SelbeRio
 			}
 			try
 			{
-				object target = damageInfo;
-				object value = _damageInfoTypeField.GetValue(target);
+				object value = _damageInfoTypeField.GetValue(damageInfo);
 				if (value == null)
 				{
 					return false;
 				}
-				// The nested damageType value is masked with 0x800000, which equals
-				// ApplyMercExposeFlag; only hits carrying that bit get the debuff.
-				return (Convert.ToUInt32(_comboDamageTypeField.GetValue(value)) & 0x800000u) != 0;
+				// The nested damageType value is masked with ApplyMercExposeFlag (0x800000); only hits
+				// carrying that bit get the debuff.
+				return (Convert.ToUInt32(_comboDamageTypeField.GetValue(value)) & ApplyMercExposeFlag) != 0;
 			}
 			catch (Exception)
 			{

@@ -181,11 +181,11 @@ namespace SelbeRio
 
 				if (_speedField != null && _setForwardSpeed != null)
 				{
-					float baseSpeed = Convert.ToSingle(_speedField.GetValue(__instance));
+					float curSpeed = Convert.ToSingle(_speedField.GetValue(__instance));
 					// The first blade's speed is cached and every later blade multiplies that
 					// cached value, so running the postfix on a speed that was already raised
 					// cannot compound the multiplier.
-					if (_baseSpeed < 0f) _baseSpeed = baseSpeed;
+					if (_baseSpeed < 0f) _baseSpeed = curSpeed;
 
 					float mult = _speedMultiplier == null ? 1f : _speedMultiplier.Value;
 					// A zero or negative config value falls back to 1, which leaves the speed
@@ -249,13 +249,13 @@ namespace SelbeRio
 				// 1. 段数随攻速
 				if (_fireFrequencyField != null && _resetIntervalField != null)
 				{
-					float baseFreq = Convert.ToSingle(_fireFrequencyField.GetValue(__instance));
-					float baseReset = Convert.ToSingle(_resetIntervalField.GetValue(__instance));
+					float curFreq = Convert.ToSingle(_fireFrequencyField.GetValue(__instance));
+					float curReset = Convert.ToSingle(_resetIntervalField.GetValue(__instance));
 					// The base values are captured once from the first wind instance and reused,
 					// so later instances scale from the unmodded numbers rather than from values
 					// already modified.
-					if (_baseFireFrequency < 0f) _baseFireFrequency = baseFreq;
-					if (_baseResetInterval < 0f) _baseResetInterval = baseReset;
+					if (_baseFireFrequency < 0f) _baseFireFrequency = curFreq;
+					if (_baseResetInterval < 0f) _baseResetInterval = curReset;
 
 					if (_scaleHitCount == null || _scaleHitCount.Value)
 					{
@@ -390,10 +390,10 @@ namespace SelbeRio
 
 				GameObject inflictor = damageInfo.inflictor;
 				if (inflictor == null) return;
-				string n = inflictor.name;
+				string inflictorName = inflictor.name;
 				// Only damage whose inflictor name starts with the blade or wind prefix is
 				// touched; every other damage source is left as it is.
-				if (!(n.StartsWith(BladeName, StringComparison.Ordinal) || n.StartsWith(WindName, StringComparison.Ordinal))) return;
+				if (!(inflictorName.StartsWith(BladeName, StringComparison.Ordinal) || inflictorName.StartsWith(WindName, StringComparison.Ordinal))) return;
 				if (_damageInfoTypeField == null || _comboDamageTypeField == null) return;
 
 				bool first = IsFirstHitOfCast(__instance);
@@ -425,7 +425,7 @@ namespace SelbeRio
 				if (wantsExpose && !_exposeAppliedLogged)
 				{
 					_exposeAppliedLogged = true;
-					Log(LogLevel.Info, "「裂片之风」首击暴露已生效：本次伤害来自 " + n + "，已给目标加上「暴露」（ApplyMercExpose）。本次施法序号 " + _castId.ToString() + "。");
+					Log(LogLevel.Info, "「裂片之风」首击暴露已生效：本次伤害来自 " + inflictorName + "，已给目标加上「暴露」（ApplyMercExpose）。本次施法序号 " + _castId.ToString() + "。");
 				}
 				else if (!wantsExpose && !first && !_exposeClearedLogged)
 				{

@@ -41,7 +41,7 @@ internal class MercModule
 		MercSecondaryTweaks.Patch(harmony);
 		MercBodyStatsTweaks.Patch(harmony);
 		MercWhirlwindAgile.Patch(harmony);
-		Logger.LogInfo((object)("SelbeRio v1.19.0 已加载。" + MercEvisTweak.Summary() + EvisZeroArmorDouble.Summary() + MercSlicingWindsTweak.Summary() + MercExposeCripple.Summary() + MercSecondaryTweaks.Summary() + MercUtilityTweaks.Summary() + MercBodyStatsTweaks.Summary() + MercWhirlwindAgile.Summary()));
+		Logger.LogInfo("SelbeRio v1.19.0 已加载。" + MercEvisTweak.Summary() + EvisZeroArmorDouble.Summary() + MercSlicingWindsTweak.Summary() + MercExposeCripple.Summary() + MercSecondaryTweaks.Summary() + MercUtilityTweaks.Summary() + MercBodyStatsTweaks.Summary() + MercWhirlwindAgile.Summary());
 	}
 
 	public void Tick()
