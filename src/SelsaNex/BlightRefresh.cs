@@ -132,19 +132,19 @@ namespace SelsaNex
 
             // 先收集所有枯萎层，记剩余计时的最大值。
             List<object> blightStacks = new List<object>();
-            float maxElapsed = -1f;
+            float maxTimer = -1f;
             foreach (object stack in stacks)
             {
                 if (stack == null) continue;
                 DotController.DotIndex idx = (DotController.DotIndex)StackDotIndexField.GetValue(stack);
                 if (idx != DotController.DotIndex.Blight) continue;
                 blightStacks.Add(stack);
-                // Despite the name this is the largest remaining timer, usually the stack that was
+                // This is the largest remaining timer, usually the stack that was
                 // just added.
-                maxElapsed = Math.Max(maxElapsed, (float)StackTimerField.GetValue(stack));
+                maxTimer = Math.Max(maxTimer, (float)StackTimerField.GetValue(stack));
             }
             // 只一层 → 无需刷新
-            if (blightStacks.Count < 2 || maxElapsed < 0f) return;
+            if (blightStacks.Count < 2 || maxTimer < 0f) return;
 
             // 把每层枯萎的计时刷到最大值
             for (int j = 0; j < blightStacks.Count; j++)
@@ -152,7 +152,7 @@ namespace SelsaNex
                 float timer = (float)StackTimerField.GetValue(blightStacks[j]);
                 // Only raises timers: example, stacks at 1.2 s and 5 s both end at 5 s. A stack is
                 // never shortened.
-                if (timer < maxElapsed - 0.001f) StackTimerField.SetValue(blightStacks[j], maxElapsed);
+                if (timer < maxTimer - 0.001f) StackTimerField.SetValue(blightStacks[j], maxTimer);
             }
 
             // 若枯萎的类型计时被加大，则退回原值——仅在原值有效(≥0)时写回。
