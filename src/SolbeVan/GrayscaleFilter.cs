@@ -61,12 +61,12 @@ namespace SolbeVan
                 "false = 画面颜色照常。"
             );
             _strength = cfg.Bind(
-                "GrayscaleFilter", "Strength", 100f,
+                "GrayscaleFilter", "Strength", DefaultStrength,
                 "去色强度（0 ~ 100）。100 = 完全黑白；0 = 没有变化；\n" +
                 "中间值（比如 70）是「大部分褪色、还留一点颜色」。"
             );
             _fadeSpeed = cfg.Bind(
-                "GrayscaleFilter", "FadeSpeed", 6f,
+                "GrayscaleFilter", "FadeSpeed", DefaultFadeSpeed,
                 "滤镜淡入淡出的速度（每秒变化多少）。6 = 约 0.17 秒完成过渡；\n" +
                 "填得越大越干脆，填 0.5 会慢慢褪色。"
             );
@@ -83,8 +83,8 @@ namespace SolbeVan
                 bool enabled = _enabled == null || _enabled.Value;
                 // Strength is clamped to 0–100 and speed to at least 0.01, so a 0 fade speed
                 // cannot freeze the fade.
-                float strength = _strength == null ? 100f : Mathf.Clamp(_strength.Value, 0f, 100f);
-                float speed = _fadeSpeed == null ? 6f : Mathf.Max(0.01f, _fadeSpeed.Value);
+                float strength = _strength == null ? DefaultStrength : Mathf.Clamp(_strength.Value, 0f, 100f);
+                float speed = _fadeSpeed == null ? DefaultFadeSpeed : Mathf.Max(0.01f, _fadeSpeed.Value);
 
                 // The target weight is strength/100; for example, a strength of 70 gives a weight
                 // of 0.7.

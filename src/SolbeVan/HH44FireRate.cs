@@ -75,7 +75,7 @@ namespace SolbeVan
         public static string Summary()
         {
             if (_enabled == null || !_enabled.Value) return " [HH44射速:原版0.5s]";
-            float i = _baseInterval == null ? 0.5f : _baseInterval.Value;
+            float i = _baseInterval == null ? VanillaBaseInterval : _baseInterval.Value;
             return $" [HH44射速:基础{i:0.###}s/发]";
         }
 

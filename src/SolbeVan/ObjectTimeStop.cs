@@ -31,7 +31,7 @@ namespace SolbeVan
 
         /// <summary>每次扫描给命中目标的停止标记所延长的时长。</summary>
         internal const float RefreshGrace = 0.15f;
-        private const float ScanInterval = 0.05f;
+        internal const float ScanInterval = 0.05f;
 
         /// <summary>
         /// Only the host's presence and a positive deadline count here, not the current time.
@@ -483,7 +483,7 @@ namespace SolbeVan
             float now = Time.unscaledTime;
             if (now >= _nextScan)
             {
-                _nextScan = now + 0.05f;
+                _nextScan = now + ObjectTimeStop.ScanInterval;
                 ObjectTimeStop.Scan(now);       // 每 50ms 重新查一次
             }
             // Tick runs every frame, after any scan in the same frame, so it sees fresh marks.

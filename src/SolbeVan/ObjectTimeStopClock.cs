@@ -183,8 +183,7 @@ namespace SolbeVan
             // Animator must appear once so its speed and enabled flag are recorded and restored
             // only once.
             HashSet<Animator> set = new HashSet<Animator>();
-            Animator[] array = body.GetComponentsInChildren<Animator>(includeInactive: true);
-            foreach (Animator animator in array)
+            foreach (Animator animator in body.GetComponentsInChildren<Animator>(includeInactive: true))
             {
                 if (animator != null)
                 {
@@ -204,12 +203,11 @@ namespace SolbeVan
                     Transform modelTransform = modelLocator.modelTransform;
                     if (modelTransform != null)
                     {
-                        Animator[] array2 = modelTransform.GetComponentsInChildren<Animator>(includeInactive: true);
-                        foreach (Animator animator2 in array2)
+                        foreach (Animator childAnimator in modelTransform.GetComponentsInChildren<Animator>(includeInactive: true))
                         {
-                            if (animator2 != null)
+                            if (childAnimator != null)
                             {
-                                set.Add(animator2);
+                                set.Add(childAnimator);
                             }
                         }
                     }
@@ -218,9 +216,9 @@ namespace SolbeVan
             catch (Exception)
             {
             }
-            Animator[] array3 = new Animator[set.Count];
-            set.CopyTo(array3);
-            return array3;
+            Animator[] result = new Animator[set.Count];
+            set.CopyTo(result);
+            return result;
         }
 
         private static void FreezeAnimators(Snapshot snapshot)
@@ -232,7 +230,7 @@ namespace SolbeVan
             for (int i = 0; i < snapshot.Animators.Length; i++)
             {
                 Animator animator = snapshot.Animators[i];
-                if (!(animator == null))
+                if (animator != null)
                 {
                     // FreezeAnimators runs every frame, so it writes only values that differ.
                     if (animator.speed != 0f)
@@ -249,13 +247,13 @@ namespace SolbeVan
 
         private static FieldInfo KccField(string name)
         {
-            if (!_kccFields.TryGetValue(name, out FieldInfo value))
+            if (!_kccFields.TryGetValue(name, out FieldInfo field))
             {
-                value = typeof(KinematicCharacterMotor).GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                field = typeof(KinematicCharacterMotor).GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 // Null results are cached too, so a missing field is looked up only once.
-                _kccFields[name] = value;
+                _kccFields[name] = field;
             }
-            return value;
+            return field;
         }
 
         private static void SetKccField(KinematicCharacterMotor motor, string name, object value)
@@ -403,7 +401,7 @@ namespace SolbeVan
             if (!_appliedLogged)
             {
                 _appliedLogged = true;
-                ObjectTimeStop.Log(LogLevel.Info, "极性力场：减速首次生效（" + (body.name ?? "?") + "），已记录运动方向 / 速度 = " + (snapshot.VelocityCaptured ? (snapshot.FrozenVelocity.magnitude.ToString("0.##") + " m/s") : (snapshot.BodyRigidbody != null ? ("刚体 " + snapshot.FrozenRigidbodyVelocity.magnitude.ToString("0.##") + " m/s") : "无 CharacterMotor / Rigidbody")) + "；视角已锁定" + (snapshot.ViewCaptured ? "" : "（无 CharacterDirection / InputBank，跳过）") + "；状态时钟 / 移速 / 动画 / 冷却 → ×" + 0f.ToString("0.##") + "；动画定格 " + snapshot.Animators.Length + " 个 Animator（已禁用组件）；KCC 内部位置 " + (snapshot.KccCaptured ? (snapshot.KccTransformMatchesBody ? "已同步" : "已同步（motor 与 body 不同物体）") : "未取到") + "。");
+                ObjectTimeStop.Log(LogLevel.Info, "极性力场：减速首次生效（" + (body.name ?? "?") + "），已记录运动方向 / 速度 = " + (snapshot.VelocityCaptured ? (snapshot.FrozenVelocity.magnitude.ToString("0.##") + " m/s") : (snapshot.BodyRigidbody != null ? ("刚体 " + snapshot.FrozenRigidbodyVelocity.magnitude.ToString("0.##") + " m/s") : "无 CharacterMotor / Rigidbody")) + "；视角已锁定" + (snapshot.ViewCaptured ? "" : "（无 CharacterDirection / InputBank，跳过）") + "；状态时钟 / 移速 / 动画 / 冷却 → ×" + ObjectTimeStop.TimeScaleFactor.ToString("0.##") + "；动画定格 " + snapshot.Animators.Length + " 个 Animator（已禁用组件）；KCC 内部位置 " + (snapshot.KccCaptured ? (snapshot.KccTransformMatchesBody ? "已同步" : "已同步（motor 与 body 不同物体）") : "未取到") + "。");
             }
         }
 
@@ -441,9 +439,9 @@ namespace SolbeVan
                     Restore(_expired[i]);
                 }
                 _expired.Clear();
-                foreach (KeyValuePair<CharacterBody, float> item2 in _until)
+                foreach (KeyValuePair<CharacterBody, float> entry in _until)
                 {
-                    Apply(item2.Key);
+                    Apply(entry.Key);
                 }
             }
             catch (Exception ex)
@@ -456,50 +454,50 @@ namespace SolbeVan
 
         private static void Apply(CharacterBody body)
         {
-            if (!IsSlowed(body) || !_snapshots.TryGetValue(body, out Snapshot value))
+            if (!IsSlowed(body) || !_snapshots.TryGetValue(body, out Snapshot snapshot))
             {
                 return;
             }
             // This is the time factor, and 0 means fully stopped. Turn speed becomes base × 0.
             // Cooldowns get deltaTime × (1 − 0) subtracted, e.g. 0.02 s per frame, which holds a
             // stopwatch still when the game advances it by the same frame time.
-            float num = 0f;
+            float factor = ObjectTimeStop.TimeScaleFactor;
             CharacterDirection characterDirection = body.characterDirection;
             if (characterDirection != null)
             {
                 // The base turn speed is captured once, on the first Apply. Reading it again later
                 // would store the already-zeroed value.
-                if (!value.TurnCaptured)
+                if (!snapshot.TurnCaptured)
                 {
-                    value.TurnSpeedBase = characterDirection.turnSpeed;
-                    value.TurnCaptured = true;
+                    snapshot.TurnSpeedBase = characterDirection.turnSpeed;
+                    snapshot.TurnCaptured = true;
                 }
-                characterDirection.turnSpeed = value.TurnSpeedBase * num;
+                characterDirection.turnSpeed = snapshot.TurnSpeedBase * factor;
             }
-            RewindCooldowns(body, Time.deltaTime * (1f - num));
-            if (value.VelocityCaptured && value.Motor != null)
+            RewindCooldowns(body, Time.deltaTime * (1f - factor));
+            if (snapshot.VelocityCaptured && snapshot.Motor != null)
             {
-                value.Motor.velocity = Vector3.zero;
+                snapshot.Motor.velocity = Vector3.zero;
             }
-            FreezeTransform(value);
-            if (value.ViewCaptured)
+            FreezeTransform(snapshot);
+            if (snapshot.ViewCaptured)
             {
-                if (value.Direction != null)
+                if (snapshot.Direction != null)
                 {
-                    value.Direction.yaw = value.FrozenYaw;
-                    value.Direction.pitch = value.FrozenPitch;
+                    snapshot.Direction.yaw = snapshot.FrozenYaw;
+                    snapshot.Direction.pitch = snapshot.FrozenPitch;
                 }
-                if (value.InputBank != null)
+                if (snapshot.InputBank != null)
                 {
-                    value.InputBank.aimDirection = value.FrozenAimDirection;
+                    snapshot.InputBank.aimDirection = snapshot.FrozenAimDirection;
                 }
-                if (value.AimAnimatorsCaptured)
+                if (snapshot.AimAnimatorsCaptured)
                 {
-                    for (int i = 0; i < value.AimAnimators.Length; i++)
+                    for (int i = 0; i < snapshot.AimAnimators.Length; i++)
                     {
-                        if (value.AimAnimators[i] != null)
+                        if (snapshot.AimAnimators[i] != null)
                         {
-                            value.AimAnimators[i].enabled = false;
+                            snapshot.AimAnimators[i].enabled = false;
                         }
                     }
                 }
@@ -585,8 +583,8 @@ namespace SolbeVan
             {
                 return;
             }
-            GenericSkill[] array = new GenericSkill[4] { skillLocator.primary, skillLocator.secondary, skillLocator.utility, skillLocator.special };
-            foreach (GenericSkill genericSkill in array)
+            GenericSkill[] skills = new GenericSkill[4] { skillLocator.primary, skillLocator.secondary, skillLocator.utility, skillLocator.special };
+            foreach (GenericSkill genericSkill in skills)
             {
                 if (genericSkill == null)
                 {
@@ -597,10 +595,10 @@ namespace SolbeVan
                     object value = _rechargeField.GetValue(genericSkill);
                     if (value is float)
                     {
-                        float num = (float)value - amount;
+                        float remaining = (float)value - amount;
                         // The stopwatch is clamped at zero. For example, 0.01 − 0.02 gives 0, not
                         // −0.01.
-                        _rechargeField.SetValue(genericSkill, (num < 0f) ? 0f : num);
+                        _rechargeField.SetValue(genericSkill, (remaining < 0f) ? 0f : remaining);
                     }
                 }
                 catch (Exception)
@@ -617,87 +615,87 @@ namespace SolbeVan
         private static void Restore(CharacterBody body)
         {
             _until.Remove(body);
-            if (!_snapshots.TryGetValue(body, out Snapshot value))
+            if (!_snapshots.TryGetValue(body, out Snapshot snapshot))
             {
                 return;
             }
             _snapshots.Remove(body);
             // Animator speeds come from the dictionary by Animator. Enabled flags come from the
             // array by index, so both arrays keep the order set in Mark.
-            foreach (KeyValuePair<Animator, float> animatorBase in value.AnimatorBases)
+            foreach (KeyValuePair<Animator, float> animatorBase in snapshot.AnimatorBases)
             {
                 if (animatorBase.Key != null)
                 {
                     animatorBase.Key.speed = animatorBase.Value;
                 }
             }
-            if (value.AnimatorsCaptured && value.Animators != null && value.AnimatorEnabled != null)
+            if (snapshot.AnimatorsCaptured && snapshot.Animators != null && snapshot.AnimatorEnabled != null)
             {
-                for (int i = 0; i < value.Animators.Length; i++)
+                for (int i = 0; i < snapshot.Animators.Length; i++)
                 {
-                    Animator animator = value.Animators[i];
-                    if (animator != null && i < value.AnimatorEnabled.Length)
+                    Animator animator = snapshot.Animators[i];
+                    if (animator != null && i < snapshot.AnimatorEnabled.Length)
                     {
-                        animator.enabled = value.AnimatorEnabled[i];
+                        animator.enabled = snapshot.AnimatorEnabled[i];
                     }
                 }
             }
-            if (value.TurnCaptured && body != null && body.characterDirection != null)
+            if (snapshot.TurnCaptured && body != null && body.characterDirection != null)
             {
-                body.characterDirection.turnSpeed = value.TurnSpeedBase;
+                body.characterDirection.turnSpeed = snapshot.TurnSpeedBase;
             }
-            if (value.TransformCaptured && value.BodyTransform != null)
+            if (snapshot.TransformCaptured && snapshot.BodyTransform != null)
             {
-                value.BodyTransform.position = value.FrozenPosition;
-                value.BodyTransform.rotation = value.FrozenRotation;
-                if (value.BodyRigidbody != null && value.BodyRigidbody.transform == value.BodyTransform)
+                snapshot.BodyTransform.position = snapshot.FrozenPosition;
+                snapshot.BodyTransform.rotation = snapshot.FrozenRotation;
+                if (snapshot.BodyRigidbody != null && snapshot.BodyRigidbody.transform == snapshot.BodyTransform)
                 {
-                    value.BodyRigidbody.position = value.FrozenPosition;
-                    value.BodyRigidbody.rotation = value.FrozenRotation;
+                    snapshot.BodyRigidbody.position = snapshot.FrozenPosition;
+                    snapshot.BodyRigidbody.rotation = snapshot.FrozenRotation;
                 }
             }
             // AlignKcc zeroes BaseVelocity, so the captured BaseVelocity is written back only
             // after it.
-            AlignKcc(value);
-            if (value.KccCaptured && value.KccMotor != null)
+            AlignKcc(snapshot);
+            if (snapshot.KccCaptured && snapshot.KccMotor != null)
             {
-                value.KccMotor.BaseVelocity = value.FrozenBaseVelocity;
+                snapshot.KccMotor.BaseVelocity = snapshot.FrozenBaseVelocity;
             }
             ForceRecalculate(body);
             // Rigidbody and motor velocities are restored after the stat rebuild, so motion
             // resumes with the pre-freeze speed and direction.
-            if (value.BodyRigidbody != null && !value.BodyRigidbody.isKinematic)
+            if (snapshot.BodyRigidbody != null && !snapshot.BodyRigidbody.isKinematic)
             {
-                value.BodyRigidbody.velocity = value.FrozenRigidbodyVelocity;
-                value.BodyRigidbody.angularVelocity = value.FrozenAngularVelocity;
+                snapshot.BodyRigidbody.velocity = snapshot.FrozenRigidbodyVelocity;
+                snapshot.BodyRigidbody.angularVelocity = snapshot.FrozenAngularVelocity;
             }
-            if (value.VelocityCaptured && value.Motor != null)
+            if (snapshot.VelocityCaptured && snapshot.Motor != null)
             {
-                value.Motor.velocity = value.FrozenVelocity;
+                snapshot.Motor.velocity = snapshot.FrozenVelocity;
                 if (!_restoredLogged)
                 {
                     _restoredLogged = true;
-                    ObjectTimeStop.Log(LogLevel.Info, "极性力场：立场结束，运动方向 / 速度已恢复为被停止之前的值（" + value.FrozenVelocity.magnitude.ToString("0.##") + " m/s）。");
+                    ObjectTimeStop.Log(LogLevel.Info, "极性力场：立场结束，运动方向 / 速度已恢复为被停止之前的值（" + snapshot.FrozenVelocity.magnitude.ToString("0.##") + " m/s）。");
                 }
             }
-            if (value.ViewCaptured)
+            if (snapshot.ViewCaptured)
             {
-                if (value.Direction != null)
+                if (snapshot.Direction != null)
                 {
-                    value.Direction.yaw = value.FrozenYaw;
-                    value.Direction.pitch = value.FrozenPitch;
+                    snapshot.Direction.yaw = snapshot.FrozenYaw;
+                    snapshot.Direction.pitch = snapshot.FrozenPitch;
                 }
-                if (value.InputBank != null)
+                if (snapshot.InputBank != null)
                 {
-                    value.InputBank.aimDirection = value.FrozenAimDirection;
+                    snapshot.InputBank.aimDirection = snapshot.FrozenAimDirection;
                 }
-                if (value.AimAnimatorsCaptured)
+                if (snapshot.AimAnimatorsCaptured)
                 {
-                    for (int j = 0; j < value.AimAnimators.Length; j++)
+                    for (int j = 0; j < snapshot.AimAnimators.Length; j++)
                     {
-                        if (value.AimAnimators[j] != null)
+                        if (snapshot.AimAnimators[j] != null)
                         {
-                            value.AimAnimators[j].enabled = value.AimAnimatorEnabled[j];
+                            snapshot.AimAnimators[j].enabled = snapshot.AimAnimatorEnabled[j];
                         }
                     }
                 }
@@ -741,14 +739,14 @@ namespace SolbeVan
         /// </summary>
         internal static void ScaleStat(CharacterBody body, string propertyName, float factor)
         {
-            if (!_statFields.TryGetValue(propertyName, out FieldInfo value))
+            if (!_statFields.TryGetValue(propertyName, out FieldInfo field))
             {
-                value = AccessTools.Field(typeof(CharacterBody), "<" + propertyName + ">k__BackingField");
-                _statFields[propertyName] = value;
+                field = AccessTools.Field(typeof(CharacterBody), "<" + propertyName + ">k__BackingField");
+                _statFields[propertyName] = field;
             }
-            if (value != null && value.GetValue(body) is float)
+            if (field != null && field.GetValue(body) is float)
             {
-                value.SetValue(body, (float)value.GetValue(body) * factor);
+                field.SetValue(body, (float)field.GetValue(body) * factor);
             }
         }
 

@@ -125,12 +125,12 @@ namespace SolbeVan
             // Migration runs after every Bind so entry.Value already holds what was read from the
             // file. A user who deliberately kept an old default (for example MaxStock 0) is still
             // moved to the new one.
-            MigrateLegacyValue(_timeStopDuration, 5f, 1f);
-            MigrateLegacyValue(_cooldown, 12f, 2f);
+            MigrateLegacyValue(_timeStopDuration, 5f, DefaultTimeStopDuration);
+            MigrateLegacyValue(_cooldown, 12f, DefaultCooldown);
             // Runs after the 12 to 2 step; each call only matches its own old value, so order
             // between these two does not matter.
-            MigrateLegacyValue(_cooldown, 2.5f, 2f);
-            MigrateLegacyValue(_maxStock, 0, 5);
+            MigrateLegacyValue(_cooldown, 2.5f, DefaultCooldown);
+            MigrateLegacyValue(_maxStock, 0, DefaultMaxStock);
         }
 
         /// <summary>
@@ -172,12 +172,12 @@ namespace SolbeVan
             {
                 return " [极性力场:原版未改动]";
             }
-            float duration = _timeStopDuration == null ? 1f : _timeStopDuration.Value;
+            float duration = _timeStopDuration == null ? DefaultTimeStopDuration : _timeStopDuration.Value;
             float cooldown = _cooldown == null ? 12f : _cooldown.Value;
             string mode = "逐对象停止×0(全图/非Player阵营)";
             bool ignoreReduction = _ignoreCooldownReduction == null || _ignoreCooldownReduction.Value;
             // Zero or negative MaxStock means vanilla stock, but the summary shows 5 for it.
-            int stock = _maxStock == null || _maxStock.Value <= 0 ? 5 : _maxStock.Value;
+            int stock = _maxStock == null || _maxStock.Value <= 0 ? DefaultMaxStock : _maxStock.Value;
             return " [极性力场:释放即生效/" + stock.ToString() + "层充能×" + duration.ToString("0.##") + "秒/" + mode + "/自身不受影响/每层冷却" + cooldown.ToString("0.##") + "秒" + (ignoreReduction ? "(不受冷却缩减影响)" : "") + "]";
         }
 
@@ -351,7 +351,7 @@ namespace SolbeVan
                 {
                     return;
                 }
-                float cap = _cooldownReductionCap == null ? 7f : _cooldownReductionCap.Value;
+                float cap = _cooldownReductionCap == null ? DefaultCooldownReductionCap : _cooldownReductionCap.Value;
                 float reductionRatio = 1f - __result / baseInterval;
                 // A vanilla result above the base gives a negative ratio; clamping makes it 0, so
                 // the final value is then the base itself.
@@ -386,7 +386,7 @@ namespace SolbeVan
                 {
                     return;
                 }
-                int maxStock = _maxStock == null ? 5 : _maxStock.Value;
+                int maxStock = _maxStock == null ? DefaultMaxStock : _maxStock.Value;
                 if (maxStock <= 0)
                 {
                     return;
@@ -675,7 +675,7 @@ namespace SolbeVan
                 return;
             }
             // Logs the raw configured duration, not the 0.05 s-clamped one used by TimeStop.
-            float duration = _timeStopDuration == null ? 1f : _timeStopDuration.Value;
+            float duration = _timeStopDuration == null ? DefaultTimeStopDuration : _timeStopDuration.Value;
             _blockedSkill = utility;
             Log(LogLevel.Info, "极性力场：自己已封禁，冷却在这 " + duration.ToString("0.##") + " 秒里一格都不走，时间停止结束时解禁后才开始转。");
         }
@@ -831,8 +831,8 @@ namespace SolbeVan
                     _cooldownPatched = true;
                     return;
                 }
-                float cooldown = _cooldown == null ? 2f : _cooldown.Value;
-                int maxStock = _maxStock == null ? 5 : _maxStock.Value;
+                float cooldown = _cooldown == null ? DefaultCooldown : _cooldown.Value;
+                int maxStock = _maxStock == null ? DefaultMaxStock : _maxStock.Value;
                 bool matched = false;
                 foreach (SkillFamily.Variant variant in family.variants)
                 {
@@ -1004,7 +1004,7 @@ namespace SolbeVan
                 utility.RecalculateValues();
                 if (isPolarField && !_stockFilled)
                 {
-                    int maxStock = _maxStock == null ? 5 : _maxStock.Value;
+                    int maxStock = _maxStock == null ? DefaultMaxStock : _maxStock.Value;
                     if (maxStock > 0 && utility.stock < maxStock)
                     {
                         SetSkillInt(utility, "stock", maxStock);

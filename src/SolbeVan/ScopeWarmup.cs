@@ -435,7 +435,7 @@ namespace SolbeVan
                 }
             }
             if (_addParamsOverride == null || _removeParamsOverride == null || _requestDataField == null || _requestPriorityField == null)
-            { MarkCameraApiFailed("CameraTargetParams.AddParamsOverride / RemoveParamsOverride 签名对不上"); return false; };
+            { MarkCameraApiFailed("CameraTargetParams.AddParamsOverride / RemoveParamsOverride 签名对不上"); return false; }
 
             return true;
         }
