@@ -15,7 +15,7 @@ namespace SparkleCaptainTweaks
     internal static class CaptainDefenseMatrixTurret
     {
         private const string ItemNameToken  = "CaptainDefenseMatrix";
-        private const string ItemNameToken2 = "ITEM_CAPTAINDEFENSEMATRIX_NAME";
+        private const string ItemDisplayNameToken = "ITEM_CAPTAINDEFENSEMATRIX_NAME";
         private const string Section        = "Item.防御用微型机器人";
 
         private static ManualLogSource _log;
@@ -239,7 +239,7 @@ namespace SparkleCaptainTweaks
                 {
                     ItemDef def = ItemCatalog.GetItemDef((ItemIndex)i);
                     if (def != null && def.nameToken != null
-                        && string.Equals(def.nameToken, ItemNameToken2, StringComparison.Ordinal))
+                        && string.Equals(def.nameToken, ItemDisplayNameToken, StringComparison.Ordinal))
                     {
                         how = "ItemCatalog 遍历 nameToken";
                         return (int)def.itemIndex;

@@ -28,11 +28,11 @@ namespace SparkleCaptainTweaks
     internal static class CaptainDefenseMatrixTurret
     {
         /// <summary>
-        /// ItemNameToken is the internal item name. ItemNameToken2 is the display-name token
+        /// ItemNameToken is the internal item name. ItemDisplayNameToken is the display-name token
         /// compared in ResolveItemIndexByToken.
         /// </summary>
         private const string ItemNameToken = "CaptainDefenseMatrix";
-        private const string ItemNameToken2 = "ITEM_CAPTAINDEFENSEMATRIX_NAME";
+        private const string ItemDisplayNameToken = "ITEM_CAPTAINDEFENSEMATRIX_NAME";
 
         private static ManualLogSource _log;
 
@@ -120,9 +120,7 @@ namespace SparkleCaptainTweaks
         internal static string Summary()
         {
             if (!IsEnabled) return " [微型机器人:原版]";
-            float intv = Interval();
-            float rad = Radius();
-            return $" [微型机器人:每{intv:0.##}s 打 {rad:0}m 内一名敌人 {DamagePercent():0}%，触发系数 {ProcCoefficient():0.##}{(ScaleWithAttackSpeed() ? "，受攻速影响" : "")}{(RequireLineOfSight() ? "，需视线" : "")}]";
+            return $" [微型机器人:每{Interval():0.##}s 打 {Radius():0}m 内一名敌人 {DamagePercent():0}%，触发系数 {ProcCoefficient():0.##}{(ScaleWithAttackSpeed() ? "，受攻速影响" : "")}{(RequireLineOfSight() ? "，需视线" : "")}]";
         }
 
         // —— 配置取值（防空值兜底：绑定失败时用硬编码默认）——————————————
@@ -168,7 +166,7 @@ namespace SparkleCaptainTweaks
         // 攻速不大于 0.01 时兜底成 0.01，让间隔变得极长但计时器照常走。
         private static float AttackSpeedMultiplier(CharacterBody body)
         {
-            if (!ScaleWithAttackSpeed() || (UnityEngine.Object)body == (UnityEngine.Object)null) return 1f;
+            if (!ScaleWithAttackSpeed() || body == null) return 1f;
             float attackSpeed = body.attackSpeed;
             // Written as !(x > 0.01) so that NaN also falls to 0.01. An attack speed of 2 drains
             // the timer twice as fast, so a 0.5 s interval fires every 0.25 s.
@@ -228,7 +226,7 @@ namespace SparkleCaptainTweaks
             string how = null;
             // A deferred ItemDef is read first. If FindItemIndex also succeeds below, its result
             // overwrites this one.
-            if ((UnityEngine.Object)_pendingDef != (UnityEngine.Object)null)
+            if (_pendingDef != null)
             {
                 int pending = (int)_pendingDef.itemIndex;
                 if (pending >= 0) { resolved = pending; how = _pendingHow; }
@@ -243,7 +241,7 @@ namespace SparkleCaptainTweaks
                 {
                     // 确认目录里真有这一项
                     var probe = ItemCatalog.GetItemDef(byToken);
-                    if ((UnityEngine.Object)probe != (UnityEngine.Object)null)
+                    if (probe != null)
                     {
                         resolved = (int)byToken;
                         how = "ItemCatalog.FindItemIndex(CaptainDefenseMatrix)";
@@ -330,11 +328,11 @@ namespace SparkleCaptainTweaks
                 for (int i = 0; i < count; i++)
                 {
                     var def = ItemCatalog.GetItemDef((ItemIndex)i);
-                    if ((UnityEngine.Object)def == (UnityEngine.Object)null) continue;
+                    if (def == null) continue;
                     if (def.nameToken == null) continue;
                     // This is an exact, case-sensitive token match. The result is the def's own
                     // itemIndex, not the loop counter.
-                    if (!string.Equals(def.nameToken, ItemNameToken2, StringComparison.Ordinal)) continue;
+                    if (!string.Equals(def.nameToken, ItemDisplayNameToken, StringComparison.Ordinal)) continue;
                     how = "ItemCatalog 遍历 nameToken";
                     return (int)def.itemIndex;
                 }
@@ -371,7 +369,7 @@ namespace SparkleCaptainTweaks
                     if (field == null) continue;
                     if (!typeof(ItemDef).IsAssignableFrom(field.FieldType)) continue;
                     var def = field.GetValue(null) as ItemDef;
-                    if ((UnityEngine.Object)def == (UnityEngine.Object)null) continue;
+                    if (def == null) continue;
                     how = "反射 " + type.FullName + "." + ItemNameToken;
                     // 0 是合法索引
                     int v = (int)def.itemIndex;
@@ -391,7 +389,7 @@ namespace SparkleCaptainTweaks
             // A body with no inventory, or without the item, falls through to the controller
             // check. Callers must pass a non-null body.
             if (_itemIndex >= 0
-                && (UnityEngine.Object)body.inventory != (UnityEngine.Object)null
+                && body.inventory != null
                 && body.inventory.GetItemCountPermanent((ItemIndex)_itemIndex) > 0) return true;
 
             var type = ControllerType();
@@ -426,11 +424,11 @@ namespace SparkleCaptainTweaks
             for (int i = 0; i < instances.Count; i++)
             {
                 var body = instances[i];
-                if ((UnityEngine.Object)body == (UnityEngine.Object)null) continue;
+                if (body == null) continue;
                 if (!HasItem(body)) continue;
                 // The existing-component check keeps each body to one turret across repeated
                 // scans.
-                if ((UnityEngine.Object)body.GetComponent<TurretComponent>() != (UnityEngine.Object)null) continue;
+                if (body.GetComponent<TurretComponent>() != null) continue;
 
                 // The component is added wherever Tick runs. Only the server deals damage, because
                 // TryFire checks NetworkServer.active.
@@ -463,8 +461,8 @@ namespace SparkleCaptainTweaks
                 try
                 {
                     // The timer pauses while the body is disabled, missing, or dead.
-                    if ((UnityEngine.Object)_body == (UnityEngine.Object)null || !_body.isActiveAndEnabled) return;
-                    if ((UnityEngine.Object)_body.healthComponent == (UnityEngine.Object)null
+                    if (_body == null || !_body.isActiveAndEnabled) return;
+                    if (_body.healthComponent == null
                         || !_body.healthComponent.alive) return;
 
                     // Example: with 0.5 s and an attack speed of 2, the timer drains 0.04 per 0.02
@@ -493,18 +491,18 @@ namespace SparkleCaptainTweaks
         internal static bool TryFire(CharacterBody body)
         {
             if (!IsEnabled) return false;
-            if ((UnityEngine.Object)body == (UnityEngine.Object)null || !NetworkServer.active) return false;
+            if (body == null || !NetworkServer.active) return false;
             // This check stops firing once the body no longer holds the item.
             if (!HasItem(body)) return false;
 
             HurtBox target = FindTarget(body);
-            if ((UnityEngine.Object)target == (UnityEngine.Object)null) return false;
+            if (target == null) return false;
 
             HealthComponent victim = target.healthComponent;
-            if ((UnityEngine.Object)victim == (UnityEngine.Object)null || !victim.alive) return false;
+            if (victim == null || !victim.alive) return false;
 
             // The tracer runs from the holder's core to the target hurt box's transform.
-            Vector3 forward = body.corePosition;
+            Vector3 from = body.corePosition;
             Vector3 point = target.transform.position;
 
             var damageInfo = new DamageInfo
@@ -524,7 +522,7 @@ namespace SparkleCaptainTweaks
             // including the ranged reduction prefix.
             victim.TakeDamage(damageInfo);
             GlobalEventManager globalEvents = GlobalEventManager.instance;
-            if ((UnityEngine.Object)globalEvents != (UnityEngine.Object)null)
+            if (globalEvents != null)
             {
                 GameObject vgo = victim.gameObject;
                 // Both hit events fire after TakeDamage, even if that hit killed the target.
@@ -533,7 +531,7 @@ namespace SparkleCaptainTweaks
             }
 
             // 视觉：原版电弧弧光，从持有者到命中点。
-            SpawnTracer(forward, point);
+            SpawnTracer(from, point);
 
             _fireCount++;
             if (!_fireLogged)
@@ -541,7 +539,7 @@ namespace SparkleCaptainTweaks
                 _fireLogged = true;
                 Log(LogLevel.Message,
                     "「防御用微型机器人」额外攻击已生效：" + body.name + " 对 " +
-                        ((UnityEngine.Object)victim.body != (UnityEngine.Object)null ? victim.body.name : "目标") +
+                        (victim.body != null ? victim.body.name : "目标") +
                         " 造成 " + damageInfo.damage.ToString("0.#") + " 伤害" +
                         (damageInfo.crit ? "（暴击）" : "") + "，已放原版电弧特效。");
             }
@@ -566,7 +564,7 @@ namespace SparkleCaptainTweaks
                 teamMaskFilter = TeamMask.allButNeutral
             };
             // Without a team component, the holder's own team stays in the filter.
-            if ((UnityEngine.Object)body.teamComponent != (UnityEngine.Object)null)
+            if (body.teamComponent != null)
                 search.teamMaskFilter.RemoveTeam(body.teamComponent.teamIndex);
             search.filterByLoS = RequireLineOfSight();
             search.sortMode = BullseyeSearch.SortMode.Distance;
@@ -586,7 +584,7 @@ namespace SparkleCaptainTweaks
         private static void SpawnTracer(Vector3 from, Vector3 to)
         {
             GameObject prefab = EntityStates.CaptainDefenseMatrixItem.DefenseMatrixOn.tracerEffectPrefab;
-            if ((UnityEngine.Object)prefab == (UnityEngine.Object)null)
+            if (prefab == null)
             {
                 if (!_prefabMissingLogged)
                 {

@@ -55,11 +55,11 @@ namespace SparkleCaptainTweaks
 
         private static bool IsHealingBeacon(SkillDef def)
         {
-            string zh = Language.GetString(def.skillNameToken);
-            if (!string.IsNullOrEmpty(zh))
+            string displayName = Language.GetString(def.skillNameToken);
+            if (!string.IsNullOrEmpty(displayName))
             {
-                if (zh.IndexOf(ZhName, StringComparison.Ordinal) >= 0) return true;
-                if (zh.IndexOf(EnName, StringComparison.OrdinalIgnoreCase) >= 0) return true;
+                if (displayName.IndexOf(ZhName, StringComparison.Ordinal) >= 0) return true;
+                if (displayName.IndexOf(EnName, StringComparison.OrdinalIgnoreCase) >= 0) return true;
             }
             // If the displayed name matches neither name, this falls back to comparing the raw
             // token.

@@ -794,7 +794,7 @@ namespace SparkleCaptainTweaks
                 }
                 texture.wrapMode = TextureWrapMode.Clamp;
                 // Covers the whole texture, with a centered pivot and 100 pixels per unit.
-                Sprite sprite = Sprite.Create(texture, new Rect(0f, 0f, (float)texture.width, (float)texture.height), new Vector2(0.5f, 0.5f), 100f);
+                Sprite sprite = Sprite.Create(texture, new Rect(0f, 0f, texture.width, texture.height), new Vector2(0.5f, 0.5f), 100f);
                 sprite.name = spriteName;
                 Log(LogLevel.Info, "离线技能图标已加载：" + path + "（" + texture.width + "x" + texture.height + "）");
                 return sprite;

@@ -76,8 +76,8 @@ namespace SparkleCaptainTweaks
             if (DamageEnabled)
             {
                 // The coefficient times 100 gives the percent shown, so 10 reads as 1000%.
-                float b = _base > 0f ? _base : VanillaDamageCoefficient;
-                damage = " [Shift伤害:" + (b * 100f).ToString("0") + "% → " + DamagePercent().ToString("0") + "%]";
+                float baseCoefficient = _base > 0f ? _base : VanillaDamageCoefficient;
+                damage = " [Shift伤害:" + (baseCoefficient * 100f).ToString("0") + "% → " + DamagePercent().ToString("0") + "%]";
             }
             if (CooldownEnabled)
             {

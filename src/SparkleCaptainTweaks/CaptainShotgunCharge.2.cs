@@ -56,9 +56,9 @@ namespace SparkleCaptainTweaks
             if (!IsEnabled) return " [M1蓄力:原版未改动]";
             // Before the first charge no base has been read, so the summary assumes 1.2 s; with
             // the default 0.5 it shows 1.2s → 0.6s.
-            float b = _baseCharge > 0f ? _baseCharge : 1.2f;
-            float to = b * Multiplier();
-            return " [M1蓄力:" + b.ToString("0.##") + "s → " + to.ToString("0.##") + "s（攻击间隔不变）]";
+            float baseValue = _baseCharge > 0f ? _baseCharge : 1.2f;
+            float to = baseValue * Multiplier();
+            return " [M1蓄力:" + baseValue.ToString("0.##") + "s → " + to.ToString("0.##") + "s（攻击间隔不变）]";
         }
 
         private static bool IsEnabled => _enabled == null || _enabled.Value;

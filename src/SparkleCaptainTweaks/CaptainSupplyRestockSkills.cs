@@ -82,13 +82,13 @@ namespace SparkleCaptainTweaks
                 return;
             }
             // 挂在信标被交互的那一刻 —— EquipmentRestockMainState.OnInteractionBegin。
-            MethodInfo inst = AccessTools.Method(typeof(EntityStates.CaptainSupplyDrop.EquipmentRestockMainState), "OnInteractionBegin");
-            if (inst == null)
+            MethodInfo onInteractionBegin = AccessTools.Method(typeof(EntityStates.CaptainSupplyDrop.EquipmentRestockMainState), "OnInteractionBegin");
+            if (onInteractionBegin == null)
             {
                 Log(LogLevel.Error, "信标补给补丁失败：取不到 EntityStates.CaptainSupplyDrop.EquipmentRestockMainState.OnInteractionBegin。");
                 return;
             }
-            harmony.Patch(inst,
+            harmony.Patch(onInteractionBegin,
                 postfix: new HarmonyMethod(AccessTools.Method(typeof(CaptainSupplyRestockSkills), nameof(OnInteractionBeginPostfix))));
             Log(LogLevel.Message,
                 "补丁已挂载：EntityStates.CaptainSupplyDrop.EquipmentRestockMainState.OnInteractionBegin <- CaptainSupplyRestockSkills.OnInteractionBeginPostfix（信标补给顺手补满技能冷却）");

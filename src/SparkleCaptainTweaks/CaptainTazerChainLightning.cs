@@ -209,8 +209,8 @@ namespace SparkleCaptainTweaks
                 }
 
                 ProjectileController controller = GetProjectileController(__instance);
-                ProjectileDamage damageInfo = GetProjectileDamage(__instance);
-                if (controller == null || damageInfo == null)
+                ProjectileDamage projectileDamage = GetProjectileDamage(__instance);
+                if (controller == null || projectileDamage == null)
                 {
                     return;
                 }
@@ -229,7 +229,7 @@ namespace SparkleCaptainTweaks
                 // Worked numbers: projectile damage 50 with blast coefficient 2 gives a base of
                 // 100, and with DamageRatio 0.8 each hop deals 80. A base of zero or less stops
                 // here.
-                float baseDamage = damageInfo.damage * __instance.blastDamageCoefficient;
+                float baseDamage = projectileDamage.damage * __instance.blastDamageCoefficient;
                 if (baseDamage <= 0f)
                 {
                     return;
@@ -239,7 +239,7 @@ namespace SparkleCaptainTweaks
                 // gives 0.8, which becomes 1.
                 float lightningDamage = Mathf.Max(1f, baseDamage * DamageRatio());
                 FireChain(__instance.transform.position, TeamOf(controller), controller.owner,
-                    InheritCrit() && damageInfo.crit, lightningDamage,
+                    InheritCrit() && projectileDamage.crit, lightningDamage,
                     __instance.blastRadius, baseDamage);
             }
             catch (Exception e)

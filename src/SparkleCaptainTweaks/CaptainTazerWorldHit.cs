@@ -26,7 +26,7 @@ namespace SparkleCaptainTweaks
             AccessTools.Field(typeof(ProjectileExplosion), "projectileController");
 
         // 结算异常只报一次，免得每颗电镖都刷屏。
-        private static bool _fieldsLogged;
+        private static bool _errorLogged;
         private static ConfigEntry<bool> _enabled;
         private static ManualLogSource _log;
         private static bool _firedLogged;
@@ -162,9 +162,9 @@ namespace SparkleCaptainTweaks
             catch (Exception e)
             {
                 // Only the first exception is ever logged; later ones are dropped silently.
-                if (!_fieldsLogged)
+                if (!_errorLogged)
                 {
-                    _fieldsLogged = true;
+                    _errorLogged = true;
                     Log(LogLevel.Warning, "M2 撞地形视为命中：结算时异常（已忽略）—— "
                         + e.GetType().Name + " " + e.Message);
                 }
