@@ -162,12 +162,12 @@ namespace SparkleLoaderTweaks
                 }
 
                 // 只有开关打开的那几个都处理到了才算做完
-                bool all2 = true;
+                bool allDone = true;
                 // If an enabled token never shows up in the catalog, this stays false. Tick then
                 // rescans the whole catalog every frame and never reaches the body refresh.
-                if (HookEnabled && !_hookApplied) all2 = false;
-                if (YankHookEnabled && !_yankHookApplied) all2 = false;
-                if (all2) _skillDefsDone = true;
+                if (HookEnabled && !_hookApplied) allDone = false;
+                if (YankHookEnabled && !_yankHookApplied) allDone = false;
+                if (allDone) _skillDefsDone = true;
             }
             catch (Exception e)
             {

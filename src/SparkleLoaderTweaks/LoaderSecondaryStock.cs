@@ -70,7 +70,6 @@ namespace SparkleLoaderTweaks
                 return " [M2充能:原版]";
             }
 
-            string n = " [M2充能:";
             string which = "";
             if (HookEnabled) which += "格斗拳";
             if (YankHookEnabled)
@@ -81,8 +80,7 @@ namespace SparkleLoaderTweaks
             if (which.Length == 0) return " [M2充能:未启用任何技能]";
             // Before the base has been read, _hookBase is -1, so TargetStock falls back to 1 plus
             // the bonus.
-            n += which + " " + VanillaMaxStock + "→" + TargetStock(_hookBase) + "层]";
-            return n;
+            return " [M2充能:" + which + " " + VanillaMaxStock + "→" + TargetStock(_hookBase) + "层]";
         }
 
         private static bool Enabled { get { return _enabled == null || _enabled.Value; } }
