@@ -101,7 +101,7 @@ namespace ValvaRen
                 "是否复制「奇点手环」（DLC1 虚空物品）黑洞的吸引半径 / 时长 / 拉力曲线。开启后下面两个数值项只作为复制失败时的兜底。");
             _radius = cfg.Bind(Section, "SeekerPullRadius", DefaultRadius,
                 "射弹的吸引半径（米）。奇点手环是 15 米。");
-            _duration = cfg.Bind(Section, "SeekerPullDuration", 5f,
+            _duration = cfg.Bind(Section, "SeekerPullDuration", DefaultDuration,
                 "射弹的吸引持续时长（秒）。奇点手环是 5 秒。");
             _strength = cfg.Bind(Section, "SeekerPullStrength", DefaultStrength,
                 "只有在复制不到奇点手环的拉力曲线时才用这个固定拉力。");

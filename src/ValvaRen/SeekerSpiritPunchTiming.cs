@@ -191,12 +191,12 @@ namespace ValvaRen
                 float origPad = __state[1];
 
                 // OnEnter 算出的时长（按缩短后的 baseDuration）
-                float origTotal = Convert.ToSingle(_durationField.GetValue(__instance));
+                float shortTotal = Convert.ToSingle(_durationField.GetValue(__instance));
 
                 // Divides out the windup scale to get back the unshortened duration, treating
                 // duration as proportional to baseDuration. WindupScale is clamped to at least
                 // 0.05, so w is never zero.
-                float newTotal = origTotal / w;
+                float fullTotal = shortTotal / w;
                 // Padding counts as a fraction of duration D. The full cycle is D(1 + p): the
                 // first 0.75 of it is windup, scaled by w, and the rest (0.25 + p) is recovery,
                 // scaled by r. The shortened state lasts wD, so newPad is that sum divided by w,
@@ -218,7 +218,7 @@ namespace ValvaRen
                 {
                     // Locks the primary for the unshortened cycle D(1 + p), so each punch lands
                     // sooner but punches come no more often.
-                    RecordInterval(__instance, newTotal * (1f + origPad));
+                    RecordInterval(__instance, fullTotal * (1f + origPad));
                 }
 
                 if (!_reported)
@@ -227,7 +227,7 @@ namespace ValvaRen
                     Log(LogLevel.Info,
                         "灵魂之拳已生效 —— 前摇 ×" + w.ToString("0.##")
                         + "、后摇 ×" + r.ToString("0.##")
-                        + "，两次攻击的间隔仍保持原版的 " + (newTotal * (1f + origPad)).ToString("0.###")
+                        + "，两次攻击的间隔仍保持原版的 " + (fullTotal * (1f + origPad)).ToString("0.###")
                         + " 秒（攻速提升时自动一起变快）。");
                 }
             }
