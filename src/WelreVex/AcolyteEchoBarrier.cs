@@ -111,10 +111,10 @@ namespace WelreVex
 
             if (BackpackActivateType != null)
             {
-                MethodInfo bad = AccessTools.Method(BackpackActivateType, "OnEnter");
-                if (bad != null)
+                MethodInfo backpackOnEnter = AccessTools.Method(BackpackActivateType, "OnEnter");
+                if (backpackOnEnter != null)
                 {
-                    harmony.Patch(bad,
+                    harmony.Patch(backpackOnEnter,
                         postfix: new HarmonyMethod(AccessTools.Method(typeof(AcolyteEchoBarrier), nameof(BackpackEnterPostfix))));
                     Log(LogLevel.Info, "补丁已挂载：" + BackpackActivateType.FullName + ".OnEnter <- BackpackEnterPostfix（撤销原版入场先发可恢复生命）");
                     return;

@@ -234,10 +234,10 @@ namespace WelreVex
                 if (__instance == null || !NetworkServer.active) return;
                 if (!IsSoulJar(__instance)) return;
                 Vector3 pos = __instance.transform.position;
-                ProjectileController owner = _controllerField != null
+                ProjectileController controller = _controllerField != null
                     ? _controllerField.GetValue(__instance) as ProjectileController
                     : null;
-                GameObject ownerObject = owner != null ? owner.owner : null;
+                GameObject ownerObject = controller != null ? controller.owner : null;
                 SpawnWight(pos, ownerObject);
                 TriggerKillEffect(pos, ownerObject);
                 if (!_loggedEffect)
