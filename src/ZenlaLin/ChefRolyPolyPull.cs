@@ -334,15 +334,15 @@ namespace ZenlaLin
                         }
 
                         // 直接驱动 motor.velocity（没有 motor 时改 rigidbody.velocity）。
-                        var m = target.characterMotor;
+                        var targetMotor = target.characterMotor;
                         // The motor takes precedence. The rigidbody velocity is set only for
                         // bodies without a CharacterMotor. Velocity is overwritten every tick,
                         // replacing the target's own movement.
-                        if (m != null) m.velocity = moveVel;
+                        if (targetMotor != null) targetMotor.velocity = moveVel;
                         else
                         {
-                            var rb2 = target.rigidbody;
-                            if (rb2 != null) rb2.velocity = moveVel;
+                            var targetRigidbody = target.rigidbody;
+                            if (targetRigidbody != null) targetRigidbody.velocity = moveVel;
                         }
                     }
 

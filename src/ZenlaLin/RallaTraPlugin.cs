@@ -72,7 +72,7 @@ namespace ZenlaLin
 					baseLifetime = zone.lifetime;
 					_original[zone] = baseLifetime;
 				}
-				float lifetime = baseLifetime * 2f;
+				float lifetime = baseLifetime * DurationScale;
 				zone.lifetime = lifetime;
 				// The zone and the OilController each hold a lifetime. Both are set so they stay
 				// equal.
@@ -125,19 +125,19 @@ namespace ZenlaLin
 
 		public static void Patch(Harmony harmony)
 		{
-			MethodInfo methodInfo = AccessTools.Method(typeof(GlobalEventManager), "ProcessHitEnemy", new Type[]
+			MethodInfo processHitEnemy = AccessTools.Method(typeof(GlobalEventManager), "ProcessHitEnemy", new Type[]
 			{
 				typeof(DamageInfo),
 				typeof(GameObject)
 			});
-			MethodInfo methodInfo2 = AccessTools.Method(typeof(DotController), "InflictDot", new Type[] { typeof(InflictDotInfo).MakeByRefType() });
-			if (methodInfo == null || methodInfo2 == null)
+			MethodInfo inflictDot = AccessTools.Method(typeof(DotController), "InflictDot", new Type[] { typeof(InflictDotInfo).MakeByRefType() });
+			if (processHitEnemy == null || inflictDot == null)
 			{
 				_log.LogError("厨师火池点燃伤害补丁失败：取不到 GlobalEventManager.ProcessHitEnemy 或 DotController.InflictDot。");
 				return;
 			}
-			harmony.Patch(methodInfo, prefix: new HarmonyMethod(AccessTools.Method(typeof(ChefFirePoolIgniteDamage), "ProcessHitEnemyPrefix")), postfix: new HarmonyMethod(AccessTools.Method(typeof(ChefFirePoolIgniteDamage), "ProcessHitEnemyPostfix")));
-			harmony.Patch(methodInfo2, prefix: new HarmonyMethod(AccessTools.Method(typeof(ChefFirePoolIgniteDamage), "InflictDotPrefix")));
+			harmony.Patch(processHitEnemy, prefix: new HarmonyMethod(AccessTools.Method(typeof(ChefFirePoolIgniteDamage), "ProcessHitEnemyPrefix")), postfix: new HarmonyMethod(AccessTools.Method(typeof(ChefFirePoolIgniteDamage), "ProcessHitEnemyPostfix")));
+			harmony.Patch(inflictDot, prefix: new HarmonyMethod(AccessTools.Method(typeof(ChefFirePoolIgniteDamage), "InflictDotPrefix")));
 			_log.LogInfo("补丁已挂载：GlobalEventManager.ProcessHitEnemy <- ProcessHitEnemyPrefix/Postfix；DotController.InflictDot <- InflictDotPrefix（火池每层点燃总伤害 = 玩家伤害属性 ×" + IgniteDamageCoefficient.ToString("0.##") + "）");
 		}
 
@@ -157,17 +157,17 @@ namespace ZenlaLin
 				if (damageInfo.damageType.damageType.HasFlag(DamageType.IgniteOnHit))
 				{
 					GameObject inflictor = damageInfo.inflictor;
-					if (!(inflictor == null) && !(inflictor.GetComponent<OilController>() == null))
+					if (inflictor != null && inflictor.GetComponent<OilController>() != null)
 					{
 						GameObject attacker = damageInfo.attacker;
-						if (!(attacker == null))
+						if (attacker != null)
 						{
-							CharacterBody component = attacker.GetComponent<CharacterBody>();
-							if (!(component == null))
+							CharacterBody attackerBody = attacker.GetComponent<CharacterBody>();
+							if (attackerBody != null)
 							{
 								// The total per stack comes from the attacker's damage stat, not
 								// the hit's damage, e.g. damage 20 × 1.2 = 24.
-								_pendingTotalDamage = component.damage * IgniteDamageCoefficient;
+								_pendingTotalDamage = attackerBody.damage * IgniteDamageCoefficient;
 								_pending = true;
 							}
 						}
@@ -338,8 +338,8 @@ namespace ZenlaLin
 		public static void Init(ConfigFile cfg, ManualLogSource logger)
 		{
 			_log = logger;
-			_enabled = cfg.Bind<bool>("实用技能.翻滚", "RolyPolyBoostedChargeEnabled", true, "是否缩短强化版「翻滚 / RolyPoly」的蓄力时间。false = 原版。");
-			_scale = cfg.Bind<float>("实用技能.翻滚", "RolyPolyBoostedChargeScale", 0.01f, "强化版「翻滚 / RolyPoly」的蓄力时间 = 原版 × 这个值。\n0.01 = 约一帧、瞬间完成蓄力（默认）；1 = 跟原版一样。");
+			_enabled = cfg.Bind<bool>(Section, "RolyPolyBoostedChargeEnabled", true, "是否缩短强化版「翻滚 / RolyPoly」的蓄力时间。false = 原版。");
+			_scale = cfg.Bind<float>(Section, "RolyPolyBoostedChargeScale", DefaultBoostedScale, "强化版「翻滚 / RolyPoly」的蓄力时间 = 原版 × 这个值。\n0.01 = 约一帧、瞬间完成蓄力（默认）；1 = 跟原版一样。");
 		}
 
 		public static string Summary()
@@ -368,10 +368,10 @@ namespace ZenlaLin
 		{
 			// Values of zero or less fall back to 0.01 so the charge time is never zero or
 			// negative, e.g. 1.5s × 0.01 = 0.015s.
-			float scale = ((_scale != null) ? _scale.Value : 0.01f);
+			float scale = ((_scale != null) ? _scale.Value : DefaultBoostedScale);
 			if (scale <= 0f)
 			{
-				scale = 0.01f;
+				scale = DefaultBoostedScale;
 			}
 			return scale;
 		}
@@ -383,7 +383,7 @@ namespace ZenlaLin
 				Log(LogLevel.Info, "强化翻滚蓄力：按配置保持原版，不挂补丁。");
 				return;
 			}
-			Type type = AccessTools.TypeByName("EntityStates.Chef.RolyPoly");
+			Type type = AccessTools.TypeByName(RolyPolyTypeName);
 			if (type == null)
 			{
 				Log(LogLevel.Error, "强化翻滚蓄力补丁失败：找不到 EntityStates.Chef.RolyPoly。");
@@ -480,7 +480,7 @@ namespace ZenlaLin
 		internal static void Init(ConfigFile config, ManualLogSource log)
 		{
 			_log = log;
-			_enabled = config.Bind<bool>("实用技能.翻滚", "RolyPolyNoBleed", true, "是否移除强化版「翻滚 / RolyPoly」原版自带的旋转流血效果。");
+			_enabled = config.Bind<bool>(Section, "RolyPolyNoBleed", true, "是否移除强化版「翻滚 / RolyPoly」原版自带的旋转流血效果。");
 		}
 
 		private static bool Enabled
@@ -511,7 +511,7 @@ namespace ZenlaLin
 				Log(LogLevel.Info, "强化翻滚去流血：按配置保持原版，不挂补丁。");
 				return;
 			}
-			Type type = AccessTools.TypeByName("EntityStates.Chef.RolyPoly");
+			Type type = AccessTools.TypeByName(RolyPolyTypeName);
 			if (type == null)
 			{
 				Log(LogLevel.Error, "强化翻滚去流血补丁失败：找不到 EntityStates.Chef.RolyPoly。");
@@ -524,15 +524,15 @@ namespace ZenlaLin
 				Log(LogLevel.Error, "强化翻滚去流血补丁失败：取不到 projectilePrefab / attack 字段。");
 				return;
 			}
-			MethodInfo methodInfo = AccessTools.Method(type, "StartRolyPoly");
-			MethodInfo methodInfo2 = AccessTools.Method(type, "PerformAttack");
-			if (methodInfo != null)
+			MethodInfo startRolyPoly = AccessTools.Method(type, "StartRolyPoly");
+			MethodInfo performAttack = AccessTools.Method(type, "PerformAttack");
+			if (startRolyPoly != null)
 			{
-				harmony.Patch(methodInfo, postfix: new HarmonyMethod(AccessTools.Method(typeof(ChefRolyPolyNoBleed), "StartPostfix")));
+				harmony.Patch(startRolyPoly, postfix: new HarmonyMethod(AccessTools.Method(typeof(ChefRolyPolyNoBleed), "StartPostfix")));
 			}
-			if (methodInfo2 != null)
+			if (performAttack != null)
 			{
-				harmony.Patch(methodInfo2, postfix: new HarmonyMethod(AccessTools.Method(typeof(ChefRolyPolyNoBleed), "PerformPostfix")));
+				harmony.Patch(performAttack, postfix: new HarmonyMethod(AccessTools.Method(typeof(ChefRolyPolyNoBleed), "PerformPostfix")));
 			}
 			Log(LogLevel.Info, "补丁已挂载：RolyPoly.StartRolyPoly / PerformAttack <- 强化翻滚去流血（清 whirlwind prefab 的 ProjectileDamage.damageType / applyDot + attack.damageType）。");
 		}
@@ -559,20 +559,20 @@ namespace ZenlaLin
 				}
 				System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
 				stringBuilder.Append("prefab=").Append(prefab.name);
-				ProjectileDamage component = prefab.GetComponent<ProjectileDamage>();
-				if (component != null)
+				ProjectileDamage projectileDamage = prefab.GetComponent<ProjectileDamage>();
+				if (projectileDamage != null)
 				{
 					// DamageTypeCombo is a struct copy, so it must be written back to the
 					// component or the change is lost.
-					DamageTypeCombo combo = component.damageType;
+					DamageTypeCombo combo = projectileDamage.damageType;
 					int bits = (int)combo.damageType;
 					stringBuilder.Append(" ProjectileDamage.damageType=").Append(bits);
 					// 0x400 equals BleedOnHitBit. Masking with -1025 (every bit but 0x400) clears
 					// only that flag, e.g. 0x420 → 0x020.
-					if ((bits & 0x400) != 0)
+					if ((bits & BleedOnHitBit) != 0)
 					{
-						combo.damageType = (DamageType)(bits & -1025);
-						component.damageType = combo;
+						combo.damageType = (DamageType)(bits & ~BleedOnHitBit);
+						projectileDamage.damageType = combo;
 						stringBuilder.Append("->").Append((int)combo.damageType);
 					}
 				}
@@ -580,15 +580,15 @@ namespace ZenlaLin
 				{
 					stringBuilder.Append(" 无ProjectileDamage");
 				}
-				ProjectileExplosion component2 = prefab.GetComponent<ProjectileExplosion>();
-				if (component2 != null)
+				ProjectileExplosion explosion = prefab.GetComponent<ProjectileExplosion>();
+				if (explosion != null)
 				{
-					stringBuilder.Append(" applyDot=").Append(component2.applyDot).Append(" dotIndex=")
-						.Append((int)component2.dotIndex);
+					stringBuilder.Append(" applyDot=").Append(explosion.applyDot).Append(" dotIndex=")
+						.Append((int)explosion.dotIndex);
 					// Only a bleed DoT is turned off; any other DoT on the explosion stays.
-					if (component2.applyDot && component2.dotIndex == (DotController.DotIndex)DotIndexBleed)
+					if (explosion.applyDot && explosion.dotIndex == (DotController.DotIndex)DotIndexBleed)
 					{
-						component2.applyDot = false;
+						explosion.applyDot = false;
 						stringBuilder.Append("->applyDot=false");
 					}
 				}
@@ -621,9 +621,9 @@ namespace ZenlaLin
 					// attack instead of the spawned projectile.
 					DamageTypeCombo damageType = attack.damageType;
 					int bits = (int)damageType.damageType;
-					if ((bits & 0x400) != 0)
+					if ((bits & BleedOnHitBit) != 0)
 					{
-						damageType.damageType = (DamageType)(bits & -1025);
+						damageType.damageType = (DamageType)(bits & ~BleedOnHitBit);
 						attack.damageType = damageType;
 					}
 				}
@@ -678,7 +678,7 @@ namespace ZenlaLin
 
 		internal static void Patch(Harmony harmony)
 		{
-			Type type = AccessTools.TypeByName("EntityStates.Chef.RolyPoly");
+			Type type = AccessTools.TypeByName(RolyPolyTypeName);
 			if (type == null)
 			{
 				Log(LogLevel.Error, "翻滚斜坡修正失败：找不到 EntityStates.Chef.RolyPoly。");
@@ -731,7 +731,7 @@ namespace ZenlaLin
 				Vector3 velocity = motor.velocity;
 				// With no horizontal speed there is nothing to move, and the one-time log is not
 				// used up.
-				if (!(velocity.x == 0f) || !(velocity.z == 0f))
+				if (velocity.x != 0f || velocity.z != 0f)
 				{
 					// Falls back to the fixed step when GetDeltaTime is missing, returns a
 					// non-float, or returns zero or less.
