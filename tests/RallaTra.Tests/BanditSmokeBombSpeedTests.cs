@@ -482,7 +482,7 @@ namespace RallaTra.Tests
         [Fact]
         public void BleedRulesNeedBanditAttackerAndFollowConfig()
         {
-            CharacterBody commando = Body("HuntressBody", new Vector3(-37000f, 0f, 0f), TeamIndex.Player);
+            CharacterBody huntress = Body("HuntressBody", new Vector3(-37000f, 0f, 0f), TeamIndex.Player);
             CharacterBody bandit = Body("Bandit2Body", new Vector3(-37000f, 0f, 10f), TeamIndex.Player);
             GlobalEventManager events = Events();
             DamageInfo Blade(CharacterBody attacker) => new DamageInfo
@@ -493,7 +493,7 @@ namespace RallaTra.Tests
             };
 
             CharacterBody a = Body("LemurianBody", new Vector3(-37000f, 0f, 20f));
-            events.OnHitEnemy(Blade(commando), a.gameObject);
+            events.OnHitEnemy(Blade(huntress), a.gameObject);
             Assert.Empty(Dots(a));
 
             CharacterBody b = Body("LemurianBody", new Vector3(-37000f, 0f, 30f));

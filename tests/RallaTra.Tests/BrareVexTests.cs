@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Runtime.CompilerServices;
-using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using EntityStates;
@@ -45,7 +44,7 @@ namespace RallaTra.Tests
             BodyCatalog.Register(_huntressPrefab);
         }
 
-        private ConfigFile Config => _fixture.Config ?? ((BaseUnityPlugin)_fixture.Plugin).Config;
+        private ConfigFile Config => _fixture.Config;
 
         private void Tick()
         {

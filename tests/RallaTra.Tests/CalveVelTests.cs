@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx;
 using BepInEx.Configuration;
 using CalveVel;
 using EntityStates;
@@ -57,7 +56,7 @@ namespace RallaTra.Tests
             return prefab;
         }
 
-        private ConfigFile Config => _fixture.Config ?? ((BaseUnityPlugin)_fixture.Plugin).Config;
+        private ConfigFile Config => _fixture.Config;
 
         private void Tick()
         {

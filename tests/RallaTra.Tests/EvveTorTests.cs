@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx;
 using BepInEx.Configuration;
 using EntityStates;
 using EntityStates.Drifter;
@@ -29,7 +28,7 @@ namespace RallaTra.Tests
 
         // ---------- stand-in game objects ----------
 
-        private ConfigFile Config => _fixture.Config ?? ((BaseUnityPlugin)_fixture.Plugin).Config;
+        private ConfigFile Config => _fixture.Config;
 
         /// <summary>Sets a Drifter config value for the body of a test and puts the old one back.</summary>
         private void WithConfig<T>(string key, T value, Action body) => With(Config.Bind("Drifter", key, value, ""), value, body);
@@ -458,8 +457,7 @@ namespace RallaTra.Tests
             controller = cube.AddComponent<JunkCubeController>();
             controller.ownerTeam = TeamIndex.Player;
             controller.owner = Drifter().gameObject;
-            EntityStates.JunkCube.DeathState death = new EntityStates.JunkCube.DeathState { outer = cube.AddComponent<EntityStateMachine>() };
-            return death;
+            return new EntityStates.JunkCube.DeathState { outer = cube.AddComponent<EntityStateMachine>() };
         }
 
         private static List<DrifterJunkCubeExplode.SstPickupDespawn> NewDrops(Action act)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Linq;
-using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using EntityStates;
@@ -166,11 +165,7 @@ namespace RallaTra.Tests
             UnityEngine.Object.DestroyQueued();
         }
 
-        private ConfigEntry<T> Entry<T>(string key)
-        {
-            ConfigFile config = _fixture.Config ?? ((BaseUnityPlugin)_fixture.Plugin).Config;
-            return config.Bind("FalseSon", key, default(T), "");
-        }
+        private ConfigEntry<T> Entry<T>(string key) => _fixture.Config.Bind("FalseSon", key, default(T), "");
 
         /// <summary>Runs the body with the setting at value, then puts the setting back.</summary>
         private void With<T>(string key, T value, Action body) => TestKit.With(Entry<T>(key), value, body);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using EntityStates.Engi.EngiBubbleShield;
@@ -31,7 +30,7 @@ namespace RallaTra.Tests
             Content.Ensure();
         }
 
-        private ConfigFile Config => _fixture.Config ?? ((BaseUnityPlugin)_fixture.Plugin).Config;
+        private ConfigFile Config => _fixture.Config;
 
         /// <summary>One frame of the module, a second of game time later.</summary>
         private void Tick()

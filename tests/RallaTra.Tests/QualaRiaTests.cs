@@ -266,8 +266,8 @@ namespace RallaTra.Tests
             Assert.Equal(0.3f, child.blastProcCoefficient, 4);
 
             CharacterBody commando = new GameObject("CommandoBody").AddComponent<CharacterBody>();
-            var (parent2, bomblet) = Canister(commando, "CryoCanisterBombletsProjectile(Clone)");
-            parent2.InitializeChild(bomblet.gameObject);
+            var (commandoParent, bomblet) = Canister(commando, "CryoCanisterBombletsProjectile(Clone)");
+            commandoParent.InitializeChild(bomblet.gameObject);
             Assert.Equal(0.3f, bomblet.blastProcCoefficient, 4);
         }
 

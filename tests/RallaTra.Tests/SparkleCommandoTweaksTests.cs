@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using BepInEx;
 using BepInEx.Configuration;
 using EntityStates;
 using EntityStates.Commando;
@@ -78,7 +77,7 @@ namespace RallaTra.Tests
             return prefab;
         }
 
-        private ConfigFile Config => _fixture.Config ?? ((BaseUnityPlugin)_fixture.Plugin).Config;
+        private ConfigFile Config => _fixture.Config;
 
         private void Tick()
         {
@@ -146,11 +145,8 @@ namespace RallaTra.Tests
         {
             CharacterBody victim = Body("LemurianBody(Clone)", Vector3.zero, TeamIndex.Monster);
             GlobalEventManager manager = GlobalEventManager.instance ?? new GameObject("GlobalEventManager").AddComponent<GlobalEventManager>();
-            WithConfig(Config.Bind("Passive.空尖弹", "BleedChance", 10f), 100f, () =>
-            {
-                manager.OnHitEnemy(new DamageInfo { attacker = attacker.gameObject, procCoefficient = procCoefficient, damage = 10f }, victim.gameObject);
-                return 0;
-            });
+            With(Config.Bind("Passive.空尖弹", "BleedChance", 10f), 100f,
+                () => manager.OnHitEnemy(new DamageInfo { attacker = attacker.gameObject, procCoefficient = procCoefficient, damage = 10f }, victim.gameObject));
             return Bleeds(victim);
         }
 
@@ -393,7 +389,7 @@ namespace RallaTra.Tests
         public void DiveDistanceMultiplierOfOneKeepsTheStockDive()
         {
             CharacterBody commando = Commando();
-            WithConfig(Config.Bind("Utility.战术俯冲", "DistanceMultiplier", 1.5f), 1f, () => Dive(commando));
+            With(Config.Bind("Utility.战术俯冲", "DistanceMultiplier", 1.5f), 1f, () => Dive(commando));
             Assert.Equal(14f, commando.characterMotor.rootMotion.magnitude, 2);
         }
 

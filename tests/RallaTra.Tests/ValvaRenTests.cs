@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using EntityStates.Seeker;
@@ -21,7 +20,7 @@ namespace RallaTra.Tests
             _fixture = fixture;
         }
 
-        private ConfigFile Config => _fixture.Config ?? ((BaseUnityPlugin)_fixture.Plugin).Config;
+        private ConfigFile Config => _fixture.Config;
 
         private static CharacterBody Body(string name, string token, Vector3 position, TeamIndex team = TeamIndex.Monster)
         {
@@ -65,7 +64,7 @@ namespace RallaTra.Tests
         // ---- SeekerBaseDamage ----
 
         [Fact]
-        public void SeekerBaseDamageIs12Plus24PerLevel()
+        public void SeekerBaseDamageIs12Plus2Point4PerLevel()
         {
             CharacterBody seeker = Seeker(new Vector3(51000f, 0f, 0f));
             seeker.baseDamage = 11f;

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using EntityStates;
@@ -32,7 +31,7 @@ namespace RallaTra.Tests
 
         // ---------- stand-in game objects ----------
 
-        private ConfigFile Config => _fixture.Config ?? ((BaseUnityPlugin)_fixture.Plugin).Config;
+        private ConfigFile Config => _fixture.Config;
 
         /// <summary>Sets a Chef config value for the body of a test and puts the old one back.</summary>
         private void WithConfig<T>(string section, string key, T value, Action body) => With(Config.Bind(section, key, value, ""), value, body);
