@@ -5,7 +5,6 @@ namespace RoR2
 {
     public class HitBoxGroup : MonoBehaviour
     {
-        public string groupName;
         public HitBox[] hitBoxes;
     }
 }

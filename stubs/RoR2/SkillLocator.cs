@@ -1,5 +1,4 @@
 // Stand-in for the game (RoR2.SkillLocator): a body's four skill slots and its passive.
-using System.Linq;
 using UnityEngine;
 
 namespace RoR2
@@ -34,8 +33,6 @@ namespace RoR2
         {
             foreach (GenericSkill skill in allSkills) skill.Reset();
         }
-
-        public GenericSkill FindSkill(string skillName) => allSkills.FirstOrDefault(s => s.skillName == skillName);
 
         public SkillSlot FindSkillSlot(GenericSkill skillComponent)
         {

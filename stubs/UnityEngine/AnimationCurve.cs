@@ -1,5 +1,4 @@
-// Stand-in for the game engine (UnityEngine.AnimationCurve): keys in time order; Evaluate reads the
-// value between two keys in a straight line.
+// Stand-in for the game engine (UnityEngine.AnimationCurve): keys in time order.
 namespace UnityEngine
 {
     public class AnimationCurve
@@ -11,19 +10,6 @@ namespace UnityEngine
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
         {
             return new AnimationCurve { keys = new[] { new Keyframe(timeStart, value), new Keyframe(timeEnd, value) } };
-        }
-
-        public float Evaluate(float time)
-        {
-            if (keys.Length == 0) return 0f;
-            if (time <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Length; i++)
-            {
-                if (time > keys[i].time) continue;
-                float t = (time - keys[i - 1].time) / (keys[i].time - keys[i - 1].time);
-                return Mathf.Lerp(keys[i - 1].value, keys[i].value, t);
-            }
-            return keys[keys.Length - 1].value;
         }
     }
 }

@@ -19,8 +19,6 @@ namespace UnityEngine
 
         public Component GetComponent(System.Type type) => gameObject.GetComponent(type);
 
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
-
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
 
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();

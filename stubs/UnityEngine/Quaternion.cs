@@ -30,8 +30,6 @@ namespace UnityEngine
 
         public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
 
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
         /// <summary>The rotation that turns forward (0,0,1) to the given direction, keeping up as near to up as it can.</summary>
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
         {

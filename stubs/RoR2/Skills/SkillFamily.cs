@@ -13,7 +13,5 @@ namespace RoR2.Skills
         public Variant[] variants = new Variant[0];
 
         public uint defaultVariantIndex;
-
-        public SkillDef defaultSkillDef => variants != null && defaultVariantIndex < variants.Length ? variants[defaultVariantIndex].skillDef : null;
     }
 }

@@ -7,8 +7,6 @@ namespace UnityEngine.Events
 
         public void AddListener(UnityAction call) => _listeners += call;
 
-        public void RemoveListener(UnityAction call) => _listeners -= call;
-
         public void Invoke() => _listeners?.Invoke();
     }
 }
