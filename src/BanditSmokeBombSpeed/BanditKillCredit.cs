@@ -18,7 +18,8 @@ namespace BanditSmokeBombSpeed
     ///
     /// 挂三个补丁（全程不动伤害数值）：
     ///   1) BulletAttack.Fire() 开头：给 hitCallback 包一层，命中时记下「谁被这发弹命中了」；
-    ///   2) HealthComponent.TakeDamage(DamageInfo) 开头：受击者标记未过期 ⇒ 补上对应位；
+    ///   2) HealthComponent.TakeDamage(DamageInfo) 开头：带位的命中也在这里挂标记（非房主玩家的子弹在他自己的机器上开火）；
+    ///      受击者标记未过期 ⇒ 补上对应位；
     ///      攻击者没有 CharacterBody 时换成命中时记下的那个人，攻击者是别人时不补；
     ///   3) GlobalEventManager.OnCharacterDeath(DamageReport) 末尾：清掉这条标记，补位生效时写一条日志。
     ///
@@ -147,7 +148,8 @@ namespace BanditSmokeBombSpeed
         private static void BulletFirePrefix(BulletAttack __instance)
         {
             // Marks are only recorded on the server, matching the server-only check in
-            // TakeDamagePrefix.
+            // TakeDamagePrefix. A non-host player's shots are fired on that player's machine, so
+            // TakeDamagePrefix marks their hits as they arrive.
             if (!IsEnabled || !NetworkServer.active || __instance == null || __instance.owner == null) return;
             try
             {
@@ -209,6 +211,16 @@ namespace BanditSmokeBombSpeed
         private static void TakeDamagePrefix(HealthComponent __instance, ref DamageInfo damageInfo)
         {
             if (!IsEnabled || !NetworkServer.active || __instance == null) return;
+
+            // A hit that still carries the revolver's bit marks its target here, so a non-host
+            // player's shots get the window too.
+            KillKind hitKind = KindOf(damageInfo.damageType);
+            CharacterBody shooter = damageInfo.attacker != null ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
+            if (hitKind != KillKind.None && shooter != null && __instance.body != null)
+            {
+                BulletAttack.BulletHit hit = new BulletAttack.BulletHit { hurtBox = __instance.body.mainHurtBox };
+                MarkHit(shooter, hitKind, ref hit);
+            }
 
             Mark mark;
             if (!Marks.TryGetValue(__instance, out mark)) return;

@@ -19,7 +19,7 @@ namespace NorneTec
     ///     childProjectilePrefab，先翻 ProjectileCatalog，取不到时再读月之刺状态的 projectilePrefab；
     ///   - 伤害系数：配了正值就用配置值；配 0（自动）时用
     ///     LunarSpikes.damageCoefficient × 落雷自身的 childDamageCoefficient。
-    /// 只在 isAuthority == true 的那一份上动作，多机环境下不会重复开火。
+    /// 只在服务端的那一份上动作（落雷用服务端的预制体生成），多机环境下不会重复开火。
     /// </summary>
     public static class LaserFatherStrike
     {
@@ -198,7 +198,7 @@ namespace NorneTec
         {
             try
             {
-                if (!IsEnabled || __instance == null || !IsAuthority(__instance)) return;
+                if (!IsEnabled || __instance == null || !UnityEngine.Networking.NetworkServer.active) return;
                 if (FixedAge(__instance) < _nextStrikeAge) return;
 
                 // Advancing from the previous due time rather than from the current age keeps the
@@ -218,7 +218,7 @@ namespace NorneTec
         {
             try
             {
-                if (!IsEnabled || __instance == null || !IsAuthority(__instance)) return false;
+                if (!IsEnabled || __instance == null || !UnityEngine.Networking.NetworkServer.active) return false;
 
                 CharacterBody body = (CharacterBodyGetter != null ? CharacterBodyGetter.Invoke(__instance, null) : null) as CharacterBody;
                 if (body == null) return false;

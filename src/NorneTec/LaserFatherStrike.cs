@@ -242,8 +242,8 @@ namespace NorneTec
 
             try
             {
-                // TryStrike repeats the enabled and authority checks, so a non-authority OnEnter
-                // fires nothing.
+                // TryStrike repeats the enabled and server checks, so a client's OnEnter fires
+                // nothing.
                 if (TryStrike(__instance))
                 {
                     Log(BepInEx.Logging.LogLevel.Info, "父之激光落雷（起手）：喷吐一开始就劈了第一道。");
@@ -266,9 +266,9 @@ namespace NorneTec
         {
             try
             {
-                // Only the authority instance adds time; non-authority copies of the state are
-                // ignored.
-                if (!IsEnabled || __instance == null || !IsAuthority(__instance))
+                // Only the server's copy of the state adds time, since a strike fired on a client
+                // would be spawned from the server's unchanged prefab.
+                if (!IsEnabled || __instance == null || !UnityEngine.Networking.NetworkServer.active)
                 {
                     return;
                 }
@@ -285,10 +285,10 @@ namespace NorneTec
             }
         }
 
-        /// <summary>若当前是权威端的父之激光喷吐 → 劈。返回是否发了一发雷。</summary>
+        /// <summary>若当前是服务端的父之激光喷吐 → 劈。返回是否发了一发雷。</summary>
         private static bool TryStrike(object __instance)
         {
-            if (!IsEnabled || __instance == null || !IsAuthority(__instance))
+            if (!IsEnabled || __instance == null || !UnityEngine.Networking.NetworkServer.active)
             {
                 return false;
             }

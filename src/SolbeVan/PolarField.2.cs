@@ -732,6 +732,9 @@ namespace SolbeVan
                         StringComparison.OrdinalIgnoreCase))
                     return true;
 
+                // Only the server can stop time, so a client's throw goes ahead as before.
+                if (!NetworkServer.active) return true;
+
                 // The owner may have no CharacterBody, so caster can be null. Trigger and TimeStop
                 // receive the null.
                 CharacterBody caster = OwnerBody(fireProjectileInfo.owner);
@@ -785,8 +788,7 @@ namespace SolbeVan
         /// <summary>施放入口：读取配置，真正的停止 / 恢复交给 TimeStop 处理。</summary>
         private static void Trigger(CharacterBody caster)
         {
-            // Only the server starts a time stop, so on clients the prefix still swallows the
-            // throw but nothing else happens.
+            // Only the server starts a time stop; on clients the prefix lets the throw through.
             if (!NetworkServer.active) return;
 
             float duration = _timeStopDuration == null ? DefaultTimeStopDuration : UnityEngine.Mathf.Max(0f, _timeStopDuration.Value);

@@ -479,8 +479,8 @@ namespace SolbeVan
 
         /// <summary>
         /// Runs for every projectile fired, so the cheap checks come first. Returning false cancels
-        /// the spawn whenever the prefab name matches, on any machine. Trigger itself only acts on
-        /// the server.
+        /// the spawn whenever the prefab name matches, on the server. Trigger itself only acts on
+        /// the server, so a client's throw goes ahead as before.
         /// </summary>
         public static bool SuppressThrownDevicePrefix(FireProjectileInfo fireProjectileInfo)
         {
@@ -495,6 +495,10 @@ namespace SolbeVan
                     return true;
                 }
                 if (!string.Equals(fireProjectileInfo.projectilePrefab.name, ThrownPrefabName, StringComparison.OrdinalIgnoreCase))
+                {
+                    return true;
+                }
+                if (!NetworkServer.active)
                 {
                     return true;
                 }

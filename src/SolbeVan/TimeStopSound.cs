@@ -59,6 +59,7 @@ namespace SolbeVan
         private const uint SND_ASYNC    = 0x00000001;
         private const uint SND_LOOP     = 0x00000008;
         private const uint SND_NODEFAULT = 0x00000002;
+        private const uint SND_NOSTOP   = 0x00000010;
 
         /// <summary>在 Plugin.Load 里调用一次。</summary>
         public static void Init(ConfigFile cfg, ManualLogSource logger)
@@ -238,8 +239,10 @@ namespace SolbeVan
                 : RallaTra.Shared.CustomSfx.ApplyGain(_layerPath, volume);
             if (string.IsNullOrEmpty(play)) play = _layerPath;
             // One-shot without SND_LOOP. SND_NODEFAULT keeps Windows from playing its default
-            // sound when the file cannot be played.
-            bool ok = PlaySound(play, IntPtr.Zero, SND_FILENAME | SND_ASYNC | SND_NODEFAULT);
+            // sound when the file cannot be played. winmm plays one sound at a time, so while the
+            // looping sound plays through it the layer yields (SND_NOSTOP) instead of cutting it off.
+            bool ok = PlaySound(play, IntPtr.Zero, SND_FILENAME | SND_ASYNC | SND_NODEFAULT
+                | (_usingSystemPlayer ? SND_NOSTOP : 0u));
             if (ok && Diagnostics && !_layerReported)
             {
                 _layerReported = true;

@@ -351,8 +351,8 @@ namespace SparkleCaptainTweaks
 
             GameObject go = new GameObject("SST_CaptainSupplyDroneRespawnManager");
             _instance = go.AddComponent<CaptainSupplyDroneRespawnManager>();
-            // Kept across scene loads so records survive stage changes. Update destroys it once
-            // the run ends.
+            // Kept across scene loads; Update drops the records of an earlier stage and destroys
+            // the manager once the run ends.
             DontDestroyOnLoad(go);
             CaptainSupplyDrone.Log(LogLevel.Info, "信标补给无人机：已启动重生管理器（阵亡 " + CaptainSupplyDrone.RespawnDelay.ToString("0.#") + "s 后从信标重生）。");
         }
@@ -370,6 +370,7 @@ namespace SparkleCaptainTweaks
             record.Prefab = prefab;
             record.Team = team;
             record.Position = position;
+            record.Stage = Stage.instance;
             // 首次检测在生成 2 秒后，让新生成的无人机先出 body。
             record.NextCheck = Time.time + 2f;
             _instance._records.Add(record);
@@ -395,8 +396,9 @@ namespace SparkleCaptainTweaks
             {
                 DroneRecord record = _records[i];
                 // Unity's null check also catches a destroyed captain. The record is dropped and
-                // its drone never respawns.
-                if (record.Captain == null)
+                // its drone never respawns; so is a record from an earlier stage, whose drop point
+                // is on the old map.
+                if (record.Captain == null || record.Stage != Stage.instance)
                 {
                     _records.RemoveAt(i);
                     continue;
@@ -477,6 +479,7 @@ namespace SparkleCaptainTweaks
             internal GameObject Prefab;
             internal TeamIndex Team;
             internal Vector3 Position;
+            internal Stage Stage;
             internal float NextCheck;
             internal bool HasBeenAlive;
             /// <summary>

@@ -318,6 +318,13 @@ namespace RallaTra.Tests
 
             Events().OnCharacterDeath(new DamageReport { damageInfo = bleed, victim = enemy.healthComponent, victimBody = enemy });
             Assert.Contains(log, l => l.StartsWith("击杀归属：") && l.Contains("熄灯"));
+
+            // A non-host player's shot is fired on that player's machine: only its damage reaches the server.
+            CharacterBody other = Body("LemurianBody", new Vector3(-33000f, 0f, -10f));
+            other.healthComponent.TakeDamage(new DamageInfo { damage = 1f, attacker = bandit.gameObject, damageType = DamageType.ResetCooldownsOnKill });
+            DamageInfo otherBleed = new DamageInfo { damage = 1f };
+            other.healthComponent.TakeDamage(otherBleed);
+            Assert.Same(bandit.gameObject, otherBleed.attacker);
         }
 
         [Fact]

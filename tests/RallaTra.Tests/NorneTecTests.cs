@@ -379,6 +379,11 @@ namespace RallaTra.Tests
             DotController.DotStack ruin = stacks.Cast<DotController.DotStack>().Single();
             Assert.Equal(DotController.DotIndex.LunarRuin, ruin.dotIndex);
             Assert.Equal(5f, ruin.timer, 3);
+
+            // A non-host player's laser: the server's copy of the state, without authority, strikes.
+            body.hasEffectiveAuthority = false;
+            Enter(body, new LaserFatherCharged());
+            Assert.Equal(3, Strikes(body));
             Destroy(body, enemy, manager, strike);
         }
 

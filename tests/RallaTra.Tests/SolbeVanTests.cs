@@ -168,6 +168,16 @@ namespace RallaTra.Tests
             Assert.False(utility.ExecuteIfReady());
             Assert.False(TimeStop.IsActive);
             Assert.Equal(5, utility.stock);
+
+            // A non-host player's press: only the server stops time, so the device is thrown as before.
+            UnityEngine.Networking.NetworkServer.active = false;
+            try { PressPolarField(caster); }
+            finally { UnityEngine.Networking.NetworkServer.active = true; }
+            GameObject device = GameObject.Find("RailgunnerMineAlt(Clone)");
+            Assert.NotNull(device);
+            Assert.False(TimeStop.IsActive);
+            UnityEngine.Object.Destroy(device);
+            UnityEngine.Object.DestroyQueued();
         }
 
         [Fact]

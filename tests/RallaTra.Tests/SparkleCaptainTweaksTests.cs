@@ -286,10 +286,19 @@ namespace RallaTra.Tests
                 Time.time += 15.1f;
                 manager.RunFrameMessage("Update");
                 Assert.Equal(2, Object.FindObjectsOfType<CharacterMaster>().Count(m => m.name == "DroneBackupMaster(Clone)"));
+
+                // That one dies too and the stage changes: the old map's drop point is not used again.
+                Time.time += 2.1f;
+                manager.RunFrameMessage("Update");
+                Stage.instance = new GameObject("Stage").AddComponent<Stage>();
+                Time.time += 15.1f;
+                manager.RunFrameMessage("Update");
+                Assert.Equal(2, Object.FindObjectsOfType<CharacterMaster>().Count(m => m.name == "DroneBackupMaster(Clone)"));
             }
             finally
             {
                 Run.instance = before;
+                Stage.instance = null;
             }
         }
 
